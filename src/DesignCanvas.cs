@@ -218,6 +218,7 @@ class DesignCanvas : Control
     }
 
     // ---------- selezione ----------
+    public void SetSel(params Obj[] l) { SetSel((IEnumerable<Obj>)l); }
     public void SetSel(IEnumerable<Obj> l)
     {
         Sel = l.ToList();

@@ -88,7 +88,7 @@ partial class DesignForm
      SetTool(Tool.Select);
    }
  }
- void ImportFile(string path,Rectangle? frame){try{
+ void ImportFile(string path,Rectangle? frame=null){try{
   string ext=Path.GetExtension(path).ToLowerInvariant();
   Cursor=Cursors.WaitCursor;
   // The checks run in this order, and each one returns. A PDF placed into a frame is not imported

@@ -32,7 +32,6 @@ partial class DesignForm : Form {
     Label status, pageInfo;
 
     // undo/redo store a full document snapshot
-    class UndoState { public string Json; public int PageIdx; }
     List<UndoState> undo = new List<UndoState>();
     List<UndoState> redo = new List<UndoState>();
     List<Obj> clipboard = new List<Obj>();
@@ -50,7 +49,6 @@ partial class DesignForm : Form {
     Dictionary<int, FrameSnap> frameSnap = new Dictionary<int, FrameSnap>();
     Page frameSnapPage;
     bool userSpread;
-    class FrameSnap { public double L, T, R, B; public TextFrame F; public List<TextLine> Lines; public List<double> Asc, Desc; }
 
     string svgSource;                             // source SVG, null if the open file is not an SVG
     string sideKey = "";

@@ -18,7 +18,7 @@ using System.Web.Script.Serialization;
 using System.Xml;
 using System.Xml.Linq;
 
-class Idml
+partial class Idml
 {
     ZipArchive zip; string baseDir; Func<string, byte[]> loader;
     HashSet<string> installed; int pasteboardSkipped, threaded, imagesOk, unsupported, masterItems, mixedRuns, shadows, fxSkipped, tables, mergedCells;

@@ -453,7 +453,7 @@ internal class PathData {
       n.P = f(n.P); n.In = f(n.In); n.Out = f(n.Out);
     }
   }
-  public GraphicsPath ToGraphicsPath(bool evenOdd) {
+  public GraphicsPath ToGraphicsPath(bool evenOdd = false) {
     GraphicsPath gp = new GraphicsPath(evenOdd ? FillMode.Alternate : FillMode.Winding);
     foreach (SubPath s in Subs) {
       if (s.Nodes.Count == 0) continue;

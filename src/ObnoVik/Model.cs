@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-namespace ObnoVik
-{
     // ====================================================================
     //  MODELLO DATI
     // ====================================================================
@@ -370,7 +368,7 @@ namespace ObnoVik
     class ImageObj : Obj
     {
         public string ImgId = "";
-        public int Fit = 2;          // 0 riempi · 1 cabi · 2 contieni
+        public int Fit = 2;          // 0 stira · 1 contieni · 2 riempi
         public double Zoom = 1;
         public double OffX, OffY;    // offset relativo (0=centrato)
         public override string Type { get { return "image"; } }
@@ -561,4 +559,3 @@ namespace ObnoVik
             return p;
         }
     }
-}
