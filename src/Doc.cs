@@ -92,10 +92,10 @@ internal class Doc { // document = pages (storyboard) + reusable masters
         if (Pages.Count == 0) Pages.Add(new Page());
         Masters = new List<Page>();
         Masters.Add(Js.Get(d, "master") != null ? Page.FromObj(Js.Get(d, "master")) : new Page());
-        // The old index may point past the newly loaded masters.
-        EditIdx = 0;
         var mlist = Js.Arr(Js.Get(d, "masters"));
         if (mlist != null) foreach (var mm in mlist) Masters.Add(Page.FromObj(mm));
+        // The old index may point past the newly loaded masters.
+        EditIdx = Math.Max(0, Math.Min(EditIdx, Masters.Count - 1));
         var sw = Js.Arr(Js.Get(d, "sw"));
         // Without "sw", the current swatches stay.
         if (sw != null) Swatches = new List<Color>(sw.Select(c => Js.ColOf(c, Color.Black)));

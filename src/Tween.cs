@@ -124,14 +124,14 @@ static class Tween
 
     public static Page Blend(Page a, Page b, double u)
     {
-        // Size and background blend; margins, columns, name, Dt and Ease come from the target
+        // Size and background blend; margins, columns, name, Dt, Ease and master come from the target
         // page.
         var p = new Page
         {
             W = L(a.W, b.W, u), H = L(a.H, b.H, u),
             MTop = b.MTop, MBottom = b.MBottom, MLeft = b.MLeft, MRight = b.MRight,
             Cols = b.Cols, Gutter = b.Gutter, Bg = LC(a.Bg, b.Bg, u), UseMaster = b.UseMaster,
-            Name = b.Name, Dt = b.Dt, Ease = b.Ease
+            Name = b.Name, Dt = b.Dt, Ease = b.Ease, MasterIdx = b.MasterIdx
         };
         p.Items = BlendList(a.Items, b.Items, u);
         return p;

@@ -158,7 +158,7 @@ internal static class Ops
     /// <summary>Testo → percorso: contorni veri, mantenendo posizione, forma e riempimento.</summary>
     public static ShapeObj TextToShape(Doc d, TextObj t, int pageNo, int pages)
     {
-        var lay = TextLayout.Compute(t, TextLayout.Resolve(t.Text, pageNo, pages));
+        var lay = TextLayout.Compute(t, TextLayout.Resolve(t.ShownText, pageNo, pages));
         using (var gp = TextLayout.ToPath(t, lay)) // coordinate locali del testo
         {
             // Text that yields no outline returns null.
