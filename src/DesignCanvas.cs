@@ -2007,15 +2007,15 @@ class DesignCanvas : Control
             // back, a drop button is open, no .NET control has focus while this form is active, or
             // focus is in KeepPanel or a drop-down.
             if (editing != t || Focused || DropBtn.IsOpen) return;
-            var fw = Control.FromHandle(GetFocus());
+            // The focused control of the active form, the managed equivalent of user32 GetFocus.
+            Control fw = Form.ActiveForm;
+            while (fw is ContainerControl && ((ContainerControl)fw).ActiveControl != null) fw = ((ContainerControl)fw).ActiveControl;
             if (fw == null && Form.ActiveForm == FindForm()) return;
             for (var c = fw; c != null; c = c.Parent)
                 if (KeepPanel != null && ReferenceEquals(c, KeepPanel) || c is ToolStripDropDown) return;
             CommitEdit();
         }));
     }
-
-    [System.Runtime.InteropServices.DllImport("user32.dll")] static extern IntPtr GetFocus();
 
     protected override void OnLostFocus(EventArgs e)
     {

@@ -179,7 +179,7 @@ partial class DesignForm : Form {
     OnDocChanged();
     // Keeps selected objects found on the current page or directly inside one of its top-level
     // groups. Objects nested deeper than one group level are dropped from the selection.
-    cv.SetSel(cv.Sel.Where(delegate (Obj o) { return CurPage.Items.Contains(o) || CurPage.Items.OfType<GroupObj>().Any(delegate (GroupObj gr) { return gr.Items.Contains(o); }); }).ToList());
+    cv.SetSel(cv.Sel.Where(delegate (Obj o) { return CurPage.Items.Contains(o) || CurPage.Items.OfType<GroupObj>().Any(delegate (GroupObj gr) { return gr.Kids.Contains(o); }); }).ToList());
   }
 
   void OnDocChanged() {
@@ -357,7 +357,7 @@ partial class DesignForm : Form {
     Edit(delegate () {
       foreach (TextObj t in ts) {
         // SelectOnly runs once per text, so only the last outline ends up selected.
-        ShapeObj shp = OpsPath.TextOutline(t); CurPage.Items.Add(shp); cv.SelectOnly(shp);
+        ShapeObj shp = Ops.TextToShape(Doc, t, PageIdx + 1, Doc.Pages.Count); CurPage.Items.Add(shp); cv.SelectOnly(shp);
       }
     }, false);
   }
@@ -366,7 +366,7 @@ partial class DesignForm : Form {
     // Shortcuts are ignored while typing in text or numeric fields.
     if (cv.IsEditingText || ActiveControl is TextBox || ActiveControl is NumericUpDown) return;
     if (e.KeyCode == Keys.Space) { cv.SetSpacePan(true); e.Handled = true; e.SuppressKeyPress = true; return; }
-    if (e.KeyCode == Keys.Delete) { DeleteSel(); e.Handled = true; return; }
+    if (e.KeyCode == Keys.Delete && cv.Tool != Tool.Node) { DeleteSel(); e.Handled = true; return; }
     if ((e.KeyCode == Keys.PageUp || e.KeyCode == Keys.PageDown) && !e.Control && !e.Alt) {
       // A negative target means there is no page to move to. The key is consumed anyway.
       int navTarget = strip.NavTarget(e.KeyCode == Keys.PageUp ? -1 : 1);

@@ -142,7 +142,7 @@ partial class DesignForm : Form {
   void ApplyMarginsAll() {
     var s = Doc.Pages[PageIdx];
     Edit(() => {
-      foreach (var p in Doc.Pages) { p.MTop = s.MTop; p.MBottom = s.MBottom; p.MLeft = s.MLeft; p.MRight = s.MRight; p.Columns = s.Columns; p.Gutter = s.Gutter; }
+      foreach (var p in Doc.Pages) { p.MTop = s.MTop; p.MBottom = s.MBottom; p.MLeft = s.MLeft; p.MRight = s.MRight; p.Cols = s.Cols; p.Gutter = s.Gutter; }
     }, true);
   }
 
@@ -359,6 +359,18 @@ partial class DesignForm : Form {
     settle.Stop(); settle.Start();
   }
 
+  /// <summary>
+  /// Edit for the panel rows: one coalesced undo entry per key (a slider drag or a live colour
+  /// change is one step), and text editing stays open, so a style can apply to the selected part
+  /// of a text.
+  /// </summary>
+  void Edit(Action a, bool wholeDocument, string key) {
+    if (key != lastKey || (DateTime.Now - lastPush).TotalMilliseconds >= 1500) { if (wholeDocument) PushUndoFull(); else PushUndo(); }
+    lastKey = key; lastPush = DateTime.Now;
+    a();
+    OnDocChanged();
+  }
+
   void AddDrop(object sec, string label, string[] items, Func<int> get, Action<int> set, bool rebuild = false) {
     var p = new Panel { BackColor = Th.Bg1 };
     p.Controls.Add(UI.Lbl(label, 6, 6, 100, Th.Text, Th.F8));
@@ -366,7 +378,7 @@ partial class DesignForm : Form {
     side.Add(sec, p, 34);
     p.Controls.Add(dd);
     // The updating flag stops a refresh from writing its own value back as an edit.
-    dd.Changed += (s, e) => { if (updating) return; Edit(() => set(dd.Index), rebuild); };
+    dd.Changed += (s, e) => { if (updating) return; Edit(() => set(dd.Index), false, label); if (rebuild) BuildProps(); };
     // A stored index outside the items shows the first item.
     refreshers.Add(() => { int v = get(); dd.Index = v < 0 || v >= items.Length ? 0 : v; });
   }
@@ -377,7 +389,7 @@ partial class DesignForm : Form {
     // The undo step is pushed once when dragging starts and grouped under the label, so one drag
     // is one undo.
     sl.DragStart += (s, e) => PushUndoCoalesced(label);
-    sl.ValueChanged += (s, e) => { if (updating) return; Edit(() => set(sl.Val), false); };
+    sl.ValueChanged += (s, e) => { if (updating) return; Edit(() => set(sl.Val), false, label); };
     // While the user drags, a refresh does not fight the slider.
     refreshers.Add(() => { if (!sl.Drag) sl.Set(get()); });
     return sl;
@@ -389,15 +401,15 @@ partial class DesignForm : Form {
     var cb = new ColorBtn { Left = 110, Top = 4, Width = 70, Swatches = Doc.Swatches };
     p.Controls.Add(cb);
     side.Add(sec, p, 34);
-    cb.ColorChanged += (s, e) => { if (updating) return; Edit(() => set(cb.Value), false); };
-    refreshers.Add(() => cb.Value = get());
+    cb.ColorChanged += (s, e) => { if (updating) return; Edit(() => set(cb.Color), false, label); };
+    refreshers.Add(() => cb.Color = get());
     return cb;
   }
 
   void AddCheck(object sec, string text, Func<bool> get, Action<bool> set, bool rebuild = false) {
     var cb = new CheckBox { Text = text, ForeColor = Th.Text, Font = Th.F8, AutoSize = false };
     side.Add(sec, cb, 26);
-    cb.CheckedChanged += (s, e) => { if (updating) return; Edit(() => set(cb.Checked), rebuild); };
+    cb.CheckedChanged += (s, e) => { if (updating) return; Edit(() => set(cb.Checked), false, text); if (rebuild) BuildProps(); };
     refreshers.Add(() => cb.Checked = get());
   }
 
@@ -413,7 +425,7 @@ partial class DesignForm : Form {
     var n = UI.Num(180, 3, 90, (decimal)min, (decimal)max, 0, dec);
     p.Controls.Add(n);
     side.Add(sec, p, 34);
-    n.ValueChanged += (s, e) => { if (updating) return; Edit(() => set((double)n.Value), false); };
+    n.ValueChanged += (s, e) => { if (updating) return; Edit(() => set((double)n.Value), false, label); };
     // The value is clamped to the control's range, so an out-of-range stored value still shows.
     refreshers.Add(() => n.Value = (decimal)Math.Max((double)n.Minimum, Math.Min((double)n.Maximum, get())));
   }

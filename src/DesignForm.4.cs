@@ -21,21 +21,27 @@ partial class DesignForm : Form {
     int off = allowNone ? 0 : 1;
     AddDrop(sec, "Tipo", names, delegate(){ return getP(objs[0]).Kind - off; }, delegate(int i){
       // Each object gets its own clone, so later per-object edits never touch a shared instance.
-      Edit(delegate(){ var nv = new PaintDef(); nv.Kind = i + off; if (i + off == PaintDef.IMG) nv.Img = FirstImg(); foreach (var o in objs) setP(o, nv.Clone()); });
+      // A cancelled image picker leaves the paint unchanged.
+      var nv = new PaintDef(); nv.Kind = i + off;
+      if (i + off == PaintKind.Image) { var png = PickImagePng(); if (png == null) return; nv.ImgId = Doc.AddImage(png); }
+      foreach (var o in objs) setP(o, nv.Clone());
     }, true);
-    if (pd.Kind == PaintDef.COLOR)
-      AddColor(sec, "Colore", delegate(){ return getP(objs[0]).Col1; }, delegate(Color c){ foreach (var o in objs) setP(o, new PaintDef{Kind=PaintDef.COLOR,Col1=c}); });
-    else if (pd.Kind == PaintDef.IMG) {
+    if (pd.Kind == PaintKind.Solid)
+      AddColor(sec, "Colore", delegate(){ return getP(objs[0]).C; }, delegate(Color c){ foreach (var o in objs) setP(o, new PaintDef{Kind=PaintKind.Solid,C=c}); });
+    else if (pd.Kind == PaintKind.Image) {
       AddDrop(sec, "Adattamento", new string[] { "Stira alla forma", "Contenuta nella forma", "Riempie la forma (ritaglia)" },
-        delegate(){ return getP(objs[0]).FillFit; },
-        delegate(int i){ Edit(delegate(){ foreach (var o in objs) { var p = getP(o); p.FillFit = i; setP(o, p); } }, false); }, false);
-      AddSlider(sec, "Ingrandimento", 0.2, 5, 0.01, "x", delegate(){ return getP(objs[0]).FillScale; },
-        delegate(double v){ foreach (var o in objs) { var p = getP(o); p.FillScale = v; setP(o, p); } }, 1);
-      AddSlider(sec, "Sposta in orizzontale", -1, 1, 0.01, "", delegate(){ return getP(objs[0]).FillOffX; },
-        delegate(double v){ foreach (var o in objs) { var p = getP(o); p.FillOffX = v; setP(o, p); } }, 0);
-      AddSlider(sec, "Sposta in verticale", -1, 1, 0.01, "", delegate(){ return getP(objs[0]).FillOffY; },
-        delegate(double v){ foreach (var o in objs) { var p = getP(o); p.FillOffY = v; setP(o, p); } }, 0);
-      AddButton(sec, "Sostituisci immagine...", delegate(){ ReplaceImage(objs, setP, getP); }, false);
+        delegate(){ return getP(objs[0]).Fit; },
+        delegate(int i){ foreach (var o in objs) { var p = getP(o); p.Fit = i; setP(o, p); } }, false);
+      AddSlider(sec, "Ingrandimento", 0.2, 5, 0.01, "x", delegate(){ return getP(objs[0]).Zoom; },
+        delegate(double v){ foreach (var o in objs) { var p = getP(o); p.Zoom = v; setP(o, p); } }, 1);
+      AddSlider(sec, "Sposta in orizzontale", -1, 1, 0.01, "", delegate(){ return getP(objs[0]).OffX; },
+        delegate(double v){ foreach (var o in objs) { var p = getP(o); p.OffX = v; setP(o, p); } }, 0);
+      AddSlider(sec, "Sposta in verticale", -1, 1, 0.01, "", delegate(){ return getP(objs[0]).OffY; },
+        delegate(double v){ foreach (var o in objs) { var p = getP(o); p.OffY = v; setP(o, p); } }, 0);
+      AddButton(sec, "Sostituisci immagine...", delegate(){
+        var png = PickImagePng(); if (png == null) return; var id = Doc.AddImage(png);
+        Edit(delegate(){ foreach (var o in objs) { var p = getP(o); p.ImgId = id; setP(o, p); } });
+      }, false);
       side.Add(sec, new Label { Text = "Doppio clic sulla forma = sposti l'immagine dentro la forma (Ctrl+rotellina = ingrandisci).",
         ForeColor=Th.Dim, Font=Th.F8, AutoSize=false }, 34);
     } else if (pd.Kind >= 2) {
@@ -44,11 +50,11 @@ partial class DesignForm : Form {
       // One coalesced undo entry per drag, instead of one per Changed event.
       gb.DragStart += delegate(object sd, EventArgs ev){ PushUndoCoalesced("grad"); };
       // Clones gb.P for every object; the bar keeps editing its own instance.
-      gb.Changed += delegate(object sd, EventArgs ev){ foreach (var o in objs) setP(o, gb.P.Clone()); Relabel(objs); };
+      gb.Changed += delegate(object sd, EventArgs ev){ foreach (var o in objs) setP(o, gb.P.Clone()); Edited("grad"); };
       // The bar caches its PaintDef, so a refresh must hand it the current one from the first
       // object.
       refreshers.Add(delegate(){ gb.P = getP(objs[0]); });
-      if (pd.Kind == PaintDef.LINEAR)
+      if (pd.Kind == PaintKind.Linear)
         AddSlider(sec, "Angolo", 0, 360, 1, "°", delegate(){ return getP(objs[0]).Angle; }, delegate(double v){ foreach (var o in objs) { var p = getP(o); p.Angle = v; setP(o, p); } }, 0);
       side.Add(sec, new Label { Text = "Doppio clic sulla barra = nuovo punto, doppio clic su un punto = colore, trascina fuori = elimina.",
         ForeColor=Th.Dim, Font=Th.F8, AutoSize=false }, 34);
@@ -80,15 +86,15 @@ partial class DesignForm : Form {
       var sec = Sec("CONTORNO");
       var st0 = ((ShapeObj)shapes[0]).Stroke;
       AddDrop(sec, "Tipo", new string[] { "Nessuno", "Colore" }, delegate(){ return ((ShapeObj)shapes[0]).Stroke.P.Kind == 0 ? 0 : 1; },
-        delegate(int i){ Edit(delegate(){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; if (i == 0) st.P.Kind = 0; else { st.P.Kind = 1; st.W = Math.Max(st.W, 1); } ((ShapeObj)o).Stroke = st; } }); RefreshPropsRelabel(); });
+        delegate(int i){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; if (i == 0) st.P.Kind = 0; else { st.P.Kind = 1; st.W = Math.Max(st.W, 1); } ((ShapeObj)o).Stroke = st; } }, true);
       if (st0.P.Kind != 0) {
         // Choosing a colour also sets Kind to colour.
-        AddColor(sec, "Colore", delegate(){ return ((ShapeObj)shapes[0]).Stroke.P.Col1; }, delegate(Color c){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.P.Col1 = c; st.P.Kind = 1; ((ShapeObj)o).Stroke = st; } });
+        AddColor(sec, "Colore", delegate(){ return ((ShapeObj)shapes[0]).Stroke.P.C; }, delegate(Color c){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.P.C = c; st.P.Kind = 1; ((ShapeObj)o).Stroke = st; } });
         AddSlider(sec, "Spessore", 0, 60, 0.25, " pt", delegate(){ return ((ShapeObj)shapes[0]).Stroke.W; }, delegate(double v){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.W = v; ((ShapeObj)o).Stroke = st; } }, 1);
         AddDrop(sec, "Estremita'", new string[] { "Piatte", "Tonde", "Quadrate" }, delegate(){ return ((ShapeObj)shapes[0]).Stroke.Cap; },
           delegate(int i){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.Cap = i; ((ShapeObj)o).Stroke = st; } }, false);
-        AddDrop(sec, "Angoli", new string[] { "Spigolo", "Tondi", "Smussati" }, delegate(){ return ((ShapeObj)shapes[0]).Stroke.Jn; },
-          delegate(int i){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.Jn = i; ((ShapeObj)o).Stroke = st; } }, false);
+        AddDrop(sec, "Angoli", new string[] { "Spigolo", "Tondi", "Smussati" }, delegate(){ return ((ShapeObj)shapes[0]).Stroke.Join; },
+          delegate(int i){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.Join = i; ((ShapeObj)o).Stroke = st; } }, false);
         // Kept in step with the names below; "" is a solid line and a null Dash counts as "". A
         // pattern not in this list makes IndexOf return -1.
         string[] dashes = { "", "6 3", "1 3", "8 3 1 3", "2 2" };
@@ -103,18 +109,18 @@ partial class DesignForm : Form {
         var fm = Sec("FORMA");
         if (s0.Kind == ShapeKind.Rect)
           AddSlider(fm, "Angoli arrotondati", 0, 200, 0.5, " pt", delegate(){ return s0.Radius; },
-            delegate(double v){ Edit(delegate(){ s0.RadiusSet = true; s0.Radius = v; }, true, "radius"); }, 0);
+            delegate(double v){ s0.Radius = v; }, 0);
         if (s0.Kind == ShapeKind.Polygon) {
           AddSlider(fm, "Lati", 3, 30, 1, "", delegate(){ return s0.Sides; },
-            delegate(double v){ Edit(delegate(){ s0.Sides = (int)Math.Round(v); }, true, "sides"); }, 5);
+            delegate(double v){ s0.Sides = (int)Math.Round(v); }, 5);
           AddSlider(fm, "Forma a stella (1 = poligono)", 0.1, 1, 0.01, "", delegate(){ return s0.Inner; },
-            delegate(double v){ Edit(delegate(){ s0.Inner = v; }, true, "inner"); }, 0.5);
+            delegate(double v){ s0.Inner = v; }, 0.5);
         }
         if (s0.Kind != ShapeKind.Path)
           AddButton(fm, "Converti in tracciato (per modificare i nodi)", delegate(){ Edit(delegate(){ Ops.ToPaths(cv.Sel); }); }, false);
         if (s0.Kind == ShapeKind.Path)
           AddCheck(fm, "Riempimento pari-dispari (fori)", delegate(){ return s0.EvenOdd; },
-            delegate(bool v){ Edit(delegate(){ s0.EvenOdd = v; }); }, false);
+            delegate(bool v){ s0.EvenOdd = v; }, false);
       }
     }
 
@@ -127,21 +133,21 @@ partial class DesignForm : Form {
     AddCheck(sFx, "Ombra esterna", delegate(){ return sel[0].Shadow; }, delegate(bool v){ foreach (var o in sel) o.Shadow = v; }, true);
     // Decided when the panel is built, from the first object only.
     if (sel[0].Shadow) {
-      AddColor(sFx, "Colore ombra", delegate(){ return sel[0].ShadowColor; }, delegate(Color c){ foreach (var o in sel) o.ShadowColor = c; });
-      AddSlider(sFx, "Spostamento orizzontale", -100, 100, 0.5, " pt", delegate(){ return sel[0].ShadowX; }, delegate(double v){ foreach (var o in sel) o.ShadowX = v; }, 4);
-      AddSlider(sFx, "Spostamento verticale", -100, 100, 0.5, " pt", delegate(){ return sel[0].ShadowY; }, delegate(double v){ foreach (var o in sel) o.ShadowY = v; }, 4);
-      AddSlider(sFx, "Sfocatura dell'ombra", 0, 60, 0.5, " pt", delegate(){ return sel[0].ShadowBlur; }, delegate(double v){ foreach (var o in sel) o.ShadowBlur = v; }, 6);
-      AddSlider(sFx, "Opacita' dell'ombra", 0, 100, 1, "%", delegate(){ return sel[0].ShadowOpacity * 100; }, delegate(double v){ foreach (var o in sel) o.ShadowOpacity = v / 100.0; }, 50);
+      AddColor(sFx, "Colore ombra", delegate(){ return sel[0].ShColor; }, delegate(Color c){ foreach (var o in sel) o.ShColor = c; });
+      AddSlider(sFx, "Spostamento orizzontale", -100, 100, 0.5, " pt", delegate(){ return sel[0].ShDx; }, delegate(double v){ foreach (var o in sel) o.ShDx = v; }, 4);
+      AddSlider(sFx, "Spostamento verticale", -100, 100, 0.5, " pt", delegate(){ return sel[0].ShDy; }, delegate(double v){ foreach (var o in sel) o.ShDy = v; }, 4);
+      AddSlider(sFx, "Sfocatura dell'ombra", 0, 60, 0.5, " pt", delegate(){ return sel[0].ShBlur; }, delegate(double v){ foreach (var o in sel) o.ShBlur = v; }, 6);
+      AddSlider(sFx, "Opacita' dell'ombra", 0, 100, 1, "%", delegate(){ return sel[0].ShOpacity * 100; }, delegate(double v){ foreach (var o in sel) o.ShOpacity = v / 100.0; }, 50);
     }
-    AddSlider(sFx, "Sfocatura dell'oggetto", 0, 60, 0.5, " pt", delegate(){ return sel[0].Soft; }, delegate(double v){ foreach (var o in sel) o.Soft = v; }, 0);
-    AddSlider(sFx, "Sfumatura dei bordi (verso l'interno)", 0, 60, 0.5, " pt", delegate(){ return sel[0].SoftIn; }, delegate(double v){ foreach (var o in sel) o.SoftIn = v; }, 0);
+    AddSlider(sFx, "Sfocatura dell'oggetto", 0, 60, 0.5, " pt", delegate(){ return sel[0].Blur; }, delegate(double v){ foreach (var o in sel) o.Blur = v; }, 0);
+    AddSlider(sFx, "Sfumatura dei bordi (verso l'interno)", 0, 60, 0.5, " pt", delegate(){ return sel[0].Feather; }, delegate(double v){ foreach (var o in sel) o.Feather = v; }, 0);
 
     // OMBRA INTERNA
     AddCheck(sFx, "Ombra interna", delegate(){ return sel[0].InShadow; }, delegate(bool v){ foreach (var o in sel) o.InShadow = v; }, true);
     if (sel[0].InShadow) {
       AddColor(sFx, "Colore ombra interna", delegate(){ return sel[0].InColor; }, delegate(Color c){ foreach (var o in sel) o.InColor = c; });
-      AddSlider(sFx, "Interna: spostamento orizzontale", -50, 50, 0.5, " pt", delegate(){ return sel[0].InX; }, delegate(double v){ foreach (var o in sel) o.InX = v; }, 2);
-      AddSlider(sFx, "Interna: spostamento verticale", -50, 50, 0.5, " pt", delegate(){ return sel[0].InY; }, delegate(double v){ foreach (var o in sel) o.InY = v; }, 2);
+      AddSlider(sFx, "Interna: spostamento orizzontale", -50, 50, 0.5, " pt", delegate(){ return sel[0].InDx; }, delegate(double v){ foreach (var o in sel) o.InDx = v; }, 2);
+      AddSlider(sFx, "Interna: spostamento verticale", -50, 50, 0.5, " pt", delegate(){ return sel[0].InDy; }, delegate(double v){ foreach (var o in sel) o.InDy = v; }, 2);
       AddSlider(sFx, "Interna: sfocatura", 0, 60, 0.5, " pt", delegate(){ return sel[0].InBlur; }, delegate(double v){ foreach (var o in sel) o.InBlur = v; }, 4);
       AddSlider(sFx, "Interna: opacita'", 0, 100, 1, "%", delegate(){ return sel[0].InOpacity * 100; }, delegate(double v){ foreach (var o in sel) o.InOpacity = v / 100.0; }, 60);
     }
@@ -164,36 +170,41 @@ partial class DesignForm : Form {
       "carattere, dimensione, stile e colore valgono solo per quella parte; se non selezioni niente valgono per tutto il testo. " +
       "{p} = numero di pagina, {n} = totale pagine.", ForeColor=Th.Dim, Font=Th.F8, AutoSize=false }, 62);
     string[] fnames = FontNames();
-    // With no callback given, a text change just asks for a relayout.
-    Action<Action<TextSpan>,Action> apply = delegate(Action<TextSpan> f, Action recl){ ApplyText(t, f, recl ?? delegate(){ relayout = true; }, false, true); };
-    // Style shown is the one at the caret or selection start, never past its end: intEdit=5,
-    // intLen=3 gives index 5; intLen=0 gives min(5,4)=4, the character before the caret. With no
-    // text editing (intEdit < 0) it reads position 0.
-    Func<TextSpan> eff = delegate(){ return TextSpan.At(EffStyles(t), cv.intEdit >= 0 ? Math.Min(Math.Max(cv.intEdit, 0), cv.intEdit + cv.intLen - 1) : 0); };
+    // Style shown is the one at the selection start while a part of the text is selected,
+    // otherwise the text's own style.
+    Func<TextSpan> eff = delegate(){ return cv.SelEff(t) ?? new TextSpan { Font = t.Font, Size = t.Size, Bold = t.Bold ? 1 : 0, Italic = t.Italic ? 1 : 0, Underline = t.Underline ? 1 : 0 }; };
+    // While a part of the text is selected only that part is styled; otherwise the style goes to
+    // the whole text. With no callback given, a text change just fits the frame height.
+    Action<Action<TextSpan>,Action> apply = delegate(Action<TextSpan> f, Action recl){
+      if (cv.EditingSel(t)) { cv.StyleSelection(f); return; }
+      var st = eff(); f(st);
+      t.Font = st.Font; t.Size = st.Size; t.Bold = st.Bold == 1; t.Italic = st.Italic == 1; t.Underline = st.Underline == 1;
+      (recl ?? delegate(){ AutoH(t); })();
+    };
     // A font not in the list shows as the first entry.
-    AddDrop(s1, "Carattere", fnames, delegate(){ var si = Array.FindIndex(fnames, delegate(string n){ return string.Equals(n, eff().Family); }); return si < 0 ? 0 : si; },
-      delegate(int i){ apply(delegate(TextSpan st){ st.Family = fnames[i]; }, null); });
+    AddDrop(s1, "Carattere", fnames, delegate(){ var si = Array.FindIndex(fnames, delegate(string n){ return string.Equals(n, eff().Font); }); return si < 0 ? 0 : si; },
+      delegate(int i){ apply(delegate(TextSpan st){ st.Font = fnames[i]; }, null); });
     AddSlider(s1, "Dimensione", 4, 300, 0.5, " pt", delegate(){ return eff().Size; },
-      delegate(double v){ apply(delegate(TextSpan st){ st.Size = (float)v; }, delegate(){ if (t.AutoH && v > t.Size * t.LineSp + 0.2) t.AutoH = false; relayout = true; FillEditorStyle(); }); }, 18);
-    AddCheck(s1, "Grassetto", delegate(){ return Bold(eff()); }, delegate(bool v){ apply(delegate(TextSpan st){ st.Bold = v; }, null); }, false);
-    AddCheck(s1, "Corsivo", delegate(){ return eff().Italic; }, delegate(bool v){ apply(delegate(TextSpan st){ st.Italic = v; }, null); }, false);
-    AddCheck(s1, "Sottolineato", delegate(){ return eff().Underline; }, delegate(bool v){ apply(delegate(TextSpan st){ st.Underline = v; }, null); }, false);
+      delegate(double v){ apply(delegate(TextSpan st){ st.Size = v; }, delegate(){ if (t.AutoH && v > t.Size * t.LineSp + 0.2) t.AutoH = false; AutoH(t); }); }, 18);
+    AddCheck(s1, "Grassetto", delegate(){ return eff().Bold == 1; }, delegate(bool v){ apply(delegate(TextSpan st){ st.Bold = v ? 1 : 0; }, null); }, false);
+    AddCheck(s1, "Corsivo", delegate(){ return eff().Italic == 1; }, delegate(bool v){ apply(delegate(TextSpan st){ st.Italic = v ? 1 : 0; }, null); }, false);
+    AddCheck(s1, "Sottolineato", delegate(){ return eff().Underline == 1; }, delegate(bool v){ apply(delegate(TextSpan st){ st.Underline = v ? 1 : 0; }, null); }, false);
     AddDrop(s1, "Allineamento", new string[] { "Sinistra", "Centro", "Destra", "Giustificato" },
-      delegate(){ return t.Align; }, delegate(int i){ Edit(delegate(){ t.Align = i; relayout = true; }); });
-    Func<int> paraIdx = paraIdxNow;
-    Func<ParaFmt> paraNow = delegate(){ return ParaNowFor(t); };
+      delegate(){ return t.Align; }, delegate(int i){ t.Align = i; AutoH(t); });
+    // Paragraph rows act on the paragraph at the caret (the first one when not editing).
+    Func<int> paraIdx = delegate(){ return t.ParaIndexAt(cv.EditPos(t)); };
+    Func<ParaFmt> paraNow = delegate(){ return t.ParaOf(t.Paras, paraIdx()); };
     AddDrop(s1, "Paragrafo: allineamento", new string[] { "Come il testo", "Sinistra", "Centro", "Destra", "Giustificato" },
       delegate(){ var p = paraNow(); return p == null ? 0 : p.Align + 1; },
-      delegate(int i){ var pi = paraIdx(); if (pi >= 0) Edit(delegate(){ var base_ = ParaNowFor(t) ?? new ParaFmt(); var p = (ParaFmt)base_.Clone(); p.Align = i - 1; SetParaAt(t, pi, p); relayout = true; }); }, false);
+      delegate(int i){ var pi = paraIdx(); if (pi >= 0) { t.StylePara(pi, delegate(ParaFmt p){ p.Align = i - 1; }); AutoH(t); } }, false);
     AddNum(s1, "Paragrafo: interlinea (0 = come il testo)", 0, 5, 2, delegate(){ var p = paraNow(); return p == null ? 0 : p.LineSp; },
-      delegate(double v){ var pi = paraIdx(); if (pi >= 0) Edit(delegate(){ var base_ = ParaNowFor(t) ?? new ParaFmt(); var p = (ParaFmt)base_.Clone(); p.LineSp = v; SetParaAt(t, pi, p); relayout = true; }); });
+      delegate(double v){ var pi = paraIdx(); if (pi >= 0) { t.StylePara(pi, delegate(ParaFmt p){ p.LineSp = v; }); AutoH(t); } });
     AddNum(s1, "Paragrafo: spazio sopra (pt)", 0, 200, 1, delegate(){ var p = paraNow(); return p == null ? 0 : p.SpaceBefore; },
-      delegate(double v){ var pi = paraIdx(); if (pi >= 0) Edit(delegate(){ var base_ = ParaNowFor(t) ?? new ParaFmt(); var p = (ParaFmt)base_.Clone(); p.SpaceBefore = v; SetParaAt(t, pi, p); relayout = true; }); });
-    // Kept equal to DefStyle.Line so both line-spacing values agree.
-    AddSlider(s1, "Interlinea", 0.7, 3, 0.05, "", delegate(){ return t.LineSp; }, delegate(double v){ Edit(delegate(){ t.LineSp = v; t.DefStyle.Line = v; relayout=true; FillEditorStyle(); }); }, 1.2);
-    AddSlider(s1, "Spaziatura lettere", -5, 30, 0.1, "", delegate(){ return t.DefStyle.Track; }, delegate(double v){ Edit(delegate(){ t.DefStyle.Track = (float)v; relayout=true; FillEditorStyle(); }); }, 0);
-    AddCheck(s1, "Altezza della cornice automatica", delegate(){ return t.AutoH; }, delegate(bool v){ Edit(delegate(){ t.AutoH = v; relayout=true; }); }, false);
-    AddDrop(s1, "Allin. verticale", new string[] { "Alto", "Centro", "Basso" }, delegate(){ return t.VAlign; }, delegate(int i){ Edit(delegate(){ t.VAlign = i; relayout = true; }); });
+      delegate(double v){ var pi = paraIdx(); if (pi >= 0) { t.StylePara(pi, delegate(ParaFmt p){ p.SpaceBefore = v; }); AutoH(t); } });
+    AddSlider(s1, "Interlinea", 0.7, 3, 0.05, "", delegate(){ return t.LineSp; }, delegate(double v){ t.LineSp = v; AutoH(t); }, 1.2);
+    AddSlider(s1, "Spaziatura lettere", -5, 30, 0.1, "", delegate(){ return t.Track; }, delegate(double v){ t.Track = v; AutoH(t); }, 0);
+    AddCheck(s1, "Altezza della cornice automatica", delegate(){ return t.AutoH; }, delegate(bool v){ t.AutoH = v; AutoH(t); }, false);
+    AddDrop(s1, "Allin. verticale", new string[] { "Alto", "Centro", "Basso" }, delegate(){ return t.VAlign; }, delegate(int i){ t.VAlign = i; AutoH(t); });
 
     // COLORE del testo (riempimento: colore o sfumatura)
     var secPt = "COLORE DEL TESTO";
@@ -230,18 +241,19 @@ partial class DesignForm : Form {
       // Choosing the current entry does nothing, so no empty edit is recorded.
       if (i == idx) return;
       TextObj nx = i == 0 ? null : cands[i - 1];
-      Edit(delegate(){ new ThreadFlow(Doc).SetNext(cur, nx); });
-    });
+      ThreadFlow.Link(Doc, cur, nx);
+    }, true);
     AddButton(s, "Aggiungi un riquadro collegato dopo questo", delegate(){
       // With auto height the new frame copies the text's height, otherwise the frame's; never
-      // under 16. It goes 12 pt to the right, same Y and width.
+      // under 16. It goes 12 pt to the right, same Y and width. It gets an id, since Link joins
+      // only frames that have one.
       double H = cur.AutoH ? TextLayout.Compute(cur, TextLayout.Resolve(cur.Text, PageIdx + 1, Doc.Pages.Count)).Height : cur.H;
-      var nt = new TextObj { EditStyle = true,
+      var nt = new TextObj {
         Text = "Il testo prosegue in questo riquadro: scrivici dentro, tutta la catena di riquadri collegati si aggiorna con lui.",
         X = cur.X + cur.W + 12, Y = cur.Y, W = cur.W, H = Math.Max(16, H) };
       TextObj ins = nt;
-      Edit(delegate(){ Doc.Pages[PageIdx].Items.Add(nt); new ThreadFlow(Doc).SetNext(cur, ins); });
-      Select(new List<Obj>{ nt });
+      Edit(delegate(){ Doc.AssignIds(nt); Doc.Pages[PageIdx].Items.Add(nt); ThreadFlow.Link(Doc, cur, ins); });
+      cv.SetSel(nt);
     }, false);
     side.Add(s, new Label { Text = "Il testo sta nel primo riquadro: scrivendo in uno qualsiasi si modifica tutta la catena. " +
       "Se cambi dimensione, stile o testo, le righe passano da un riquadro all'altro.",
@@ -262,22 +274,20 @@ partial class DesignForm : Form {
   void BuildImageProps(ImageObj im) {
     var sm = Sec("IMMAGINE");
     AddDrop(sm, "Adattamento", new string[] { "Stira alla cornice", "Contenuta nella cornice", "Riempie la cornice (ritaglia)" },
-      delegate(){ return im.Fit; }, delegate(int i){ Edit(delegate(){ im.Fit = i; }); });
-    AddSlider(sm, "Ingrandimento", 0.2, 5, 0.01, "x", delegate(){ return im.Scale; }, delegate(double v){ Edit(delegate(){ im.Scale = v; }); }, 1);
-    AddSlider(sm, "Sposta in orizzontale", -1, 1, 0.01, "", delegate(){ return im.OffX; }, delegate(double v){ Edit(delegate(){ im.OffX = v; }); }, 0);
-    AddSlider(sm, "Sposta in verticale", -1, 1, 0.01, "", delegate(){ return im.OffY; }, delegate(double v){ Edit(delegate(){ im.OffY = v; }); }, 0);
-    AddButton(sm, "Sostituisci immagine...", delegate(){ ReplaceImage(new Obj[]{im}, null, null); }, false);
+      delegate(){ return im.Fit; }, delegate(int i){ im.Fit = i; });
+    AddSlider(sm, "Ingrandimento", 0.2, 5, 0.01, "x", delegate(){ return im.Zoom; }, delegate(double v){ im.Zoom = v; }, 1);
+    AddSlider(sm, "Sposta in orizzontale", -1, 1, 0.01, "", delegate(){ return im.OffX; }, delegate(double v){ im.OffX = v; }, 0);
+    AddSlider(sm, "Sposta in verticale", -1, 1, 0.01, "", delegate(){ return im.OffY; }, delegate(double v){ im.OffY = v; }, 0);
+    AddButton(sm, "Sostituisci immagine...", delegate(){ var png = PickImagePng(); if (png != null) Edit(delegate(){ im.ImgId = Doc.AddImage(png); }); }, false);
     AddButton(sm, "Cornice alle proporzioni dell'immagine", delegate(){ Edit(delegate(){
-      // A file with no pages leaves the frame unchanged.
-      var ps = PdfReader.LoadFile(im.File); if (ps.Count == 0) return;
+      // A missing picture leaves the frame unchanged.
+      var img = Doc.GetImage(im.ImgId); if (img == null) return;
       // Normalises the angle to 0..359, so -90 becomes 270.
-      int rot = ((int)Math.Round(Ops.SnapRot(im, cv.PageRect)) % 360 + 360) % 360;
-      // A quarter turn swaps the sides: an 800x600 page gives 1.333, rotated by 90 it gives 0.75.
-      double a = (rot == 90 || rot == 270) ? (double)ps[0].H / ps[0].W : (double)ps[0].W / ps[0].H;
+      int rot = ((int)Math.Round(im.Rot) % 360 + 360) % 360;
+      // A quarter turn swaps the sides: an 800x600 picture gives 1.333, rotated by 90 it gives 0.75.
+      double a = (rot == 90 || rot == 270) ? (double)img.Height / img.Width : (double)img.Width / img.Height;
       // The height is kept and only the width follows the ratio.
-      double h = im.ImgH > 0 ? im.ImgH : im.H;
-      im.W = h * a;
-      PlaceAdj(im);
+      im.W = im.H * a;
     }); }, false);
   }
 
@@ -287,17 +297,15 @@ partial class DesignForm : Form {
     // and takes the same branch.
     int i = Doc.Pages.IndexOf(pg);
     if (i > 0) {
-      // PageSel must not be empty, since Last() throws on an empty sequence. Values are read from
-      // min(PageIdx, last selected page) but written to every selected page.
-      AddNum(sec, "Tempo dal precedente (ms)", 0, 600000, 0, delegate(){ return Doc.Pages[Math.Min(PageIdx, PageSel.Last())].TransMs; },
-        delegate(double v){ Edit(delegate(){ foreach (var j in PageSel) Doc.Pages[j].TransMs = (int)v; }, true, "tmsms"); });
-      AddDrop(sec, "Transizione", Tween.EaseNames, delegate(){ return Doc.Pages[Math.Min(PageIdx, PageSel.Last())].TransEase; },
-        delegate(int v){ Edit(delegate(){ foreach (var j in PageSel) Doc.Pages[j].TransEase = v; }); });
+      AddNum(sec, "Tempo dal precedente (ms)", 0, 600000, 0, delegate(){ return pg.Dt; },
+        delegate(double v){ pg.Dt = (int)v; });
+      AddDrop(sec, "Transizione", Tween.EaseNames, delegate(){ return pg.Ease; },
+        delegate(int v){ pg.Ease = v; });
     } else side.Add(sec, new Label { Text = "Primo fotogramma: l'animazione parte da qui.", ForeColor = Th.Dim, Font = Th.F8, AutoSize = false }, 20);
-    AddNum(sec, "Pausa finale (ms)", 0, 600000, 0, delegate(){ return Doc.Pages[Math.Min(PageIdx, PageSel.Last())].HoldMs; },
-      delegate(double v){ Edit(delegate(){ foreach (var j in PageSel) Doc.Pages[j].HoldMs = (int)v; }, true, "holdms"); });
-    // One frame rate for the whole document, not per page.
-    AddNum(sec, "Fotogrammi/s (transizioni)", 5, 60, 0, delegate(){ return Doc.Config.AnimFps; }, delegate(double v){ Edit(delegate(){ Doc.Config.AnimFps = (int)v; }); });
+    // The final pause and the frame rate hold for the whole document, not per page.
+    AddNum(sec, "Pausa finale (ms)", 0, 600000, 0, delegate(){ return Doc.EndHold; },
+      delegate(double v){ Doc.EndHold = (int)v; });
+    AddNum(sec, "Fotogrammi/s (transizioni)", 5, 60, 0, delegate(){ return Doc.Fps; }, delegate(double v){ Doc.Fps = (int)v; });
     AddButton(sec, "Anteprima animazione...", delegate(){ PreviewAnim(); });
   }
 

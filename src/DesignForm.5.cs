@@ -35,9 +35,10 @@ internal partial class DesignForm : Form
         {
           using (var bmp = Vec.RenderPage(d.FileName, i, 2000))
           {
-            // The page is sized at 0.75 of the bitmap's pixel size. For example, a 1600 x 1200 px
-            // render gives a 1200 x 900 page, and the image fills it exactly.
-            var p = new Page { W = bmp.Width * 0.75, H = bmp.Height * 0.75 };
+            // The page takes the PDF page's own size in pt (an A4 gives 595 x 842), and the image
+            // fills it exactly.
+            var ps = PdfVec.PageSize(d.FileName, i);
+            var p = new Page { W = ps.Width, H = ps.Height };
             var io = new ImageObj { X = 0, Y = 0, W = p.W, H = p.H, ImgId = Doc.AddImage(BitmapToPng(bmp)), Fit = 0, Name = "Pagina PDF " + (i + 1) };
             // Ids are assigned before the object joins the page and the document.
             Doc.AssignIds(io);
@@ -201,60 +202,59 @@ internal partial class DesignForm : Form
     // righe e colonne
     var a = Sec("TABELLA", true);
     var box = new TextBox { Multiline = true, AcceptsTab = true, WordWrap = false, BackColor = Th.Bg3, ForeColor = Th.Text, BorderStyle = BorderStyle.FixedSingle, ScrollBars = ScrollBars.Both, Font = Th.F9 };
-    // The updating guard stops the refresher below, which rewrites box.Lines, from feeding back
-    // into SetText and setting dirty.
-    side.Add(a, box, 110); box.TextChanged += (s, e) => { if (!updating) { t.SetText(box.Lines); dirty = true; } };
-    refreshers.Add(() => box.Lines = t.ToLines());
+    var tp = new TableProps { form = this, t = t, tb = box };
+    // The updating guard stops the refresher below, which rewrites the box, from feeding back
+    // into FromTsv and setting dirty.
+    side.Add(a, box, 110); box.TextChanged += tp.OnTsvChanged;
+    refreshers.Add(tp.SyncTsv);
     side.Add(a, new Label { Text = "Una riga per riga, colonne separate da tab (si puo' incollare da Excel). Doppio clic su una cella per scrivere direttamente sul foglio.", ForeColor = Th.Dim, Font = Th.F8, AutoSize = false }, 46);
-    // Undo is pushed only when the count actually changes, so re-applying the same value adds no
-    // history entry.
-    AddNum(a, "Righe", 1, 100, 0, () => t.Rows, v => { if (v != t.Rows) { PushUndo(); t.SetSize((int)v, t.Cols); dirty = true; OnDocChanged(); } });
-    AddNum(a, "Colonne", 1, 30, 0, () => t.Cols, v => { if (v != t.Cols) { PushUndo(); t.SetSize(t.Rows, (int)v); dirty = true; OnDocChanged(); } });
+    // The grid is resized only when the count actually changes. Each row's undo entry is pushed by
+    // the Add* helper, so the setters below push none of their own.
+    AddNum(a, "Righe", 1, 100, 0, () => t.Rows, v => { if (v != t.Rows) { t.Resize((int)v, t.Cols); dirty = true; OnDocChanged(); } });
+    AddNum(a, "Colonne", 1, 30, 0, () => t.Cols, v => { if (v != t.Cols) { t.Resize(t.Rows, (int)v); dirty = true; OnDocChanged(); } });
     // Header rows are capped at the current row count as well as at 5.
-    AddNum(a, "Righe di intestazione", 0, 5, 0, () => t.HeadRows, v => { PushUndo(); t.HeadRows = (int)Math.Min(v, t.Rows); dirty = true; CR(); });
-    AddNum(a, "Altezza minima righe (pt)", 8, 400, 1, () => t.MinRowHeight, v => { PushUndo(); t.MinRowHeight = v; dirty = true; CR(); });
-    AddNum(a, "Larghezza totale (pt)", 20, 5000, 1, () => t.W, v => { PushUndo(); t.SetSize(t.Cols, t.Rows, Math.Max(v, 20), t.H); dirty = true; CR(); });
+    AddNum(a, "Righe di intestazione", 0, 5, 0, () => t.HeaderRows, v => { t.HeaderRows = (int)Math.Min(v, t.Rows); dirty = true; OnDocChanged(); });
+    AddNum(a, "Altezza minima righe (pt)", 8, 400, 1, tp.GetRowHeight, v => { tp.SetRowHeight(v); dirty = true; OnDocChanged(); });
+    AddNum(a, "Larghezza totale (pt)", 20, 5000, 1, () => t.W, v => { tp.SetWidth(Math.Max(v, 20)); dirty = true; OnDocChanged(); });
     // testo
     var b = Sec("TESTO DELLA TABELLA", true);
     var fnames = FontNames();
     // When the table's family is not in the list, IndexOf returns -1.
-    AddDrop(b, "Carattere", fnames, () => Array.IndexOf(fnames, t.Family), v => { PushUndo(); t.Family = fnames[v]; dirty = true; CR(); }, false);
-    AddSlider(b, "Dimensione", 4, 120, 0.5, " pt", () => t.Size, v => { PushUndo(); t.Size = v; dirty = true; CR(); }, 12);
-    AddSlider(b, "Margine nelle celle", 0, 30, 0.5, " pt", () => t.Pad, v => { PushUndo(); t.Pad = v; dirty = true; CR(); }, 5);
-    AddCheck(b, "Grassetto", () => t.Bold, v => { PushUndo(); t.Bold = v; dirty = true; CR(); }, false);
-    AddDrop(b, "Allineamento", new[] { "Sinistra", "Centro", "Destra" }, () => t.Align, v => { PushUndo(); t.Align = v; dirty = true; CR(); }, false);
-    AddColor(b, "Colore del testo", () => t.Color, c => { PushUndo(); t.Color = c; dirty = true; CR(); });
+    AddDrop(b, "Carattere", fnames, () => Array.IndexOf(fnames, t.Font), v => { t.Font = fnames[v]; dirty = true; OnDocChanged(); }, false);
+    AddSlider(b, "Dimensione", 4, 120, 0.5, " pt", () => t.Size, v => { t.Size = v; dirty = true; OnDocChanged(); }, 12);
+    AddSlider(b, "Margine nelle celle", 0, 30, 0.5, " pt", () => t.Pad, v => { t.Pad = v; dirty = true; OnDocChanged(); }, 5);
+    AddCheck(b, "Grassetto", () => t.Bold, v => { t.Bold = v; dirty = true; OnDocChanged(); }, false);
+    AddDrop(b, "Allineamento", new[] { "Sinistra", "Centro", "Destra" }, () => t.Align, v => { t.Align = v; dirty = true; OnDocChanged(); }, false);
+    AddColor(b, "Colore del testo", () => t.TextColor, c => { t.TextColor = c; dirty = true; OnDocChanged(); });
     // colori e bordi
     var c2 = Sec("COLORI E BORDI", true);
-    AddColor(c2, "Intestazione: sfondo", () => t.HeadFill, c => { PushUndo(); t.HeadFill = c; dirty = true; CR(); });
-    AddColor(c2, "Intestazione: testo", () => t.HeadColor, c => { PushUndo(); t.HeadColor = c; dirty = true; CR(); });
-    AddColor(c2, "Righe: sfondo", () => t.RowFill, c => { PushUndo(); t.RowFill = c; dirty = true; CR(); });
-    AddColor(c2, "Righe alternate", () => t.AltFill, c => { PushUndo(); t.AltFill = c; dirty = true; CR(); });
-    AddColor(c2, "Colore dei bordi", () => t.Stroke, c => { PushUndo(); t.Stroke = c; dirty = true; CR(); });
-    AddSlider(c2, "Spessore dei bordi", 0, 8, 0.25, " pt", () => t.Stroke2, v => { PushUndo(); t.Stroke2 = v; dirty = true; CR(); }, 0.75);
+    AddColor(c2, "Intestazione: sfondo", () => t.HeaderFill, c => { t.HeaderFill = c; dirty = true; OnDocChanged(); });
+    AddColor(c2, "Intestazione: testo", () => t.HeaderText, c => { t.HeaderText = c; dirty = true; OnDocChanged(); });
+    AddColor(c2, "Righe: sfondo", () => t.BodyFill, c => { t.BodyFill = c; dirty = true; OnDocChanged(); });
+    AddColor(c2, "Righe alternate", () => t.AltFill, c => { t.AltFill = c; dirty = true; OnDocChanged(); });
+    AddColor(c2, "Colore dei bordi", () => t.BorderColor, c => { t.BorderColor = c; dirty = true; OnDocChanged(); });
+    AddSlider(c2, "Spessore dei bordi", 0, 8, 0.25, " pt", () => t.BorderW, v => { t.BorderW = v; dirty = true; OnDocChanged(); }, 0.75);
     // cella singola
     var c3 = Sec("CELLA SINGOLA", true);
     // The selected cell is held as zero-based indices while the spinners show 1-based values. The
     // selection lasts only as long as this panel build.
-    var selR = 0; var selC = 0;
     side.Add(c3, new Label { Text = "Scegli la cella con riga e colonna, poi cambia il suo aspetto o unisci celle vicine.", ForeColor = Th.Dim, Font = Th.F8, AutoSize = false }, 30);
-    AddNum(c3, "Riga", 1, 100, 0, () => selR + 1, v => { selR = (int)v - 1; CR(); });
-    AddNum(c3, "Colonna", 1, 30, 0, () => selC + 1, v => { selC = (int)v - 1; CR(); });
-    // The spinners allow rows and columns beyond the table's size. Out-of-range or missing formats
-    // yield a fresh default CellFmt, so the getters never index outside Fmt.
-    Func<CellFmt> cf0 = () => { var f = t.Fmt; return f != null && selR >= 0 && selR < f.GetLength(0) && selC >= 0 && selC < f.GetLength(1) ? f[selR, selC] : new CellFmt(); };
-    AddNum(c3, "Unisci su quante righe", 1, 100, 0, () => cf0().SpanR, v => { PushUndo(); t.SetSpan(selR, selC, (int)v, 0); dirty = true; CR(); });
-    AddNum(c3, "Unisci su quante colonne", 1, 30, 0, () => cf0().SpanC, v => { PushUndo(); t.SetSpan(selR, selC, 0, (int)v); dirty = true; CR(); });
-    // The drop index is the stored value + 1, and any negative stored value shows as item 0 ("Come
-    // la tabella"). The setter writes index - 1, so item 0 stores -1.
-    AddDrop(c3, "Grassetto", new[] { "Come la tabella", "Si", "No" }, () => cf0().Bold < 0 ? 0 : cf0().Bold + 1, v => { PushUndo(); t.GetCellFmt(selR, selC).Bold = v - 1; dirty = true; CR(); }, false);
-    // Same mapping as bold: stored -1 shows item 0, and stored 0..2 shows items 1..3.
-    AddDrop(c3, "Allineamento", new[] { "Come la tabella", "Sinistra", "Centro", "Destra" }, () => cf0().Align < 0 ? 0 : cf0().Align + 1, v => { PushUndo(); t.GetCellFmt(selR, selC).Align = v - 1; dirty = true; CR(); }, false);
+    AddNum(c3, "Riga", 1, 100, 0, tp.GetSelRow, tp.SetSelRow);
+    AddNum(c3, "Colonna", 1, 30, 0, tp.GetSelCol, tp.SetSelCol);
+    // The spinners allow rows and columns beyond the table's size; the setters clamp them to the
+    // last row and column. Missing formats yield a fresh default CellFmt.
+    Func<CellFmt> cf0 = tp.cf0 = tp.CurrentFmt;
+    AddNum(c3, "Unisci su quante righe", 1, 100, 0, () => cf0().RS, v => { tp.SetRowSpan(v); dirty = true; OnDocChanged(); });
+    AddNum(c3, "Unisci su quante colonne", 1, 30, 0, () => cf0().CS, v => { tp.SetColSpan(v); dirty = true; OnDocChanged(); });
+    // Item 0 ("Come la tabella") stores -1, "Si" stores 1 and "No" stores 0.
+    AddDrop(c3, "Grassetto", new[] { "Come la tabella", "Si", "No" }, tp.GetCellBold, v => { tp.SetCellBold(v); dirty = true; OnDocChanged(); }, false);
+    // The drop index is the stored value + 1: stored -1 shows item 0, and stored 0..2 shows items 1..3.
+    AddDrop(c3, "Allineamento", new[] { "Come la tabella", "Sinistra", "Centro", "Destra" }, () => cf0().Align < 0 ? 0 : cf0().Align + 1, v => { t.FmtEdit(tp.selR, tp.selC).Align = v - 1; dirty = true; OnDocChanged(); }, false);
     // A size of 0 means the cell uses the table's size.
-    AddNum(c3, "Dimensione (0 = come la tabella)", 0, 200, 1, () => cf0().Size, v => { PushUndo(); t.GetCellFmt(selR, selC).Size = v; dirty = true; CR(); });
-    AddColor(c3, "Colore del testo", () => cf0().Color, c => { PushUndo(); t.GetCellFmt(selR, selC).Color = c; dirty = true; CR(); });
-    AddColor(c3, "Sfondo della cella", () => cf0().Fill, c => { PushUndo(); t.GetCellFmt(selR, selC).Fill = c; dirty = true; CR(); });
-    AddButton(c3, "Toglie colore e stile di questa cella", () => { PushUndo(); t.ClearCellFmt(selR, selC); dirty = true; CR(); }, false);
+    AddNum(c3, "Dimensione (0 = come la tabella)", 0, 200, 1, () => cf0().Size, v => { t.FmtEdit(tp.selR, tp.selC).Size = v; dirty = true; OnDocChanged(); });
+    AddColor(c3, "Colore del testo", tp.GetCellColor, c => { tp.SetCellColor(c); dirty = true; OnDocChanged(); });
+    AddColor(c3, "Sfondo della cella", tp.GetCellFill, c => { tp.SetCellFill(c); dirty = true; OnDocChanged(); });
+    AddButton(c3, "Toglie colore e stile di questa cella", tp.ResetCell, false);
   }
 
   // ------------------------------ traduzione (offline) ------------------------------

@@ -6,6 +6,14 @@ using System.Windows.Forms;
 
 partial class DesignForm : Form
 {
+    // The container this panel fills: a label column and a control column, one row per property.
+    TableLayoutPanel _Sliders = new TableLayoutPanel { ColumnCount = 2, AutoSize = true };
+    int row;
+    Action Upd;
+    IEnumerable<Obj> sel { get { return cv.Sel; } }
+    void PropRow(string label, Control c) { _Sliders.Controls.Add(new Label { Text = label, AutoSize = true }, 0, row); _Sliders.Controls.Add(c, 1, row++); }
+    void PropSep() { var l = new Label { Height = 2, BorderStyle = BorderStyle.Fixed3D }; _Sliders.Controls.Add(l, 0, row++); _Sliders.SetColumnSpan(l, 2); }
+
     /// <summary>
     /// Builds a labelled dropdown row. The change handler returns early while updating is set, so a
     /// refresh from Upd that assigns dd.Index does not write the value back into the document.
@@ -72,7 +80,7 @@ partial class DesignForm : Form
     void PropCol(string label, Func<Color> get, Action<Color> set)
     {
         var cb = new ColorBtn();
-        cb.ValueChanged += delegate
+        cb.ColorChanged += delegate
         {
             if (updating)
             {
@@ -147,15 +155,7 @@ partial class DesignForm : Form
     /// </summary>
     void PropFill(List<Obj> objs, Func<Obj, PaintDef> getP, Action<Obj, PaintDef> setP)
     {
-        int off;
-        if (objs[0] is BarcodeObj || objs[0] is QrObj)
-        {
-            off = 8;
-        }
-        else
-        {
-            off = (objs[0] is ShapeObj ? 1 : 0);
-        }
+        int off = (objs[0] is ShapeObj ? 1 : 0);
         // The getter subtracts off and clamps at 0. With off = 1, Kind 3 shows as index 2, and any
         // Kind below off shows as the first item.
         PropDD("Riempimento", "Nessuno|Colore|Multicolore|Sfumatura lineare|Sfumatura radiale|Sfumatura conica|Immagine".Split('|'), () => Math.Max(0, getP(objs[0]).Kind - off), delegate (int i)
@@ -303,7 +303,7 @@ partial class DesignForm : Form
         // Each object gets a new list of new GradStop values, so it does not share the bar's list.
         // Like sliders, this marks the document dirty and restarts settle instead of calling
         // Edited.
-        previewBox.ValueChanged += delegate
+        previewBox.Changed += delegate
         {
             foreach (var current in objs)
             {
@@ -584,7 +584,7 @@ partial class DesignForm : Form
     {
         _Sliders.Controls.Clear();
         row = 0;
-        var fnames = Interheld.Installed;
+        var fnames = FontNames();
         // While a selection inside t is being edited, only the selected spans are styled.
         // Otherwise the whole object changes, and its auto height is recomputed where the call is
         // made.
@@ -783,9 +783,9 @@ partial class DesignForm : Form
     void PropLink(TextObj t)
     {
         var candidates = new List<TextObj>();
-        foreach (var text in Doc.AllText())
+        foreach (var text in Doc.Pages.SelectMany(p => Doc.Flatten(p.Items)).OfType<TextObj>())
         {
-            if (((text != t) && !text.Locked) && (ThreadFlow.Prev(Doc, text) == null))
+            if (((text != t) && !text.Locked) && (ThreadFlow.Head(Doc, text) == text))
             {
                 candidates.Add(text);
             }
@@ -795,7 +795,7 @@ partial class DesignForm : Form
         items[0] = "(nessuno — testo indipendente)";
         for (var n = 1; n <= candidates.Count; n++)
         {
-            items[n] = "Continua nel riquadro in " + Doc.PageOf(candidates[n - 1]);
+            items[n] = "Continua nel riquadro in " + "pagina " + (Doc.Pages.FindIndex(p => Doc.Flatten(p.Items).Contains(candidates[n - 1])) + 1);
         }
 
         // The index is found once at build time. The getter returns this fixed value, which holds

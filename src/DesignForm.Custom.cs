@@ -16,32 +16,35 @@ partial class DesignForm
    // The chosen master takes the current page's size, and the panel rebuild is deferred until this
    // handler has returned.
    var names=MasterNames();AddDrop(g,"Master in modifica",names,()=>Math.Min(Doc.EditIdx,Doc.Masters.Count-1),i=>{Doc.EditIdx=i;Doc.EditMaster.W=Doc.Pages[PageIdx].W;Doc.EditMaster.H=Doc.Pages[PageIdx].H;Doc.EditMaster.Bg=Color.Transparent;cv.SetSel(new Obj[0]);cv.Invalidate();BeginInvoke(new Action(()=>{BuildProps();strip.Invalidate();}));},false);
-   AddButton(g,"Aggiungi una pagina master vuota",()=>{Doc.NewMaster(Doc.EditMaster.W,Doc.EditMaster.H);Doc.EditIdx=Doc.Masters.Count-1;cv.SetSel(new Obj[0]);cv.Invalidate();BeginInvoke(new Action(()=>{BuildProps();strip.Invalidate();}));},false);
-   AddButton(g,"Duplica questa pagina master",()=>{Doc.NewMaster(Doc.EditMaster.W,Doc.EditMaster.H,Doc.EditMaster.Clone());Doc.EditIdx=Doc.Masters.Count-1;cv.SetSel(new Obj[0]);cv.Invalidate();BeginInvoke(new Action(()=>{BuildProps();strip.Invalidate();}));},false);
+   AddButton(g,"Aggiungi una pagina master vuota",()=>{PushUndoFull();Doc.Masters.Add(new Page{W=Doc.EditMaster.W,H=Doc.EditMaster.H,Bg=Color.Transparent});dirty=true;UpdateTitle();Doc.EditIdx=Doc.Masters.Count-1;cv.SetSel(new Obj[0]);cv.Invalidate();BeginInvoke(new Action(()=>{BuildProps();strip.Invalidate();}));},false);
+   // The copy's items get new ids, so they do not clash with the source master's items.
+   AddButton(g,"Duplica questa pagina master",()=>{PushUndoFull();var cp=Doc.EditMaster.Clone();foreach(var it in cp.Items)Ops.ReId(Doc,it);Doc.Masters.Add(cp);dirty=true;UpdateTitle();Doc.EditIdx=Doc.Masters.Count-1;cv.SetSel(new Obj[0]);cv.Invalidate();BeginInvoke(new Action(()=>{BuildProps();strip.Invalidate();}));},false);
    // Master 1 (index 0) can never be deleted, so at least one master always remains. Pages on the
    // deleted master fall back to index 0, and higher indices shift down by one so they keep
    // pointing at the same master. Example: deleting index 2 turns a page's index 3 into 2.
    AddButton(g,"Elimina questa pagina master",()=>{if(Doc.EditIdx==0){status.Text="La master 1 non si puo' eliminare (svuotala se non serve).";return;}PushUndoFull();int d=Doc.EditIdx;Doc.Masters.RemoveAt(d);foreach(var q in Doc.Pages){if(q.MasterIdx==d)q.MasterIdx=0;else if(q.MasterIdx>d)q.MasterIdx--;}Doc.EditIdx=0;dirty=true;UpdateTitle();cv.SetSel(new Obj[0]);cv.Invalidate();BuildProps();status.Text="Pagina master eliminata: le pagine che la usavano ora usano la master 1.";}, false);
    AddButton(g,"Torna alle pagine",ToggleMaster,true);
   }else{
-   // Preset 0 means a custom size, so only a real preset overwrites W and H.
-   AddDrop(g,"Formato",Ops.PageNames,()=>pg.Preset,i=>{PushUndoFull();pg.Preset=i;if(i!=0){var s=Doc.PageSizes[i];pg.W=s[0];pg.H=s[1];}CheckVector();cv.Invalidate();BuildProps();},false);
-   // Any manual size change drops the preset to 0, because the size no longer matches a named
-   // format.
-   AddNum(g,"Larghezza (mm)",10,3000,2,()=>pg.W,v=>{PushUndoFull();pg.W=v;pg.Preset=0;CheckVector();cv.Invalidate();});
-   AddNum(g,"Altezza (mm)",10,3000,2,()=>pg.H,v=>{PushUndoFull();pg.H=v;pg.Preset=0;CheckVector();cv.Invalidate();});
-   AddButton(g,"Ruota la pagina (verticale / orizzontale)",()=>{PushUndoFull();var t=pg.W;pg.W=pg.H;pg.H=t;pg.Preset=0;CheckVector();cv.Invalidate();BuildProps();});
+   // The format is the preset whose size in mm the page has (either way round); any other size is
+   // "Personalizzato", the last name. Only a real preset overwrites W and H, keeping the
+   // orientation.
+   int custom=Ops.PageNames.Length-1;
+   AddDrop(g,"Formato",Ops.PageNames,()=>{for(int a=0;a<custom;a++){double mw=Ops.PageMm[a][0],mh=Ops.PageMm[a][1];if(Math.Abs(Units.ToMm(Math.Min(pg.W,pg.H))-Math.Min(mw,mh))<0.6&&Math.Abs(Units.ToMm(Math.Max(pg.W,pg.H))-Math.Max(mw,mh))<0.6)return a;}return custom;},
+    i=>{if(i!=custom){bool land=pg.W>pg.H;pg.W=Units.FromMm(Ops.PageMm[i][land?1:0]);pg.H=Units.FromMm(Ops.PageMm[i][land?0:1]);}strip.ClearAll();cv.Invalidate();BuildProps();},false);
+   AddNum(g,"Larghezza (mm)",10,3000,2,()=>Units.ToMm(pg.W),v=>{pg.W=Units.FromMm(v);strip.ClearAll();cv.Invalidate();});
+   AddNum(g,"Altezza (mm)",10,3000,2,()=>Units.ToMm(pg.H),v=>{pg.H=Units.FromMm(v);strip.ClearAll();cv.Invalidate();});
+   AddButton(g,"Ruota la pagina (verticale / orizzontale)",()=>Edit(()=>{var t=pg.W;pg.W=pg.H;pg.H=t;strip.ClearAll();},true));
    AddColor(g,"Sfondo",()=>pg.Bg,v=>{pg.Bg=v;cv.Invalidate();});
-   AddCheck(g,"Mostra gli elementi della pagina master",()=>pg.UseMaster,v=>{PushUndoFull();pg.UseMaster=v;cv.Invalidate();});
-   if(Doc.Masters.Count>1)AddDrop(g,"Pagina master usata",MasterNames(),()=>Math.Min(pg.MasterIdx,Doc.Masters.Count-1),v=>{PushUndoFull();pg.MasterIdx=v;cv.Invalidate();},false);
-   AddButton(g,"Applica questa master a tutte le pagine",()=>{PushUndo();foreach(var p in Doc.Pages)p.MasterIdx=Math.Min(pg.MasterIdx,Doc.Masters.Count-1);cv.Invalidate();Toast("Master applicata a tutte le pagine.");});
+   AddCheck(g,"Mostra gli elementi della pagina master",()=>pg.UseMaster,v=>{pg.UseMaster=v;cv.Invalidate();});
+   if(Doc.Masters.Count>1)AddDrop(g,"Pagina master usata",MasterNames(),()=>Math.Min(pg.MasterIdx,Doc.Masters.Count-1),v=>{pg.MasterIdx=v;cv.Invalidate();},false);
+   AddButton(g,"Applica questa master a tutte le pagine",()=>{Edit(()=>{foreach(var p in Doc.Pages)p.MasterIdx=Math.Min(pg.MasterIdx,Doc.Masters.Count-1);},true);status.Text="Master applicata a tutte le pagine.";});
    var g2=Sec("MARGINI E COLONNE",true);
-   AddNum(g2,"Alto (mm)",0,500,1,()=>pg.MTop,v=>{PushUndoFull();pg.MTop=v;cv.Invalidate();});
-   AddNum(g2,"Basso (mm)",0,500,1,()=>pg.MBottom,v=>{PushUndoFull();pg.MBottom=v;cv.Invalidate();});
-   AddNum(g2,"Sinistra (mm)",0,500,1,()=>pg.MLeft,v=>{PushUndoFull();pg.MLeft=v;cv.Invalidate();});
-   AddNum(g2,"Destra (mm)",0,500,1,()=>pg.MRight,v=>{PushUndoFull();pg.MRight=v;cv.Invalidate();});
-   AddSlider(g2,"Colonne",1,12,1,"",()=>pg.Cols,v=>{PushUndoFull();pg.Cols=(int)v;cv.Invalidate();},1);
-   AddNum(g2,"Spazio tra colonne (mm)",0,100,1,()=>pg.Gutter,v=>{PushUndoFull();pg.Gutter=v;cv.Invalidate();});
+   AddNum(g2,"Alto (mm)",0,500,1,()=>Units.ToMm(pg.MTop),v=>{pg.MTop=Units.FromMm(v);cv.Invalidate();});
+   AddNum(g2,"Basso (mm)",0,500,1,()=>Units.ToMm(pg.MBottom),v=>{pg.MBottom=Units.FromMm(v);cv.Invalidate();});
+   AddNum(g2,"Sinistra (mm)",0,500,1,()=>Units.ToMm(pg.MLeft),v=>{pg.MLeft=Units.FromMm(v);cv.Invalidate();});
+   AddNum(g2,"Destra (mm)",0,500,1,()=>Units.ToMm(pg.MRight),v=>{pg.MRight=Units.FromMm(v);cv.Invalidate();});
+   AddSlider(g2,"Colonne",1,12,1,"",()=>pg.Cols,v=>{pg.Cols=(int)v;cv.Invalidate();},1);
+   AddNum(g2,"Spazio tra colonne (mm)",0,100,1,()=>Units.ToMm(pg.Gutter),v=>{pg.Gutter=Units.FromMm(v);cv.Invalidate();});
    AddButton(g2,"Applica margini e colonne a tutte le pagine",()=>ApplyMarginsAll());
    var g3=Sec("GUIDE",true);
    side.Add(g3,new Label{Text="Trascina dai righelli (in alto e a sinistra) per creare guide. Gli oggetti si agganciano a guide, margini e colonne.",ForeColor=Th.Dim,Font=Th.F8,AutoSize=false},46);
@@ -49,7 +52,8 @@ partial class DesignForm
    var g4=Sec("DOCUMENTO",false);
    var rename=new TextBox{BackColor=Th.Bg3,ForeColor=Th.Text,BorderStyle=BorderStyle.FixedSingle};
    side.Add(g4,rename,26);
-   rename.TextChanged+=(s,e2)=>{Doc.Title=rename.Text;dirty=true;UpdateTitle();};
+   // A refresh writing the title into the box is no edit.
+   rename.TextChanged+=(s,e2)=>{if(updating)return;Doc.Title=rename.Text;dirty=true;UpdateTitle();};
    // The title box is not refreshed while it has focus, so the user's typing is not overwritten.
    refreshers.Add(()=>{if(!rename.Focused)rename.Text=Doc.Title;});
    AddButton(g4,"Modifica la pagina master...",ToggleMaster);
@@ -175,7 +179,7 @@ partial class DesignForm
    const double k=0.75;
    // Each side is at least 10 mm, with no margins and no master, so the drawing fills the page.
    var pg=new Page{W=Math.Max(10,sz.Width*k),H=Math.Max(10,sz.Height*k),MTop=0,MBottom=0,MLeft=0,MRight=0,UseMaster=false};
-   foreach(var s in shapes){var o=SvgToObj(s,k,0,0);if(o!=null){d.AssignIds(o);pg.Items.Add(o);}}
+   var keep=Doc;Doc=d;try{foreach(var s in shapes){var o=SvgToObj(s,k,0,0);if(o!=null){d.AssignIds(o);pg.Items.Add(o);}}}finally{Doc=keep;}   // SvgToObj mette le immagini in Doc: qui devono andare in d
    return pg;
  }
  void ImportSvg(string path,Rectangle? frame)
@@ -283,13 +287,13 @@ partial class DesignForm
    {
     string svg=Path.Combine(tmp,"page-"+p+".svg");
     ConvertPdfPage(converter,path,p,svg);
-    var size=Vec.NaturalSize(svg);
+    var size=PdfVec.PageSize(path,p-1);   // la pagina in pt come nel PDF; l'SVG letto e' in px (1 px = 0.75 pt)
     var shapes=SvgImportData.Load(svg);
     if(shapes.Count==0)throw new Exception("La pagina "+p+" non contiene oggetti importabili.");
     var page=new Page{W=size.Width,H=size.Height,Name="PDF "+p,FromEditablePdf=true};
     foreach(var s in shapes)
     {
-     var o=SvgToObj(s,1,0,0);
+     var o=SvgToObj(s,0.75,0,0);
      if(o!=null){Doc.AssignIds(o);page.Items.Add(o);}
     }
     if(page.Items.Count==0)throw new Exception("La pagina "+p+" non contiene oggetti modificabili.");

@@ -107,7 +107,7 @@ partial class DesignForm : Form {
         cv.BeginChange += () => PushUndo();
         cv.Changed += OnDocChanged;
         cv.SelectionChanged += OnSelectionChanged;
-        cv.ToolDone += () => { SetTool(Tool.Select); };
+        cv.ToolDone += () => { SetTool(cv.Tool == Tool.Node ? Tool.Node : Tool.Select); };
         cv.ImageRequest += (r) => PlaceImageDialog(r);
         cv.Status += (s) => { status.Text = s; };
         // The timer stops itself, so frame sync and thumbnail repaint happen once, 300 ms after

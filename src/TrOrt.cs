@@ -42,6 +42,10 @@ internal static class TrOrt
     static extern IntPtr LoadLibraryW(string path);
     [DllImport("kernel32.dll", CharSet = CharSet.Ansi)]
     static extern IntPtr GetProcAddress(IntPtr h, string name);
+    // Su Linux il caricatore della piattaforma: dlopen/dlsym.
+    static readonly bool Unix = Environment.OSVersion.Platform == PlatformID.Unix;
+    [DllImport("libdl.so.2")] static extern IntPtr dlopen(string path, int flags);
+    [DllImport("libdl.so.2")] static extern IntPtr dlsym(IntPtr h, string name);
 
     /// <summary>
     /// Reads slot idx of the OrtApi function table. Each index must match the slot order for
@@ -72,9 +76,9 @@ internal static class TrOrt
         if (api != IntPtr.Zero) return;
         if (!File.Exists(TrParts.DllPath))
             throw new Exception("onnxruntime non e' stato scaricato.");
-        IntPtr lib = LoadLibraryW(TrParts.DllPath);
+        IntPtr lib = Unix ? dlopen(TrParts.DllPath, 2 /*RTLD_NOW*/) : LoadLibraryW(TrParts.DllPath);
         if (lib == IntPtr.Zero) throw new Exception("Impossibile caricare onnxruntime.dll.");
-        IntPtr baseFn = GetProcAddress(lib, "OrtGetApiBase");
+        IntPtr baseFn = Unix ? dlsym(lib, "OrtGetApiBase") : GetProcAddress(lib, "OrtGetApiBase");
         if (baseFn == IntPtr.Zero) throw new Exception("onnxruntime.dll non e' valido.");
         IntPtr b = ((GetApiBaseD)Marshal.GetDelegateForFunctionPointer(baseFn, typeof(GetApiBaseD)))();
         IntPtr getApi = Marshal.ReadIntPtr(b, 0);
@@ -107,7 +111,9 @@ internal static class TrOrt
                     // Thread count is clamped to 1..8: 4 cores give 4, and 16 cores give 8.
                     Check(Fn<SetIntD>(24)(opts, Math.Max(1, Math.Min(Environment.ProcessorCount, 8))));
                     Check(Fn<SetIntD>(23)(opts, 99)); // ORT_ENABLE_ALL
-                    Check(Fn<CreateSessionD>(7)(env, modelPath, opts, out sess));
+                    // ORTCHAR_T is wchar_t on Windows and UTF-8 char on Linux.
+                    Check(Unix ? Fn<CreateSessionU8D>(7)(env, System.Text.Encoding.UTF8.GetBytes(modelPath + "\0"), opts, out sess)
+                        : Fn<CreateSessionD>(7)(env, modelPath, opts, out sess));
                 }
                 finally { Fn<ReleaseD>(100)(opts); }
                 UIntPtr nin, nout;
@@ -176,6 +182,7 @@ internal static class TrOrt
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr GetAllocD(out IntPtr a);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr CreateOptsD(out IntPtr o);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr CreateSessionD(IntPtr env, [MarshalAs(UnmanagedType.LPWStr)] string path, IntPtr opts, out IntPtr session);
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr CreateSessionU8D(IntPtr env, byte[] path, IntPtr opts, out IntPtr session);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr CreateTensorD(IntPtr mi, IntPtr data, System.UIntPtr bytes, long[] shape, System.UIntPtr n, int type, out IntPtr val);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr GetCountD(IntPtr s, out System.UIntPtr n);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr GetNameD(IntPtr s, System.UIntPtr i, IntPtr alloc, out IntPtr name);

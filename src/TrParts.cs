@@ -124,7 +124,9 @@ internal static class TrParts {
     public static string Dir {
         get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NiceExplorer", "ai"); }
     }
-    public static string DllPath { get { return Path.Combine(Dir, "onnxruntime.dll"); } }
+    // Su Linux il runtime e' quello del pacchetto NuGet, messo accanto al programma dalla build.
+    public static string DllPath { get { return Environment.OSVersion.Platform == PlatformID.Unix
+        ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libonnxruntime.so") : Path.Combine(Dir, "onnxruntime.dll"); } }
     public static string ModelDir(string m) { return Path.Combine(Dir, "mt", m); }
     public static bool DllReady { get { return File.Exists(DllPath); } }
 
