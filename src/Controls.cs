@@ -353,7 +353,7 @@ class DarkScroll : Control {
     int p = (int)((len - t) * Value / range);
     return vert ? new Rectangle(0, p, Width, t) : new Rectangle(p, 0, t, Height);
   } }
-  void Move(double nv) {
+  void ScrollTo(double nv) {
     nv = Math.Max(0, Math.Min(total - view, nv)); if (nv == Value) return;
     Value = nv; Invalidate(); if (Scrolled != null) Scrolled(this, EventArgs.Empty);
   }
@@ -361,12 +361,12 @@ class DarkScroll : Control {
     Rectangle th = Thumb; int at = vert ? e.Y : e.X;
     if (th.Contains(e.Location)) { grab = at; grabValue = Value; Capture = true; return; }
     // paging: una vista verso il punto premuto
-    Move(Value + (at < (vert ? th.Y : th.X) ? -view : view));
+    ScrollTo(Value + (at < (vert ? th.Y : th.X) ? -view : view));
   }
   protected override void OnMouseMove(MouseEventArgs e) {
     if (grab < 0) return;
     Rectangle th = Thumb; int free = Len - (vert ? th.Height : th.Width);
-    if (free > 0) Move(grabValue + ((vert ? e.Y : e.X) - grab) * (double)(total - view) / free);
+    if (free > 0) ScrollTo(grabValue + ((vert ? e.Y : e.X) - grab) * (double)(total - view) / free);
   }
   protected override void OnMouseUp(MouseEventArgs e) { grab = -1; Capture = false; }
   protected override void OnPaint(PaintEventArgs e) {

@@ -161,7 +161,7 @@ partial class DesignForm : Form {
   void NewDoc() {
     if (!ConfirmDiscard()) return;
     var f = UI.Dialog("Nuovo documento", 420, 340);
-    bool animMode = false, ok = false;
+    bool animMode = false;
     TxtBtn bDoc = null, bAnim = null;
     var pDoc = new Panel { Left = 0, Top = 56, Width = 420, Height = 180, BackColor = Th.Bg1 };
     var pAnim = new Panel { Left = 0, Top = 56, Width = 420, Height = 180, BackColor = Th.Bg1, Visible = false };
@@ -198,11 +198,13 @@ partial class DesignForm : Form {
     pAnim.Controls.Add(UI.Lbl("Altezza (px)", 16, 118, 110, Th.Dim, Th.F9));
     var ah = UI.Num(130, 115, 90, 16, 8000, 600, 0); pAnim.Controls.Add(ah);
 
-    f.Controls.Add(new TxtBtn("Crea", () => ok = true, 90, 28) { Left = 216, Top = 256, Primary = true });
-    f.Controls.Add(new TxtBtn("Annulla", () => { }, 90, 28) { Left = 312, Top = 256 });
-    f.Tag = setMode; f.ShowDialog(this);
+    var dc = new DialogClosure { f = f };
+    f.Controls.Add(new TxtBtn("Crea", dc.Accept, 90, 28) { Left = 216, Top = 256, Primary = true });
+    f.Controls.Add(new TxtBtn("Annulla", dc.Cancel, 90, 28) { Left = 312, Top = 256 });
+    // The Tag holds the confirm callback (true = Crea), as the self-test drives it.
+    f.Tag = (Action<bool>)(a => { if (a) dc.Accept(); else dc.Cancel(); }); f.ShowDialog(this);
     // Only the Crea button sets ok; closing the dialog any other way creates nothing.
-    if (!ok) return;
+    if (!dc.ok) return;
     // The pages the constructor adds are dropped, so only the chosen ones remain.
     var d = new Doc(); d.Pages.Clear();
     if (animMode) {

@@ -975,7 +975,7 @@ class FontFile
       dir.Add((byte)((known >= 0 ? known : 63) | ver << 6));
       if (known < 0) W32(dir, U32(sfnt, r));
       var bs = new List<byte>(); uint v = (uint)len;
-      do { bs.Insert(0, (byte)(v & 127 | (bs.Count > 0 ? 128 : 0))); v >>= 7; } while (v > 0);
+      do { bs.Insert(0, (byte)(v & 127 | (bs.Count > 0 ? 128u : 0u))); v >>= 7; } while (v > 0);
       dir.AddRange(bs);
       data.AddRange(Sub(sfnt, (int)U32(sfnt, r + 8), len));
     }

@@ -429,7 +429,7 @@ static class Program
                         foreach (System.Windows.Forms.Control gh in frm.Controls) { dbgNd += "[" + gh.GetType().Name + " v=" + gh.Visible + "]"; foreach (System.Windows.Forms.Control gu in gh.Controls) { dbgNd += " " + gu.GetType().Name + ":" + gu.Visible + ":" + gu.Text; } dbgNd += "\r\n"; }
                         File.WriteAllText(args[1] + ".dbg", dbgNd);
                         { var bmp2 = new System.Drawing.Bitmap(frm.Width, frm.Height); frm.DrawToBitmap(bmp2, new System.Drawing.Rectangle(0, 0, frm.Width, frm.Height)); bmp2.Save(args[1]); bmp2.Dispose(); }
-                        frm.Close();
+                        frm.Close(); break;   // closing changes OpenForms (Mono), so the loop ends here
                     }
                 };
                 tm.Start();

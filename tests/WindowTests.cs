@@ -55,7 +55,7 @@ public class WindowTests
             {
                 click.Invoke(kv.Value, new object[] { EventArgs.Empty });
                 Assert.Equal(kv.Key, cv.Tool);
-                Assert.Equal(new[] { kv.Key }, btns.Where(b => b.Value.Checked).Select(b => b.Key));
+                Assert.Equal(kv.Key, btns.Single(b => b.Value.Checked).Key);
             }
         }
     }
@@ -125,7 +125,9 @@ public class WindowTests
     [Fact]
     public void SpreadSelfTestPairsPagesAndMovesObjectsAcross()
     {
-        var p = Tmp(); SpreadSelfTest.Run(p);
+        // The self-test ends its process with Environment.Exit, so it runs in the program.
+        var p = Tmp(); RunExe("--selftest-spread", p);
+        Assert.False(File.Exists(p + ".err"));
         var r = File.ReadAllText(p);
         Assert.Contains("pagina 1 (copertina): partner=-1 (atteso -1)", r);
         Assert.Contains("pagina 2: partner=2 (atteso 2)", r);
