@@ -2008,7 +2008,8 @@ class DesignCanvas : Control
             // focus is in KeepPanel or a drop-down.
             if (editing != t || Focused || DropBtn.IsOpen) return;
             // The focused control of the active form, the managed equivalent of user32 GetFocus.
-            Control fw = Form.ActiveForm;
+            // Without a window manager (Mono under Xvfb) no form is active, so this form is used.
+            Control fw = Form.ActiveForm ?? FindForm();
             while (fw is ContainerControl && ((ContainerControl)fw).ActiveControl != null) fw = ((ContainerControl)fw).ActiveControl;
             if (fw == null && Form.ActiveForm == FindForm()) return;
             for (var c = fw; c != null; c = c.Parent)

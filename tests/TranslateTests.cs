@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 public class TranslateTests
@@ -24,11 +27,40 @@ public class TranslateTests
     {
         string text = "il gatto non dorme. il cane dorme.\n\nil gatto e il cane";
         Assert.Equal("it", LangGuess.Guess(text));
-        // The runtime comes with the program here: only the model is reported, with its size.
+        // The runtime comes with the program here, so nothing is left to fetch.
         long bytes;
-        Assert.Equal(new[] { "it-en" }, OfflineTr.Missing("it", "en", out bytes));
-        Assert.Equal(TrParts.ModelBytes("it-en"), bytes);
+        Assert.Empty(OfflineTr.Missing("it", "en", out bytes));
+        Assert.Equal(0L, bytes);
         Assert.Equal("the cat not sleeps. the dog sleeps.\n\nthe cat and the dog", OfflineTr.Translate(text, "it", "en", null));
+    }
+
+    [Fact]
+    public void MenuTranslatesThePageTextsInOneUndoStep()
+    {
+        var f = new DesignForm(new string[0]);
+        var a = new TextObj { Text = "il gatto non dorme." };
+        var b = new TextObj { Text = "il cane e il gatto" };
+        f.Doc.AssignIds(a); f.Doc.AssignIds(b); f.Doc.Pages[0].Items.Add(a); f.Doc.Pages[0].Items.Add(b);
+        // With the model set complete TranslateTexts asks nothing (otherwise a message box would
+        // wait); the worker's end is awaited on the window's own thread.
+        long bytes;
+        Assert.Empty(OfflineTr.Missing("it", "en", out bytes));
+        var old = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        Call(f, "TranslateTexts", "en", false);
+        var busy = typeof(DesignForm).GetField("translating", BindingFlags.NonPublic | BindingFlags.Instance);
+        for (int i = 0; i < 3000 && (bool)busy.GetValue(f); i++) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.Equal("the cat not sleeps.", a.Text);
+        Assert.Equal("the dog and the cat", b.Text);
+        Call(f, "Undo");
+        Assert.Equal(new[] { "il gatto non dorme.", "il cane e il gatto" }, f.Doc.Pages[0].Items.Select(o => ((TextObj)o).Text));
+        f.Dispose();
+        SynchronizationContext.SetSynchronizationContext(old);
+    }
+
+    static void Call(object o, string name, params object[] args)
+    {
+        o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, args.Select(x => x.GetType()).ToArray(), null).Invoke(o, args);
     }
 
     [Fact]
@@ -69,13 +101,27 @@ public class TranslateTests
             B(1, Node("Gather", "emb", "input_ids", "last_hidden_state")),
             B(5, Tensor("emb", 1, Bytes(emb), v, 512)),
             B(11, Value("input_ids", 7)), B(11, Value("attention_mask", 7)), B(12, Value("last_hidden_state", 1))));
-        File.WriteAllBytes(Path.Combine(dir, "decoder_model_quantized.onnx"), Model(
+        var decoder = Model(
             B(1, Node("Shape", "input_ids", "len")),
             B(1, Node("Concat", "len", "width", "ends"), B(5, S(1, "axis"), I(3, 0), I(20, 2))),
             B(1, Node("Slice", "encoder_hidden_states", "starts", "ends", "logits")),
             B(5, Tensor("starts", 7, Bytes(new long[3]), 3)), B(5, Tensor("width", 7, Bytes(new long[] { v }), 1)),
             B(11, Value("encoder_attention_mask", 7)), B(11, Value("input_ids", 7)),
-            B(11, Value("encoder_hidden_states", 1)), B(12, Value("logits", 1))));
+            B(11, Value("encoder_hidden_states", 1)), B(12, Value("logits", 1)));
+        File.WriteAllBytes(Path.Combine(dir, "decoder_model_quantized.onnx"), decoder);
+        // Each file is filled up to its catalog size, so TrParts.Installed takes the set as
+        // installed: the protobuf files end in a field 6 of zeros (the ONNX doc_string), the rest
+        // in zeros after the text.
+        foreach (TrFile c in TrParts.Catalog[pair])
+            using (var fs = new FileStream(Path.Combine(dir, c.Name), FileMode.Append))
+            {
+                if (c.Name.EndsWith("onnx") || c.Name == "source.spm")
+                {
+                    int k = 1; while (Varint((ulong)(c.Size - fs.Length - 1 - k)).Length != k) k++;
+                    var h = Cat(Varint(6 << 3 | 2), Varint((ulong)(c.Size - fs.Length - 1 - k))); fs.Write(h, 0, h.Length);
+                }
+                fs.SetLength(c.Size);
+            }
     }
 
     // ONNX protobuf: ModelProto ir_version 1, graph 7, opset_import 8; NodeProto input 1, output 2
