@@ -90,6 +90,29 @@ public class PdfTests
         return f;
     }
 
+    // Answers the modal windows a menu command opens: closes any message box (so a failure ends the
+    // test instead of waiting), then types file into the OpenFileDialog and presses Open.
+    static Timer Answer(string file)
+    {
+        var t = new Timer { Interval = 100 };
+        t.Tick += (s, e) =>
+        {
+            var open = Application.OpenForms.Cast<Form>().ToList();
+            var box = open.FirstOrDefault(o => o.GetType().Name == "MessageBoxForm");
+            if (box != null) { box.Close(); return; }
+            var dlg = open.FirstOrDefault(o => o.GetType().Name == "DialogForm");
+            if (dlg == null || file == null) return;
+            var all = new List<Control>();
+            Action<Control> walk = null; walk = c => { all.Add(c); foreach (Control k in c.Controls) walk(k); };
+            walk(dlg);
+            all.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+            file = null;
+            all.OfType<Button>().First(b => b.Text == "Open").PerformClick();
+        };
+        t.Start();
+        return t;
+    }
+
     [Fact]
     public void EditableImportBringsObjectsInAtTheirSize()
     {
@@ -127,6 +150,7 @@ public class PdfTests
         string path = Path.ChangeExtension(HandPdf(), ".ai");
         File.Move(Path.ChangeExtension(path, ".pdf"), path);
         var f = Form();
+        var t = Answer(null);
         try
         {
             typeof(DesignForm).GetMethod("ImportFile", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { path, null });
@@ -135,7 +159,7 @@ public class PdfTests
             Assert.Equal(595.0 / 842, (double)bmp.Width / bmp.Height, 2);
             Assert.Equal(Color.Blue.ToArgb(), bmp.GetPixel(bmp.Width * 200 / 595, bmp.Height * 190 / 842).ToArgb());
         }
-        finally { f.Dispose(); }
+        finally { t.Dispose(); f.Dispose(); }
     }
 
     [Fact]
@@ -143,23 +167,11 @@ public class PdfTests
     {
         string path = HandPdf();
         var f = Form();
-        // The menu's method asks for the file in an OpenFileDialog: a timer types the name in and presses Open.
-        var t = new Timer { Interval = 100 };
-        t.Tick += (s, e) =>
-        {
-            var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.GetType().Name == "DialogForm");
-            if (dlg == null) return;
-            t.Stop();
-            var all = new List<Control>();
-            Action<Control> walk = null; walk = c => { all.Add(c); foreach (Control k in c.Controls) walk(k); };
-            walk(dlg);
-            all.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.Text == "").Text = path;
-            all.OfType<Button>().First(b => b.Text == "Open").PerformClick();
-        };
+        // The menu's method asks for the file in an OpenFileDialog.
+        var t = Answer(path);
         try
         {
             int before = f.Doc.Pages.Count;
-            t.Start();
             typeof(DesignForm).GetMethod("ImportPdfPages", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, null);
             Assert.Equal(before + 1, f.Doc.Pages.Count);
             var pg = f.Doc.Pages.Last();
