@@ -7,6 +7,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
+// The window tests share Windows Forms under Mono, so the test classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class CoreTests
 {
     static string Tmp(string ext) { return Path.Combine(Path.GetTempPath(), "core_" + Guid.NewGuid().ToString("N") + ext); }
