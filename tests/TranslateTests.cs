@@ -41,10 +41,11 @@ public class TranslateTests
         var a = new TextObj { Text = "il gatto non dorme." };
         var b = new TextObj { Text = "il cane e il gatto" };
         f.Doc.AssignIds(a); f.Doc.AssignIds(b); f.Doc.Pages[0].Items.Add(a); f.Doc.Pages[0].Items.Add(b);
-        // With the model set complete TranslateTexts asks nothing (otherwise a message box would
-        // wait); the worker's end is awaited on the window's own thread.
+        // With the model set and the runtime in place TranslateTexts asks nothing (otherwise a
+        // message box would wait); the worker's end is awaited on the window's own thread.
         long bytes;
         Assert.Empty(OfflineTr.Missing("it", "en", out bytes));
+        Assert.True(TrParts.DllReady);
         var old = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Call(f, "TranslateTexts", "en", false);
