@@ -348,7 +348,7 @@ partial class DesignForm : Form {
     return "mixed";
   }
 
-  void BuildPropsIfNeeded() { if (KeyOf() != sideKey) BuildProps(); else RefreshProps(); }
+  void BuildPropsIfNeeded() { if (KeyOf() != sideKey || !cv.Sel.SequenceEqual(sideSel)) BuildProps(); else RefreshProps(); }
 
   void RefreshProps() { updating = true; foreach (var r in refreshers) r(); updating = false; }
 

@@ -63,7 +63,7 @@ partial class DesignForm : Form {
 
   void BuildProps() {
     side.Clear(); refreshers.Clear();
-    sideKey = KeyOf();
+    sideKey = KeyOf(); sideSel = cv.Sel.ToList();
     var sel = cv.Sel;
     // Everything below reads sel[0], so an empty selection must return here.
     if (sel.Count == 0) { BuildPageProps(); side.Relayout(); RefreshProps(); return; }

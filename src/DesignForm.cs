@@ -52,6 +52,7 @@ partial class DesignForm : Form {
 
     string svgSource;                             // source SVG, null if the open file is not an SVG
     string sideKey = "";
+    List<Obj> sideSel = new List<Obj>();          // the objects the panel rows were built for
     static string[] fontNames;
     static readonly string[][] TrLangs;
     bool translating;

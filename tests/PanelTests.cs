@@ -131,6 +131,12 @@ public class PanelTests
             Cv(f).SetSel(p);
             Assert.Equal(Drag(f, "Lati", 200), p.Sides);
             Assert.Equal(Drag(f, "Forma a stella (1 = poligono)", 60), p.Inner);
+            // Another polygon gets rows of its own, though its panel looks the same.
+            var r = Add(f, new ShapeObj { X = 300, Y = 300, W = 80, H = 80, Kind = ShapeKind.Polygon });
+            int sides = p.Sides;
+            Cv(f).SetSel(r);
+            Assert.Equal(Drag(f, "Lati", 30), r.Sides);
+            Assert.Equal(sides, p.Sides);
             var q = Add(f, new ShapeObj { X = 200, Y = 50, W = 50, H = 50 });
             Cv(f).SetSel(p, q);
             int n = Undos(f);
