@@ -8,22 +8,14 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static Ui;
 
 // The live property panel (DesignForm.3/.4/.Custom) driven through its own controls.
 public class PanelTests
 {
-    const BindingFlags BF = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-    static string Tmp() { return Path.Combine(Path.GetTempPath(), "panel_" + Guid.NewGuid().ToString("N")); }
-    static T Field<T>(object o, string n) { return (T)o.GetType().GetField(n, BF).GetValue(o); }
-    static object Call(object o, string n, params object[] a) { return o.GetType().GetMethod(n, BF, null, a.Select(x => x.GetType()).ToArray(), null).Invoke(o, a); }
-    static void Raise(Control c, string ev) { ((Delegate)c.GetType().GetField(ev, BF).GetValue(c)).DynamicInvoke(c, EventArgs.Empty); }
-    static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(All(k))); }
     static IEnumerable<Control> Side(DesignForm f) { return All(Field<Control>(f, "side")); }
     // The control of the first panel row labelled `label`.
-    static T Row<T>(DesignForm f, string label) where T : Control
-    {
-        return Side(f).Where(p => p.Controls.OfType<Label>().Any(l => l.Text == label)).SelectMany(p => p.Controls.OfType<T>()).First();
-    }
+    static T Row<T>(DesignForm f, string label) where T : Control { return RowsOf<T>(f, label).First(); }
     static PSlider Slider(DesignForm f, string label) { return Side(f).OfType<PSlider>().First(s => s.Label == label); }
     static CheckBox Check(DesignForm f, string text) { return Side(f).OfType<CheckBox>().First(c => c.Text == text); }
     static TxtBtn Button(DesignForm f, string text) { return Side(f).OfType<TxtBtn>().First(b => b.Text == text); }
@@ -282,15 +274,6 @@ public class PanelTests
             Button(f, "Elimina questa pagina master").Click2();
             Assert.Single(f.Doc.Masters);
         }
-    }
-
-    static string RunSwitch(string sw)
-    {
-        var f = Tmp();
-        var psi = new ProcessStartInfo("mono", "\"" + new Uri(typeof(DesignForm).Assembly.CodeBase).LocalPath + "\" " + sw + " \"" + f + "\"") { UseShellExecute = false };
-        using (var p = Process.Start(psi)) p.WaitForExit(180000);
-        Assert.False(File.Exists(f + ".err"), File.Exists(f + ".err") ? File.ReadAllText(f + ".err") : "");
-        return File.ReadAllText(f + ".txt");
     }
 
     [Fact]

@@ -7,19 +7,12 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static Ui;
 
 public class TablePanelTests
 {
-    static string Tmp() { return Path.Combine(Path.GetTempPath(), "tbl_" + Guid.NewGuid().ToString("N")); }
-    static T Field<T>(object o, string n) { return (T)o.GetType().GetField(n, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o); }
-    static object Call(object o, string n, params object[] a) { return o.GetType().GetMethod(n, BindingFlags.Instance | BindingFlags.NonPublic, null, a.Select(x => x.GetType()).ToArray(), null).Invoke(o, a); }
-    static void Raise(Control c, string ev) { ((Delegate)c.GetType().GetField(ev, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c)).DynamicInvoke(c, EventArgs.Empty); }
-    static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(All(k))); }
     // The control of the last panel row labelled `label` (the cell section comes after the table's).
-    static T Row<T>(DesignForm f, string label) where T : Control
-    {
-        return All(Field<Control>(f, "side")).Where(p => p.Controls.OfType<Label>().Any(l => l.Text == label)).SelectMany(p => p.Controls.OfType<T>()).Last();
-    }
+    static T Row<T>(DesignForm f, string label) where T : Control { return RowsOf<T>(f, label).Last(); }
     static DesignForm FormWithTable()
     {
         var f = new DesignForm(new string[0]);
@@ -111,15 +104,6 @@ public class TablePanelTests
             Pick(bold, 0);
             Assert.Equal(-1, t.Fmt(0, 0).Bold);
         }
-    }
-
-    static string RunSwitch(string sw)
-    {
-        var f = Tmp();
-        var psi = new ProcessStartInfo("mono", "\"" + typeof(TableObj).Assembly.Location + "\" " + sw + " \"" + f + "\"") { UseShellExecute = false };
-        using (var p = Process.Start(psi)) p.WaitForExit(120000);
-        Assert.False(File.Exists(f + ".err"), File.Exists(f + ".err") ? File.ReadAllText(f + ".err") : "");
-        return File.ReadAllText(f + ".txt");
     }
 
     [Fact]

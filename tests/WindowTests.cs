@@ -8,29 +8,11 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
+using static Ui;
 
 // The main window and its self-test switches, under Xvfb (the tests need a DISPLAY).
 public class WindowTests
 {
-    const BindingFlags BF = BindingFlags.Instance | BindingFlags.NonPublic;
-    static string Tmp(string ext = "") { return Path.Combine(Path.GetTempPath(), "win_" + Guid.NewGuid().ToString("N") + ext); }
-    static T Field<T>(object o, string name) { return (T)o.GetType().GetField(name, BF).GetValue(o); }
-    static IEnumerable<Control> All(Control c) { foreach (Control x in c.Controls) { yield return x; foreach (var y in All(x)) yield return y; } }
-
-    /// <summary>Runs the built program as Main runs it, with the given switches; returns its exit code.</summary>
-    static int RunExe(params string[] args)
-    {
-        string exe = typeof(DesignForm).Assembly.Location;
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        string argLine = string.Join(" ", args.Select(a => "\"" + a + "\""));
-        var psi = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + argLine : argLine) { UseShellExecute = false };
-        using (var p = Process.Start(psi))
-        {
-            if (!p.WaitForExit(120000)) { p.Kill(); throw new Exception("il programma non e' terminato: " + argLine); }
-            return p.ExitCode;
-        }
-    }
-
     [Fact]
     public void WindowOpensWithItsPartsAndEveryToolButtonSelectsItsTool()
     {
