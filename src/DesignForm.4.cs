@@ -247,7 +247,7 @@ partial class DesignForm : Form {
       // With auto height the new frame copies the text's height, otherwise the frame's; never
       // under 16. It goes 12 pt to the right, same Y and width. It gets an id, since Link joins
       // only frames that have one.
-      double H = cur.AutoH ? TextLayout.Compute(cur, TextLayout.Resolve(cur.Text, PageIdx + 1, Doc.Pages.Count)).Height : cur.H;
+      double H = cur.AutoH ? TextLayout.Compute(cur, TextLayout.Resolve(cur.ShownText, PageIdx + 1, Doc.Pages.Count)).Height : cur.H;
       var nt = new TextObj {
         Text = "Il testo prosegue in questo riquadro: scrivici dentro, tutta la catena di riquadri collegati si aggiorna con lui.",
         X = cur.X + cur.W + 12, Y = cur.Y, W = cur.W, H = Math.Max(16, H) };
@@ -265,7 +265,7 @@ partial class DesignForm : Form {
   void AutoH(TextObj t) {
     // With a next frame the extra lines flow onward, so the height is not fitted.
     if (!t.AutoH || t.NextId != 0) return;
-    var ly = TextLayout.Compute(t, TextLayout.Resolve(t.Text, PageIdx + 1, Doc.Pages.Count));
+    var ly = TextLayout.Compute(t, TextLayout.Resolve(t.ShownText, PageIdx + 1, Doc.Pages.Count));
     // Never shorter than one line: 18 pt at 1.2 gives at least 21.6.
     t.H = Math.Max(t.Size * t.LineSp, ly.Height);
     UpdateGeometryFields();
