@@ -109,4 +109,17 @@ public class CoreTests
         var o = d.Pages[0].Items.Single();
         Assert.Equal(10, o.X, 1); Assert.Equal(20, o.Y, 1); Assert.Equal(100, o.W, 1);
     }
+
+    [Fact]
+    public void TransitionFramesAndUndoKeepTheMaster()
+    {
+        var d = Sample();
+        d.Masters.Add(new Page()); d.Masters.Add(new Page());
+        d.Pages[1].MasterIdx = 2;
+        Assert.Equal(2, Tween.Blend(d.Pages[0], d.Pages[1], 0.5).MasterIdx);
+        // An undo snapshot restored while master 2 is being edited keeps that master in the editor.
+        d.EditIdx = 2;
+        d.LoadState(Js.Parse(d.StateJson()) as System.Collections.Generic.Dictionary<string, object>, false);
+        Assert.Equal(2, d.EditIdx);
+    }
 }
