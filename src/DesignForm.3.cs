@@ -367,8 +367,7 @@ partial class DesignForm : Form {
   /// of a text.
   /// </summary>
   void Edit(Action a, bool wholeDocument, string key) {
-    if (key != lastKey || (DateTime.Now - lastPush).TotalMilliseconds >= 1500) { if (wholeDocument) PushUndoFull(); else PushUndo(); }
-    lastKey = key; lastPush = DateTime.Now;
+    if (wholeDocument) PushUndoFull(); else PushUndoCoalesced(key);
     a();
     OnDocChanged();
   }
