@@ -1898,10 +1898,12 @@ class DesignCanvas : Control
         {
             // Alpha is scaled to 0.35 so the whole image shows as a faint ghost.
             attr.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = 0.35f });
-            // The three points give the top-left, top-right and bottom-left corners of the
-            // destination.
-            g.DrawImage(im, new[] { new PointF(d.X, d.Y), new PointF(d.Right, d.Y), new PointF(d.X, d.Bottom) },
-                new RectangleF(0, 0, im.Width, im.Height), GraphicsUnit.Pixel, attr);
+            // The transform maps the image's pixels onto the destination and the image is drawn
+            // unscaled: libgdiplus misplaces a scaled three-point DrawImage.
+            var si = g.Save();
+            using (var dm = new Matrix(d.Width / im.Width, 0, 0, d.Height / im.Height, d.X, d.Y)) { dm.Multiply(g.Transform, MatrixOrder.Append); g.Transform = dm; }
+            g.DrawImage(im, new Rectangle(0, 0, im.Width, im.Height), 0, 0, im.Width, im.Height, GraphicsUnit.Pixel, attr);
+            g.Restore(si);
         }
         using (var p = new Pen(Color.FromArgb(255, 255, 160, 0), (float)(2 / Zoom)))
         {
@@ -2464,7 +2466,8 @@ class DesignCanvas : Control
         {
             if (!Page.Items.Contains(f)) continue;
             var st = g.Save();
-            using (var m = f.LocalMatrix()) g.MultiplyTransform(m);
+            // Assigned, not multiplied in: libgdiplus misplaces the canvas's clip after MultiplyTransform.
+            using (var m = f.LocalMatrix()) { m.Multiply(g.Transform, MatrixOrder.Append); g.Transform = m; }
             var L = LayoutFor(f); int fo = Off(f);
             // selezione
             if (b > a)

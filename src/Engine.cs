@@ -94,7 +94,8 @@ static class Engine {
         // The object's local transform is undone afterwards so it does not leak into siblings.
         var st=g.Save();
         try {
-            using(var m=ob.LocalMatrix()) g.MultiplyTransform(m);
+            // The product is assigned, not multiplied in: libgdiplus misplaces a set clip after MultiplyTransform.
+            using(var m=ob.LocalMatrix()){ m.Multiply(g.Transform,MatrixOrder.Append); g.Transform=m; }
             var sh=ob as ShapeObj; var tx=ob as TextObj; var im=ob as ImageObj;
             if(sh!=null) DrawShape(g,doc,sh,a);
             else if(tx!=null) DrawText(g,tx,a,o);
@@ -176,8 +177,10 @@ static class Engine {
             if(a<0.999) attr.SetColorMatrix(new ColorMatrix{Matrix33=(float)a});
             // TileFlipXY keeps scaled image edges from fading into transparency.
             attr.SetWrapMode(WrapMode.TileFlipXY);
-            g.DrawImage(bmp,new[]{new PointF(dest.X,dest.Y),new PointF(dest.Right,dest.Y),new PointF(dest.X,dest.Bottom)},
-                new RectangleF(0,0,bmp.Width,bmp.Height),GraphicsUnit.Pixel,attr);
+            // The transform maps the bitmap's pixels onto dest and the picture is drawn unscaled:
+            // libgdiplus draws only part of a scaled three-point DrawImage.
+            using(var m=new Matrix(dest.Width/bmp.Width,0,0,dest.Height/bmp.Height,dest.X,dest.Y)){ m.Multiply(g.Transform,MatrixOrder.Append); g.Transform=m; }
+            g.DrawImage(bmp,new Rectangle(0,0,bmp.Width,bmp.Height),0,0,bmp.Width,bmp.Height,GraphicsUnit.Pixel,attr);
         }
         g.Restore(st);
     }

@@ -42,6 +42,52 @@ public class WindowTests
         }
     }
 
+    // Shapes near the page's bottom (one of them on the master) and a picture stretched into its
+    // frame come out in the page picture and on the canvas, whose paint clips to its work area.
+    [Fact]
+    public void PagePictureAndCanvasDrawObjectsNearTheBottomAndPlacedPictures()
+    {
+        using (var f = new DesignForm(new string[0]) { StartPosition = FormStartPosition.Manual, Location = new Point(-5000, -5000) })
+        {
+            f.Show(); Application.DoEvents();
+            var d = f.Doc;
+            foreach (var y in new[] { 600, 700, 760 }) f.CurPage.Items.Add(new ShapeObj { X = 300, Y = y, W = 200, H = 30, Fill = PaintDef.Solid(Color.Red) });
+            d.Masters[0].Items.Add(new ShapeObj { X = 50, Y = 750, W = 200, H = 20, Fill = PaintDef.Solid(Color.Red) });
+            using (var b = new Bitmap(200, 100))
+            using (var ms = new MemoryStream())
+            {
+                using (var g = Graphics.FromImage(b)) g.Clear(Color.SteelBlue);
+                b.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                f.CurPage.Items.Add(new ImageObj { X = 100, Y = 100, W = 200, H = 150, Fit = 0, ImgId = d.AddImage(ms.ToArray()) });
+            }
+            var spots = new[] { new PointF(400, 615), new PointF(400, 715), new PointF(400, 775), new PointF(150, 760), new PointF(110, 110), new PointF(290, 240), new PointF(200, 175) };
+            Func<Color, bool> white = c => c.R > 200 && c.G > 200 && c.B > 200;
+            foreach (var sc in new[] { 0.5, 1 })
+                using (var bmp = Engine.RenderPage(d, f.CurPage, sc, new DrawOpts()))
+                    foreach (var p in spots) Assert.False(white(bmp.GetPixel((int)(p.X * sc), (int)(p.Y * sc))), "RenderPage " + sc + " " + p);
+            var cv = Field<DesignCanvas>(f, "cv");
+            cv.FitPage();
+            Action<string, PointF[]> paint = (what, at) => {
+                using (var bmp = new Bitmap(cv.Width, cv.Height))
+                {
+                    using (var g = Graphics.FromImage(bmp)) Call(cv, "OnPaint", new PaintEventArgs(g, cv.ClientRectangle));
+                    foreach (var p in at) { var q = Point.Round(cv.ToScreen(p)); Assert.False(white(bmp.GetPixel(q.X, q.Y)), what + " " + p); }
+                }
+            };
+            paint("canvas", spots);
+            // The selection of a text being edited low on the page, and the faint whole picture
+            // shown around its frame while its content is moved.
+            var t = new TextObj { Text = "Uno due", X = 300, Y = 650, W = 200, H = 40, Size = 20, AutoH = false };
+            d.AssignIds(t); f.CurPage.Items.Add(t);
+            cv.SetSel(t); cv.BeginEdit(t); cv.EditSelect(0, 7);
+            paint("selection", new[] { new PointF(302, 652) });
+            cv.CommitEdit();
+            var im = f.CurPage.Items.OfType<ImageObj>().Single(); im.Fit = 2;
+            cv.SetSel(im); Call(cv, "EnterContent", (Obj)im);
+            paint("content", new[] { new PointF(60, 175), new PointF(340, 175) });
+        }
+    }
+
     [Fact]
     public void NormalStartEndsAtTheLicenceRefusalWithoutAWindow()
     {
