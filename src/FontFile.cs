@@ -237,6 +237,7 @@ class FontFile
       Glyphs.Add(gl);
     }
     if (IsCff) ReadCff(Tables["CFF "]); else ReadGlyf(head);
+    if (Tables.ContainsKey("post")) ReadPost(Tables["post"]);
     if (Tables.ContainsKey("cmap")) ReadCmap(Tables["cmap"]);
     foreach (var kv in Cmap.OrderBy(kv => kv.Key)) if (kv.Value < Glyphs.Count) Glyphs[kv.Value].Unicodes.Add(kv.Key);
     if (Tables.ContainsKey("name")) ReadNames(Tables["name"]);
@@ -429,7 +430,8 @@ class FontFile
     for (int g = 0; g < n; g++) {
       var gl = Glyphs[g];
       gl.Raw = cs[g];
-      if (!cff.Cid) gl.Name = g == 0 ? ".notdef" : (cff.Sids[g] >= 391 && cff.Sids[g] - 391 < strings.Count ? Encoding.ASCII.GetString(strings[cff.Sids[g] - 391]) : "");
+      int sd = cff.Sids[g];
+      if (!cff.Cid) gl.Name = sd < 391 ? CffStd[sd] : sd - 391 < strings.Count ? Encoding.ASCII.GetString(strings[sd - 391]) : "";
       try {
         gl.Cff = RunCharString(cs[g], ctx[g]);
         gl.Contours = CubicToQuad(gl.Cff);
@@ -612,6 +614,67 @@ class FontFile
     }
   }
 
+  // Glyph names by index: the 258 standard Macintosh names of post version 2, and the CFF standard strings (SIDs 0 to 390).
+  static readonly string[] MacNames = (
+    ".notdef .null nonmarkingreturn space exclam quotedbl numbersign dollar percent ampersand quotesingle parenleft parenright asterisk plus comma hyphen period slash zero one two " +
+    "three four five six seven eight nine colon semicolon less equal greater question at A B C D E F G H I J K L M N O P Q R S T U V W X Y Z bracketleft backslash bracketright " +
+    "asciicircum underscore grave a b c d e f g h i j k l m n o p q r s t u v w x y z braceleft bar braceright asciitilde Adieresis Aring Ccedilla Eacute Ntilde Odieresis Udieresis " +
+    "aacute agrave acircumflex adieresis atilde aring ccedilla eacute egrave ecircumflex edieresis iacute igrave icircumflex idieresis ntilde oacute ograve ocircumflex odieresis " +
+    "otilde uacute ugrave ucircumflex udieresis dagger degree cent sterling section bullet paragraph germandbls registered copyright trademark acute dieresis notequal AE Oslash " +
+    "infinity plusminus lessequal greaterequal yen mu partialdiff summation product pi integral ordfeminine ordmasculine Omega ae oslash questiondown exclamdown logicalnot radical " +
+    "florin approxequal Delta guillemotleft guillemotright ellipsis nonbreakingspace Agrave Atilde Otilde OE oe endash emdash quotedblleft quotedblright quoteleft quoteright divide " +
+    "lozenge ydieresis Ydieresis fraction currency guilsinglleft guilsinglright fi fl daggerdbl periodcentered quotesinglbase quotedblbase perthousand Acircumflex Ecircumflex Aacute " +
+    "Edieresis Egrave Iacute Icircumflex Idieresis Igrave Oacute Ocircumflex apple Ograve Uacute Ucircumflex Ugrave dotlessi circumflex tilde macron breve dotaccent ring cedilla " +
+    "hungarumlaut ogonek caron Lslash lslash Scaron scaron Zcaron zcaron brokenbar Eth eth Yacute yacute Thorn thorn minus multiply onesuperior twosuperior threesuperior onehalf " +
+    "onequarter threequarters franc Gbreve gbreve Idotaccent Scedilla scedilla Cacute cacute Ccaron ccaron dcroat").Split(' ');
+  static readonly string[] CffStd = (
+    ".notdef space exclam quotedbl numbersign dollar percent ampersand quoteright parenleft parenright asterisk plus comma hyphen period slash zero one two three four five six seven " +
+    "eight nine colon semicolon less equal greater question at A B C D E F G H I J K L M N O P Q R S T U V W X Y Z bracketleft backslash bracketright asciicircum underscore quoteleft " +
+    "a b c d e f g h i j k l m n o p q r s t u v w x y z braceleft bar braceright asciitilde exclamdown cent sterling fraction yen florin section currency quotesingle quotedblleft " +
+    "guillemotleft guilsinglleft guilsinglright fi fl endash dagger daggerdbl periodcentered paragraph bullet quotesinglbase quotedblbase quotedblright guillemotright ellipsis " +
+    "perthousand questiondown grave acute circumflex tilde macron breve dotaccent dieresis ring cedilla hungarumlaut ogonek caron emdash AE ordfeminine Lslash Oslash OE ordmasculine " +
+    "ae dotlessi lslash oslash oe germandbls onesuperior logicalnot mu trademark Eth onehalf plusminus Thorn onequarter divide brokenbar degree thorn threequarters twosuperior " +
+    "registered minus eth multiply threesuperior copyright Aacute Acircumflex Adieresis Agrave Aring Atilde Ccedilla Eacute Ecircumflex Edieresis Egrave Iacute Icircumflex Idieresis " +
+    "Igrave Ntilde Oacute Ocircumflex Odieresis Ograve Otilde Scaron Uacute Ucircumflex Udieresis Ugrave Yacute Ydieresis Zcaron aacute acircumflex adieresis agrave aring atilde " +
+    "ccedilla eacute ecircumflex edieresis egrave iacute icircumflex idieresis igrave ntilde oacute ocircumflex odieresis ograve otilde scaron uacute ucircumflex udieresis ugrave " +
+    "yacute ydieresis zcaron exclamsmall Hungarumlautsmall dollaroldstyle dollarsuperior ampersandsmall Acutesmall parenleftsuperior parenrightsuperior twodotenleader onedotenleader " +
+    "zerooldstyle oneoldstyle twooldstyle threeoldstyle fouroldstyle fiveoldstyle sixoldstyle sevenoldstyle eightoldstyle nineoldstyle commasuperior threequartersemdash periodsuperior " +
+    "questionsmall asuperior bsuperior centsuperior dsuperior esuperior isuperior lsuperior msuperior nsuperior osuperior rsuperior ssuperior tsuperior ff ffi ffl parenleftinferior " +
+    "parenrightinferior Circumflexsmall hyphensuperior Gravesmall Asmall Bsmall Csmall Dsmall Esmall Fsmall Gsmall Hsmall Ismall Jsmall Ksmall Lsmall Msmall Nsmall Osmall Psmall " +
+    "Qsmall Rsmall Ssmall Tsmall Usmall Vsmall Wsmall Xsmall Ysmall Zsmall colonmonetary onefitted rupiah Tildesmall exclamdownsmall centoldstyle Lslashsmall Scaronsmall Zcaronsmall " +
+    "Dieresissmall Brevesmall Caronsmall Dotaccentsmall Macronsmall figuredash hypheninferior Ogoneksmall Ringsmall Cedillasmall questiondownsmall oneeighth threeeighths fiveeighths " +
+    "seveneighths onethird twothirds zerosuperior foursuperior fivesuperior sixsuperior sevensuperior eightsuperior ninesuperior zeroinferior oneinferior twoinferior threeinferior " +
+    "fourinferior fiveinferior sixinferior seveninferior eightinferior nineinferior centinferior dollarinferior periodinferior commainferior Agravesmall Aacutesmall Acircumflexsmall " +
+    "Atildesmall Adieresissmall Aringsmall AEsmall Ccedillasmall Egravesmall Eacutesmall Ecircumflexsmall Edieresissmall Igravesmall Iacutesmall Icircumflexsmall Idieresissmall " +
+    "Ethsmall Ntildesmall Ogravesmall Oacutesmall Ocircumflexsmall Otildesmall Odieresissmall OEsmall Oslashsmall Ugravesmall Uacutesmall Ucircumflexsmall Udieresissmall Yacutesmall " +
+    "Thornsmall Ydieresissmall 001.000 001.001 001.002 001.003 Black Bold Book Light Medium Regular Roman Semibold").Split(' ');
+
+  /// <summary>Names of a version 2 post table for the glyphs still unnamed (other versions carry none).</summary>
+  void ReadPost(byte[] t)
+  {
+    if (t.Length < 34 || U32(t, 0) != 0x00020000) return;
+    int n = U16(t, 32); var extra = new List<string>();
+    for (int q = 34 + 2 * n; q < t.Length; q += 1 + t[q]) extra.Add(Encoding.ASCII.GetString(t, q + 1, Math.Min(t[q], t.Length - q - 1)));
+    for (int g = 0; g < Math.Min(n, Glyphs.Count); g++) {
+      int k = U16(t, 34 + 2 * g);
+      if (Glyphs[g].Name == "") Glyphs[g].Name = k < 258 ? MacNames[k] : k - 258 < extra.Count ? extra[k - 258] : "";
+    }
+  }
+
+  /// <summary>A version 2 post table naming every glyph, on the header of <paramref name="old"/>.</summary>
+  byte[] Post(byte[] old)
+  {
+    var h = Sub(old, 0, 32); P32(h, 0, 0x00020000);
+    var o = new List<byte>(h); var extra = new List<byte>(); int ne = 0; W16(o, Glyphs.Count);
+    foreach (var gl in Glyphs) {
+      string s = gl.Name != "" ? gl.Name : "g" + gl.Id; int k = Array.IndexOf(MacNames, s);
+      if (k < 0) { var b = Encoding.ASCII.GetBytes(s.Length > 255 ? s.Substring(0, 255) : s); extra.Add((byte)b.Length); extra.AddRange(b); k = 258 + ne++; }
+      W16(o, k);
+    }
+    o.AddRange(extra);
+    return o.ToArray();
+  }
+
   void ReadNames(byte[] t)
   {
     int n = U16(t, 2), so = U16(t, 4);
@@ -723,6 +786,7 @@ class FontFile
       foreach (int v in offs) if (lng) W32(loca, (uint)v); else W16(loca, v / 2);
       t["glyf"] = glyf.ToArray(); t["loca"] = loca.ToArray();
       t.Remove("CFF "); t.Remove("VORG");
+      if (IsCff && t.ContainsKey("post") && t["post"].Length >= 32) t["post"] = Post(t["post"]);
       byte[] mp = new byte[32];
       if (Tables["maxp"].Length >= 32) Buffer.BlockCopy(Tables["maxp"], 0, mp, 0, 32); else P16(mp, 14, 2); // maxZones
       P32(mp, 0, 0x00010000); P16(mp, 4, n);
@@ -848,14 +912,18 @@ class FontFile
   /// <summary>
   /// The CFF table. A name-keyed CFF font keeps its top and private dicts, strings, subroutines
   /// and the bytes of every unedited charstring; otherwise (TrueType or CID source) every glyph is
-  /// written as a plain charstring named "gN".
+  /// written as a plain charstring under its name, or "gN" when it has none.
   /// </summary>
   byte[] BuildCff(int[][] box)
   {
     int n = Glyphs.Count;
     bool keep = IsCff && cff != null && !cff.Cid && cff.Priv != null;
     var strings = keep ? new List<byte[]>(cff.Strings) : new List<byte[]>();
-    Func<string, int> sid = s => { strings.Add(Encoding.ASCII.GetBytes(new string(s.Where(ch => ch >= 32 && ch < 127).ToArray()))); return 390 + strings.Count; };
+    Func<string, int> sid = s => {
+      s = new string(s.Where(ch => ch >= 32 && ch < 127).ToArray()); int k = Array.IndexOf(CffStd, s);
+      if (k >= 0) return k;
+      strings.Add(Encoding.ASCII.GetBytes(s)); return 390 + strings.Count;
+    };
     var top = new List<byte>();
     if (keep) foreach (var e in cff.Top.Where(e => e.Op != 2 && e.Op != 3 && e.Op != 15 && e.Op != 16 && e.Op != 17 && e.Op != 18 && e.Op != 1236 && e.Op != 1237)) {
         top.AddRange(e.Raw); if (e.Op >= 1200) { top.Add(12); top.Add((byte)(e.Op - 1200)); } else top.Add((byte)e.Op);
@@ -868,7 +936,7 @@ class FontFile
     DictInt5(top, sid((Family + " " + Style).Trim())); top.Add(2);
     DictInt5(top, sid(Family)); top.Add(3);
     var charset = new List<byte> { 0 };
-    for (int g = 1; g < n; g++) W16(charset, keep ? cff.Sids[g] : sid("g" + g));
+    for (int g = 1; g < n; g++) W16(charset, keep ? cff.Sids[g] : sid(Glyphs[g].Name != "" ? Glyphs[g].Name : "g" + g));
     var cs = new List<byte[]>();
     int nominal = keep ? (int)cff.NominalW : 0;
     foreach (var gl in Glyphs) {

@@ -94,6 +94,20 @@ public class FontTests
         } finally { File.Delete(p); File.Delete(q); }
     }
 
+    // Glyph names as the editor's search reads them: '&' is "ampersand" (post v2, CFF standard string), also after saving.
+    [Fact]
+    public void GlyphNamesAreReadAndKept()
+    {
+        Action<FontFile> amp = f => Assert.Contains(f.Glyphs, g => g.Name.Contains("ampersand") && g.Id == f.Cmap['&']);
+        foreach (var src in new[] { Ttf, Otf }) {
+            var f = FontFile.Load(src); amp(f);
+            foreach (var fmt in f.IsCff ? new[] { "otf", "ttf" } : new[] { "otf" }) {
+                string p = Tmp(fmt);
+                try { f.Save(p, fmt); amp(FontFile.Load(p)); } finally { File.Delete(p); }
+            }
+        }
+    }
+
     // A collection opens at its first font.
     [Fact]
     public void CollectionOpensFirstFont()
