@@ -767,7 +767,8 @@ class DesignCanvas : Control
     /// </summary>
     protected override bool IsInputKey(Keys k)
     {
-        switch (k)
+        // The key code alone, so Shift+arrow reaches the nudge too.
+        switch (k & Keys.KeyCode)
         {
             case Keys.Left: case Keys.Right: case Keys.Up:
             case Keys.Down: case Keys.Tab:

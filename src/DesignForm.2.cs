@@ -99,7 +99,8 @@ partial class DesignForm : Form {
       strip.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
       strip.Size = new Size(strip.SinglePageWidth, strip.CollapsedHeight);
     } else {
-      strip.Anchor = AnchorStyles.None;
+      // Under Mono setting Anchor drops the dock, so it is left alone on a strip already docked.
+      if (strip.Dock != DockStyle.Bottom) strip.Anchor = AnchorStyles.None;
       strip.Dock = DockStyle.Bottom;
       strip.Height = 118;
     }

@@ -424,6 +424,31 @@ public class MenuTests
         }
     }
 
+    // The strip stays docked at the full width after the spread view, Animazione and Apri, and a
+    // click on a thumbnail still picks that page.
+    [Fact]
+    public void PageStripKeepsItsWidthAfterSpreadAnimationAndOpen()
+    {
+        var ndz = Tmp(".ndz");
+        var d = new Doc(); d.Pages.Add(new Page()); d.Save(ndz);
+        using (var w = new Win())
+        {
+            var strip = w.Get<PageStrip>("strip");
+            if (strip.Collapsed) Call(strip, "Toggle");
+            w.Menu("Aggiungi pagina");
+            foreach (var act in new Action[] { () => w.F.SetSpread(!strip.Spread), () => w.F.SetSpread(!strip.Spread), () => w.Menu("Animazione"), () => w.Menu("Animazione"), () => Modal(() => w.Menu("Apri"), Press("No"), FileAns(ndz)) })
+            {
+                act(); Application.DoEvents();
+                Assert.Equal(DockStyle.Bottom, strip.Dock);
+                Assert.Equal(w.Get<Panel>("bottomBar").Width, strip.Width);
+                int x = (int)Call(strip, "XOf", 1) + 10;
+                foreach (var m in new[] { "OnMouseDown", "OnMouseUp" }) Call(strip, m, new MouseEventArgs(MouseButtons.Left, 1, x, 40, 0));
+                Assert.Equal(1, w.F.PageIdx);
+                w.F.SelectPage(0);
+            }
+        }
+    }
+
     [Fact]
     public void AnimationOnOffAndPreview()
     {
@@ -604,6 +629,9 @@ public class MenuTests
             foreach (var kv in keys) { w.Key(kv.Key); Assert.Equal(kv.Value, w.Cv.Tool); }
             var s = w.Shape(100, 100); w.Cv.SetSel(s);
             w.Key(Keys.Right); Assert.Equal(100 + Math.Max(1, w.Cv.Zoom) / w.Cv.Zoom, s.X, 3);
+            // Shift+arrow is an input key of the canvas as well (not a focus move), and nudges by 10.
+            Assert.True((bool)Call(w.Cv, "IsInputKey", Keys.Shift | Keys.Right));
+            w.Key(Keys.Shift | Keys.Right); Assert.Equal(100 + 11 * Math.Max(1, w.Cv.Zoom) / w.Cv.Zoom, s.X, 3);
             w.Shortcut(Keys.Control | Keys.D); Assert.Equal(2, w.Pg.Items.Count);
             w.Key(Keys.Delete); Assert.Single(w.Pg.Items);
             w.Shortcut(Keys.Control | Keys.Z); Assert.Equal(2, w.Pg.Items.Count);
