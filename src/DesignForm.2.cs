@@ -191,6 +191,8 @@ partial class DesignForm : Form {
   }
 
   void OnSelectionChanged() {
+    // A new selection (undo and redo clear it too) ends the coalescing of panel edits.
+    lastKey = "";
     BuildPropsIfNeeded();
     UpdateGeometryFields(); UpdateStatus();
   }

@@ -210,7 +210,12 @@ partial class DesignForm : Form {
     var secPt = "COLORE DEL TESTO";
     var ttArr = new List<Obj> { t };
     // No "none" or image for text colour, so the menu index is offset by 1.
-    PaintSection(secPt, ttArr, delegate(Obj o){ return ((TextObj)o).Fill; }, delegate(Obj o, PaintDef p){ ((TextObj)o).Fill = p; }, false);
+    // A solid colour picked while a part of the text is selected goes to that part, a clone for
+    // each span; otherwise the whole text gets it.
+    PaintSection(secPt, ttArr, delegate(Obj o){ return ((TextObj)o).Fill; }, delegate(Obj o, PaintDef p){
+      if (p.Kind == PaintKind.Solid && cv.EditingSel(t)) cv.StyleSelection(delegate(TextSpan sp){ sp.Fill = p.Clone(); });
+      else ((TextObj)o).Fill = p;
+    }, false);
 
     BuildLinkProps(clicked);
   }

@@ -8,6 +8,8 @@ using System.Windows.Forms;
 // Selettore colore scuro: ruota + quadrato, esadecimale, trasparenza e campioni.
 internal static class ColorDlg
 {
+    /// <summary>Set while the dialog is up, so the canvas keeps its text edit open.</summary>
+    public static bool IsOpen;
     /// <summary>Restituisce il colore scelto oppure null se annullato.</summary>
     public static Color? Pick(IWin32Window owner, Color start, List<Color> swatches, Action<Color> live)
     {
@@ -93,7 +95,9 @@ internal static class ColorDlg
         f.Controls.Add(new TxtBtn("OK", delegate { result = cur; f.Close(); }, 80, 28) { Left = 180, Top = 400, Primary = true });
         f.Controls.Add(new TxtBtn("Annulla", delegate { f.Close(); }, 80, 28) { Left = 266, Top = 400 });
         sync();
+        IsOpen = true;
         f.ShowDialog(owner);
+        IsOpen = false;
         // Cancel or closing the window sends the start colour back to the live callback, undoing
         // the preview.
         if (!result.HasValue && live != null) live(start); // annullato: ripristina

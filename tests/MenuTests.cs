@@ -22,7 +22,7 @@ public class MenuTests
 
     /// <summary>Runs act; each window it opens is handed to the next answer (or closed). Returns
     /// the titles of the windows seen. After 30 s every new window is closed, so nothing hangs.</summary>
-    static List<string> Modal(Action act, params Action<Form>[] answers)
+    internal static List<string> Modal(Action act, params Action<Form>[] answers)
     {
         var seen = new List<string>(); int i = 0; var t0 = DateTime.Now;
         var known = new HashSet<Form>(Application.OpenForms.Cast<Form>());
@@ -47,7 +47,7 @@ public class MenuTests
         try { act(); Application.DoEvents(); } finally { tm.Stop(); tm.Dispose(); }
         return seen;
     }
-    static Action<Form> Press(string text)
+    internal static Action<Form> Press(string text)
     {
         return d => {
             var c = All(d).First(x => x.Text == text && (x is Button || x is TxtBtn));

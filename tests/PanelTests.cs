@@ -190,6 +190,57 @@ public class PanelTests
         }
     }
 
+    // With a part of the text selected while editing, the text colour picked in the panel's dialog
+    // goes to that part only and the edit stays open; with nothing selected the whole text changes.
+    [Fact]
+    public void TextColourGoesToTheSelectedPartAndKeepsTheEditOpen()
+    {
+        using (var f = new DesignForm(new string[0]))
+        {
+            var t = Add(f, new TextObj { Text = "Primo secondo", X = 40, Y = 40, W = 200, H = 60, AutoH = false });
+            var cv = Cv(f);
+            cv.SetSel(t); cv.BeginEdit(t); cv.EditSelect(0, 5);
+            MenuTests.Modal(() => Call(Row<ColorBtn>(f, "Colore"), "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)), d => {
+                // the canvas loses the focus to the dialog
+                Call(cv, "OnLostFocus", EventArgs.Empty); Application.DoEvents();
+                All(d).OfType<TextBox>().First().Text = "#FF0000";
+                MenuTests.Press("OK")(d);
+            });
+            Assert.True(cv.IsEditingText);
+            var sp = Assert.Single(t.Spans);
+            Assert.Equal(new object[] { 0, 5, Color.Red.ToArgb() }, new object[] { sp.Start, sp.Len, sp.Fill.C.ToArgb() });
+            Assert.Equal(Color.Black.ToArgb(), t.Fill.C.ToArgb());
+            cv.CommitEdit();
+            SetColor(f, "Colore", Color.Blue);
+            Assert.Equal(Color.Blue.ToArgb(), t.Fill.C.ToArgb());
+        }
+    }
+
+    // A row changed again within the 1.5 s that join its changes is an undo step of its own after
+    // an undo, a redo or a new selection.
+    [Fact]
+    public void PanelRowsStartANewUndoStepAfterUndoRedoAndANewSelection()
+    {
+        using (var f = new DesignForm(new string[0]))
+        {
+            f.Edit(() => Add(f, new ShapeObj { Kind = ShapeKind.Ellipse, X = 50, Y = 50, W = 100, H = 80 }));
+            Call(f, "BuildProps");
+            var bg = f.CurPage.Bg.ToArgb();
+            SetColor(f, "Sfondo", Color.Red); Call(f, "Undo");
+            SetColor(f, "Sfondo", Color.Green); Call(f, "Undo");
+            Assert.Single(f.CurPage.Items);
+            Assert.Equal(bg, f.CurPage.Bg.ToArgb());
+            Call(f, "Redo"); SetColor(f, "Sfondo", Color.Blue); Call(f, "Undo");
+            Assert.Equal(Color.Green.ToArgb(), f.CurPage.Bg.ToArgb());
+            var a = First<ShapeObj>(f); var b = Add(f, new ShapeObj { X = 250, Y = 50, W = 100, H = 80 });
+            var grey = b.Fill.C.ToArgb();
+            Cv(f).SetSel(a); SetColor(f, "Colore", Color.Red);
+            Cv(f).SetSel(b); SetColor(f, "Colore", Color.Blue);
+            Call(f, "Undo");
+            Assert.Equal(new[] { Color.Red.ToArgb(), grey }, f.CurPage.Items.Cast<ShapeObj>().Select(s => s.Fill.C.ToArgb()));
+        }
+    }
+
     [Fact]
     public void LinkedFrameButtonAddsAFrameWithAnIdLinksAndSelectsIt()
     {
