@@ -2007,8 +2007,8 @@ class DesignCanvas : Control
         BeginInvoke(new Action(() =>
         {
             // The check is deferred until focus has settled. Editing stays open if focus came
-            // back, a drop button or the colour dialog is open, no .NET control has focus while this form is active, or
-            // focus is in KeepPanel or a drop-down.
+            // back, a drop button or the colour dialog is open, no .NET control has focus while
+            // this form is active, or focus is in KeepPanel or a drop-down.
             if (editing != t || Focused || DropBtn.IsOpen || ColorDlg.IsOpen) return;
             // The focused control of the active form, the managed equivalent of user32 GetFocus.
             // Without a window manager (Mono under Xvfb) no form is active, so this form is used.
