@@ -1023,8 +1023,8 @@ class DesignCanvas : Control
                 break;
         }
         if (Status != null) Status("X " + Math.Round(Units.ToMm(pt.X), 1) + "  Y " + Math.Round(Units.ToMm(pt.Y), 1) + " mm");
-        // While idle only the top ruler strip is repainted, for the pointer indicator.
-        if (drag == Drag.None) Invalidate(new Rectangle(0, 0, Width, Ruler));
+        // While idle only the ruler strips are repainted, for the pointer indicators.
+        if (drag == Drag.None) { Invalidate(new Rectangle(0, 0, Width, Ruler)); Invalidate(new Rectangle(0, 0, Ruler, Height)); }
     }
 
     Cursor CursorFor(Point p)
@@ -1489,8 +1489,8 @@ class DesignCanvas : Control
 
     void MouseDownPen(MouseEventArgs e, PointF pt)
     {
-        PointF p = new PointF((float)SnapVal(pt.X, true), (float)SnapVal(pt.Y, false));
         BuildSnap(new List<Obj>());
+        PointF p = new PointF((float)SnapVal(pt.X, true), (float)SnapVal(pt.Y, false));
         // A path can only be closed once it has three nodes, by clicking within 8 px of the first
         // node.
         if (penNodes.Count > 2)
@@ -1967,7 +1967,7 @@ class DesignCanvas : Control
         {
             editTable = null;
             var box = editBox; editBox = null;
-            if (box != null) { Controls.Remove(box); box.Dispose(); }
+            if (box != null) { Controls.Remove(box); Font bf = box.Font; box.Dispose(); bf.Dispose(); }
             Done(); Fire(); Focus();
             return;
         }

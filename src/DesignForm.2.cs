@@ -322,7 +322,8 @@ partial class DesignForm : Form {
   void DeleteSel() {
     if (cv.Sel.Count == 0) return;
     // Iterates over a copy of the selection while removing objects from the page.
-    Edit(delegate () { foreach (Obj o in cv.Sel.ToList()) CurPage.Items.Remove(o); cv.SetSel(new Obj[0]); }, false);
+    // A selected object inside a top-level group is removed from that group.
+    Edit(delegate () { foreach (Obj o in cv.Sel.ToList()) { CurPage.Items.Remove(o); foreach (GroupObj gr in CurPage.Items.OfType<GroupObj>()) gr.Kids.Remove(o); } cv.SetSel(new Obj[0]); }, false);
   }
   void GroupSel() { if (cv.Sel.Count < 2) return; Edit(delegate () { GroupObj g = Ops.Group(Doc, CurPage, cv.Sel); if (g != null) cv.SelectOnly(g); }, false); }
   void UngroupSel() { Edit(delegate () { cv.SetSel(Ops.Ungroup(CurPage, cv.Sel)); }, false); }
@@ -359,8 +360,11 @@ partial class DesignForm : Form {
     List<TextObj> ts = cv.Sel.OfType<TextObj>().ToList(); if (ts.Count == 0) return;
     Edit(delegate () {
       foreach (TextObj t in ts) {
-        // SelectOnly runs once per text, so only the last outline ends up selected.
-        ShapeObj shp = Ops.TextToShape(Doc, t, PageIdx + 1, Doc.Pages.Count); CurPage.Items.Add(shp); cv.SelectOnly(shp);
+        // The outline takes the text's place, on the page or in its group; a text with no outline
+        // stays. SelectOnly runs once per text, so only the last outline ends up selected.
+        ShapeObj shp = Ops.TextToShape(Doc, t, PageIdx + 1, Doc.Pages.Count); if (shp == null) continue;
+        List<Obj> owner = CurPage.Items.Contains(t) ? CurPage.Items : CurPage.Items.OfType<GroupObj>().First(delegate (GroupObj gr) { return gr.Kids.Contains(t); }).Kids;
+        owner[owner.IndexOf(t)] = shp; cv.SelectOnly(shp);
       }
     }, false);
   }

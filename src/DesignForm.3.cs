@@ -124,6 +124,7 @@ partial class DesignForm : Form {
     m.Items.Add("Aggiungi pagina dopo", null, (s, e) => AddPage());
     m.Items.Add("Duplica pagina", null, (s, e) => DuplicatePage());
     m.Items.Add("Elimina pagina", null, (s, e) => DeletePage());
+    m.Closed += (s, e) => BeginInvoke(new Action(m.Dispose));
     m.Show(c, pt);
   }
 
@@ -160,7 +161,7 @@ partial class DesignForm : Form {
 
   void NewDoc() {
     if (!ConfirmDiscard()) return;
-    var f = UI.Dialog("Nuovo documento", 420, 340);
+    using var f = UI.Dialog("Nuovo documento", 420, 340);
     bool animMode = false;
     TxtBtn bDoc = null, bAnim = null;
     var pDoc = new Panel { Left = 0, Top = 56, Width = 420, Height = 180, BackColor = Th.Bg1 };

@@ -777,15 +777,15 @@ partial class DesignForm : Form
     }
 
     /// <summary>
-    /// Lists as targets only other unlocked frames that have no predecessor. Item n maps to
-    /// candidates[n − 1], and item 0 unlinks.
+    /// Lists as targets only other unlocked frames that have no predecessor, and the current
+    /// successor. Item n maps to candidates[n − 1], and item 0 unlinks.
     /// </summary>
     void PropLink(TextObj t)
     {
         var candidates = new List<TextObj>();
         foreach (var text in Doc.Pages.SelectMany(p => Doc.Flatten(p.Items)).OfType<TextObj>())
         {
-            if (((text != t) && !text.Locked) && (ThreadFlow.Head(Doc, text) == text))
+            if (((text != t) && !text.Locked) && (ThreadFlow.Head(Doc, text) == text || text.Id == t.NextId))
             {
                 candidates.Add(text);
             }
@@ -1118,7 +1118,7 @@ partial class DesignForm : Form
                     page.MasterIdx = pg.MasterIdx;
                 }
                 strip.ClearAll();
-            }, false);
+            }, true);
         };
         PropRow("Applica a tutte le pagine", button2);
         PropNum("Margine mm: alto", 0.0, 500.0, () => Units.ToMm(pg.MTop), delegate (double v)
@@ -1190,11 +1190,14 @@ partial class DesignForm : Form
         swapBtn.Width = 170;
         swapBtn.Click += delegate
         {
-            var w = pg.W;
-            pg.W = pg.H;
-            pg.H = w;
-            strip.ClearAll();
-            cv.FitPage();
+            Edit(delegate
+            {
+                var w = pg.W;
+                pg.W = pg.H;
+                pg.H = w;
+                strip.ClearAll();
+                cv.FitPage();
+            }, false);
         };
         PropRow("Orientamento", swapBtn);
         var applyBtn = new DropBtn();
@@ -1202,11 +1205,14 @@ partial class DesignForm : Form
         applyBtn.Width = 170;
         applyBtn.Click += delegate
         {
-            foreach (var other in Doc.Pages)
+            Edit(delegate
             {
-                other.MasterIdx = pg.MasterIdx;
-            }
-            strip.ClearAll();
+                foreach (var other in Doc.Pages)
+                {
+                    other.MasterIdx = pg.MasterIdx;
+                }
+                strip.ClearAll();
+            }, true);
         };
         PropRow("Pagina predefinita", applyBtn);
         var guidesBtn = new DropBtn();
@@ -1214,7 +1220,10 @@ partial class DesignForm : Form
         guidesBtn.Width = 200;
         guidesBtn.Click += delegate
         {
-            pg.Guides.Clear();
+            Edit(delegate
+            {
+                pg.Guides.Clear();
+            }, false);
         };
         PropRow("Guide", guidesBtn);
     }

@@ -102,7 +102,9 @@ class FontEditorForm : Form {
 		DragEnter += delegate (object s, DragEventArgs e) { if (e.Data.GetDataPresent(DataFormats.FileDrop)) e.Effect = DragDropEffects.Copy; };
 		DragDrop += delegate (object s, DragEventArgs e) {
 			var files = e.Data.GetData(DataFormats.FileDrop) as string[];
-			if (files != null && files.Length > 0) OpenFont(files[0]);
+			if (files == null || files.Length == 0) return;
+			if (font != null && font.Dirty) if (MessageBox.Show(this, "Ci sono modifiche non salvate. Aprire un altro font?", "Editor di font", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+			OpenFont(files[0]);
 		};
 		FormClosing += delegate (object s, FormClosingEventArgs e) {
 			if (font != null && font.Dirty) if (MessageBox.Show(this, "Ci sono modifiche non salvate. Chiudere comunque?", "Editor di font", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) e.Cancel = true;

@@ -74,8 +74,8 @@ class GradBar : Control {
   }
   protected override void OnMouseUp(MouseEventArgs e){drag=false;Capture=false;
     // Sorting waits until release because sel is an index into Stops; re-sorting during a drag
-    // would make sel point at a different stop.
-    if(P!=null)P.Stops.Sort((a,c)=>a.Pos.CompareTo(c.Pos));}
+    // would make sel point at a different stop. After the sort sel follows the dragged stop.
+    if(P!=null){GradStop st=P.Stops.ElementAtOrDefault(sel);P.Stops.Sort((a,c)=>a.Pos.CompareTo(c.Pos));sel=P.Stops.IndexOf(st);}}
   protected override void OnPaint(PaintEventArgs e){
     Graphics g=e.Graphics;g.Clear(Parent!=null?Parent.BackColor:Th.Bg1);
     if(P==null || P.Stops.Count<2)return;

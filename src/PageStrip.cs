@@ -169,6 +169,7 @@ internal class PageStrip : Control {
             i += (Spread && i > 0 && i + 1 < n) ? 2 : 1;
         }
         Rectangle r = NavBtn(3);
+        cm.Closed += delegate { BeginInvoke(new Action(cm.Dispose)); };
         cm.Show(this, new Point(r.Right, r.Top), ToolStripDropDownDirection.AboveLeft);
     }
     // Pagina del «gruppo» precedente (-1) o successivo (+1): in doppia vista avanza di una riga (2 pagine), la copertina da sola
@@ -204,6 +205,7 @@ internal class PageStrip : Control {
         try { Cfg.Set("stripCollapsed", Collapsed ? 1 : 0); } catch { }
         // The host resizes the strip, since reduced and full need different sizes.
         if (F != null) F.UpdatePageStripLayout();
+        SyncPageBox(false);
         Invalidate();
     }
     protected override void OnMouseWheel(MouseEventArgs e) {

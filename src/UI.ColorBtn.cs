@@ -13,7 +13,7 @@ internal static class ColorDlg
     /// <summary>Restituisce il colore scelto oppure null se annullato.</summary>
     public static Color? Pick(IWin32Window owner, Color start, List<Color> swatches, Action<Color> live)
     {
-        var f = UI.Dialog("Colore", 360, 470);
+        using var f = UI.Dialog("Colore", 360, 470);
         Color cur = start;
         // Set while code writes hex.Text, so TextChanged does not parse it back and push the value
         // into hsv again.

@@ -35,7 +35,8 @@ internal static class UiTest2
     public static void Run(string file)
     {
         StringBuilder sb = new StringBuilder();
-        Action<string> log = s => sb.AppendLine(s);
+        // PDF writers still running past their wait log from their own thread, so the log is locked.
+        Action<string> log = s => { lock (sb) sb.AppendLine(s); };
 
         DesignForm f = new DesignForm(new string[] { });
         f.Show();
@@ -59,7 +60,7 @@ internal static class UiTest2
         {
             // The progress file is rewritten before each step runs. If a step hangs or the process
             // dies, the file names the step that was running and holds the log up to that point.
-            File.WriteAllText(file + ".prog", "passo: " + name + Environment.NewLine + sb.ToString());
+            lock (sb) File.WriteAllText(file + ".prog", "passo: " + name + Environment.NewLine + sb.ToString());
             // Each step catches its own exceptions so that one failure does not stop the later
             // steps. Only the type, the message and the first stack line are logged.
             try { a(); } catch (Exception ex)
@@ -252,7 +253,7 @@ internal static class UiTest2
                 // Each pass reloads the file, so the removals made in one pass never carry into
                 // the next. With 4 items and i = 1, only items 0 and 1 are kept.
                 Doc one = Doc.Load(path);
-                Obj o = one.Pages[0].Items[i];
+                Obj o = one.Pages[0].Items[i]; int k = i;
                 while (one.Pages[0].Items.Count > i + 1) one.Pages[0].Items.RemoveAt(one.Pages[0].Items.Count - 1);
                 // With the master turned off, only the page's own objects reach the PDF.
                 one.Pages[0].UseMaster = false;
@@ -260,7 +261,7 @@ internal static class UiTest2
                 // The PDF is written on a background thread and the wait is capped at 6000 ms, so
                 // a hung writer is logged as BLOCCATO instead of stalling the run. Being a
                 // background thread, it cannot keep the process alive either.
-                Thread t = new Thread(() => { try { PdfOut.Write(one, file + "_o.pdf", new PdfOptions()); } catch (Exception ex) { log("pdf oggetto " + i + " eccezione " + ex.Message); } done = true; }) { IsBackground = true };
+                Thread t = new Thread(() => { try { PdfOut.Write(one, file + "_o.pdf", new PdfOptions()); } catch (Exception ex) { log("pdf oggetto " + k + " eccezione " + ex.Message); } done = true; }) { IsBackground = true };
                 t.Start();
                 t.Join(6000);
                 log("pdf primi " + (i + 1) + " oggetti (ultimo " + o.GetType().Name + (o.HasFx ? ", con effetti" : "") + "): " + (done ? "ok" : "BLOCCATO"));
@@ -281,11 +282,11 @@ internal static class UiTest2
             // Only the page's items are cleared, so whatever the master contributes is what gets
             // written.
             m.Pages[0].Items.Clear();
-            bool dm = false;
-            Thread t2 = new Thread(() => { try { PdfOut.Write(m, file + "_m.pdf", new PdfOptions()); } catch { } dm = true; }) { IsBackground = true };
+            bool dm = false; Exception em = null;
+            Thread t2 = new Thread(() => { try { PdfOut.Write(m, file + "_m.pdf", new PdfOptions()); } catch (Exception ex) { em = ex; } dm = true; }) { IsBackground = true };
             t2.Start();
             t2.Join(6000);
-            log("pdf solo master: " + (dm ? "ok" : "BLOCCATO"));
+            log("pdf solo master: " + (dm ? (em == null ? "ok" : "ERRORE " + em.Message) : "BLOCCATO"));
         });
         step("pdf", () =>
         {
@@ -299,7 +300,7 @@ internal static class UiTest2
             log("pdf del documento usato prima: " + (d ? (err == null ? "ok " + new FileInfo(file + ".pdf").Length + " byte" : "ERRORE " + err) : "BLOCCATO"));
         });
 
-        File.WriteAllText(file + ".txt", sb.ToString());
+        lock (sb) File.WriteAllText(file + ".txt", sb.ToString());
         // The log file is written first because Exit ends the process at once.
         Environment.Exit(0);
     }

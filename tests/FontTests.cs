@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 // Fonts from Debian packages: fonts-dejavu-core (TrueType) and fonts-urw-base35 (OpenType CFF).
@@ -155,6 +156,22 @@ public class FontTests
             Assert.Equal(new[] { true, false, true }, pts.Select(q => q.On));
             Assert.Equal(600, f.Glyphs[1].Adv);
         } finally { File.Delete(p); }
+    }
+
+    // A font dropped on the editor over unsaved edits asks first: No keeps the edits, Yes opens it.
+    [Fact]
+    public void DroppedFontAsksBeforeDiscardingEdits()
+    {
+        using (var f = new FontEditorForm(Ttf))
+        {
+            f.Show(); Application.DoEvents();
+            var font = Ui.Field<FontFile>(f, "font"); font.Dirty = true;
+            var drop = new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { Otf }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy);
+            Assert.Single(MenuTests.Modal(() => Ui.Call(f, "OnDragDrop", drop), MenuTests.Press("No")));
+            Assert.Same(font, Ui.Field<FontFile>(f, "font"));
+            MenuTests.Modal(() => Ui.Call(f, "OnDragDrop", drop), MenuTests.Press("Yes"));
+            Assert.True(Ui.Field<FontFile>(f, "font").IsCff);
+        }
     }
 
     [Fact]

@@ -315,6 +315,10 @@ public class MenuTests
             Assert.Equal(3, w.Pg.Items.Count); Assert.Equal(62, w.Pg.Items[2].X, 1);
             w.Menu("Taglia"); Assert.Equal(2, w.Pg.Items.Count);
             w.Menu("Incolla"); Assert.Equal(3, w.Pg.Items.Count);
+            // an object selected inside a group is deleted from the group
+            w.Menu("Seleziona tutto"); w.Menu("Raggruppa");
+            var g = (GroupObj)w.Pg.Items.Single(); w.Cv.SetSel(g.Kids[0]);
+            w.Menu("Elimina"); Assert.Equal(2, g.Kids.Count);
         }
     }
 
@@ -376,6 +380,7 @@ public class MenuTests
             w.Cv.SetSel(t2); w.Menu("Converti il testo in curve");
             var s = Assert.IsType<ShapeObj>(w.Cv.Sel.Single());
             Assert.True(s.Y >= 299);
+            Assert.Equal(new Obj[] { t1, s }, w.Pg.Items);   // the outline takes the text's place
         }
     }
 
@@ -419,7 +424,11 @@ public class MenuTests
             m("OnMouseDown", cell.X + 5, cell.Y + 5); Assert.True(strip.Spread && w.Cv.Spread);
             Call(strip, "SetSpreadMode", spread0);
             m("OnMouseDown", 5, 40); Assert.True(strip.Collapsed); Assert.Equal(DockStyle.None, strip.Dock);
+            var box = Field<TextBox>(strip, "pageBox");
+            using (var bm = new Bitmap(strip.Width, strip.Height)) strip.DrawToBitmap(bm, new Rectangle(Point.Empty, bm.Size));
+            Assert.True(box.Visible);
             m("OnMouseDown", 5, 40); Assert.False(strip.Collapsed);
+            Assert.False(box.Visible);   // the page box goes with the reduced strip
             if (coll0) Call(strip, "Toggle");
         }
     }
