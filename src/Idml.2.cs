@@ -44,6 +44,7 @@ partial class Idml
     Dictionary<string, int> masterIndex = new Dictionary<string, int>();
     Dictionary<string, List<TextObj>> chains = new Dictionary<string, List<TextObj>>();
     Dictionary<string, TextObj> chainHead = new Dictionary<string, TextObj>();
+    Dictionary<TextObj, string[]> frameLinks = new Dictionary<TextObj, string[]>();   // Self e PreviousTextFrame di ogni riquadro di testo
 
     public static double Num(string s) { double v; return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0; }
     static XElement Child(XElement e, string name) { return e == null ? null : e.Elements().FirstOrDefault(x => x.Name.LocalName == name); }
@@ -930,6 +931,7 @@ partial class Idml
         if (parent == null) return null;
         bool threaded = prev != null && prev != "n";
         TextObj t = TextFrameObj(e, center, W, H, rot);
+        frameLinks[t] = new[] { A(e, "Self"), prev };
         if (threaded)
         {
             // On master pages, continuation frames are dropped entirely, since their text would
@@ -939,7 +941,7 @@ partial class Idml
             if (!chains.TryGetValue(parent, out ch)) { ch = new List<TextObj>(); chains[parent] = ch; }
             ch.Add(t);
             // The frame is returned empty. Continuation frames are appended in the order they are
-            // built, not by following PreviousTextFrame, and FlowChains later links them after the
+            // built, and FlowChains later orders them by their PreviousTextFrame links after the
             // head.
             return t;   // il testo arriva ai riquadri collegati dopo l'impaginazione
         }
@@ -1205,7 +1207,20 @@ partial class Idml
             TextObj head;
             if (!chainHead.TryGetValue(kv.Key, out head)) continue;
             var boxes = new List<TextObj> { head };
-            boxes.AddRange(kv.Value.Where(x => !object.ReferenceEquals(x, head)));
+            var rest = kv.Value.Where(x => !object.ReferenceEquals(x, head)).ToList();
+            // Each next frame is the one whose PreviousTextFrame is the last frame's Self. Frames
+            // whose link leads to no built frame follow in build order.
+            for (TextObj nx; (nx = rest.FirstOrDefault(x => frameLinks[x][1] == frameLinks[boxes[boxes.Count - 1]][0])) != null; rest.Remove(nx)) boxes.Add(nx);
+            boxes.AddRange(rest);
+            // Frames left on the pasteboard were never placed and have no id: they leave the chain,
+            // and a first placed frame after a dropped head takes the head's text and style.
+            boxes.RemoveAll(x => x.Id == 0);
+            if (head.Id == 0 && boxes.Count > 0)
+            {
+                TextObj f = boxes[0];
+                f.Text = head.Text; f.Spans = head.Spans; f.Paras = head.Paras; f.Font = head.Font; f.Size = head.Size; f.Bold = head.Bold; f.Italic = head.Italic;
+                f.Underline = head.Underline; f.Fill = head.Fill; f.Align = head.Align; f.LineSp = head.LineSp; f.Track = head.Track;
+            }
             // A head with no continuation frames is not counted as threaded and gets no link.
             if (boxes.Count < 2) { continue; }
             threaded++;

@@ -111,6 +111,34 @@ public class CoreTests
     }
 
     [Fact]
+    public void IdmlThreadedFramesFollowTheirLinksAndSkipThePasteboard()
+    {
+        var path = Tmp(".idml");
+        // Frames one line high: story a is threaded a1, a2, a3 but a3 comes before a2 in the spread;
+        // b2 and c1 (a head) lie on the pasteboard.
+        Func<string, string, int, int, string> frame = (self, prev, x, y) => "<TextFrame Self=\"" + self + "\" ParentStory=\"" + self[0]
+            + "\" PreviousTextFrame=\"" + prev + "\" ItemTransform=\"1 0 0 1 " + x + " " + y + "\"><Properties><PathGeometry><GeometryPathType PathOpen=\"false\"><PathPointArray>"
+            + "<PathPointType Anchor=\"0 0\"/><PathPointType Anchor=\"0 20\"/><PathPointType Anchor=\"100 20\"/><PathPointType Anchor=\"100 0\"/></PathPointArray></GeometryPathType></PathGeometry></Properties></TextFrame>";
+        Func<string, string, string> story = (id, text) => "<Story Self=\"" + id + "\"><ParagraphStyleRange><CharacterStyleRange><Content>" + text.Replace(' ', '\u2028') + "</Content></CharacterStyleRange></ParagraphStyleRange></Story>";
+        using (var z = ZipFile.Open(path, ZipArchiveMode.Create))
+        {
+            Action<string, string> put = (n, s) => { using (var w = new StreamWriter(z.CreateEntry(n).Open())) w.Write(s); };
+            put("designmap.xml", "<Document><Story src=\"Stories/S.xml\"/><Spread src=\"Spreads/S1.xml\"/></Document>");
+            put("Stories/S.xml", "<idPkg:Story xmlns:idPkg=\"x\">" + story("a", "AAA BBB CCC") + story("b", "DDD EEE FFF") + story("c", "GGG HHH") + "</idPkg:Story>");
+            put("Spreads/S1.xml", "<idPkg:Spread xmlns:idPkg=\"x\"><Spread Self=\"s1\"><Page Self=\"p1\" GeometricBounds=\"0 0 400 400\" ItemTransform=\"1 0 0 1 0 0\"/>"
+                + frame("a1", "n", 10, 10) + frame("a3", "a2", 10, 110) + frame("a2", "a1", 10, 60)
+                + frame("b1", "n", 150, 10) + frame("b2", "b1", -500, 60) + frame("b3", "b2", 150, 110)
+                + frame("c1", "n", -500, 10) + frame("c2", "c1", 280, 10) + frame("c3", "c2", 280, 60) + "</Spread></idPkg:Spread>");
+        }
+        string note;
+        var d = Idml.Load(path, null, out note);
+        Func<int, int, string> shown = (x, y) => d.Pages[0].Items.OfType<TextObj>().Single(t => (int)t.X == x && (int)t.Y == y).ShownText;
+        Assert.Equal(new[] { "AAA", "BBB", "CCC" }, new[] { shown(10, 10), shown(10, 60), shown(10, 110) });
+        Assert.Equal(new[] { "DDD", "EEE\nFFF" }, new[] { shown(150, 10), shown(150, 110) });
+        Assert.Equal(new[] { "GGG", "HHH" }, new[] { shown(280, 10), shown(280, 60) });
+    }
+
+    [Fact]
     public void TransitionFramesAndUndoKeepTheMaster()
     {
         var d = Sample();
