@@ -126,7 +126,7 @@ internal class PdfOut {
 
 	private int BuildPage(Page page, int no, int count, int parent) {
 		var c = new PageCtx();
-		double bl = opt.Bleed;
+		double bl = bleedOff = opt.Bleed;
 		c.H = page.H + 2 * bl;
 		c.PageNo = no; c.PageCount = count;
 		double mw = page.W + 2 * bl, mh = page.H + 2 * bl;
@@ -248,9 +248,10 @@ internal class PdfOut {
 		using (var m = local.Clone()) {
 			if (extra != null) m.Multiply(extra, MatrixOrder.Prepend);
 			float[] e = m.Elements;
-			// Pattern space ignores the content-stream cm, so the y-flip is applied here by hand:
-			// b and d change sign and ty is measured from c.H.
-			double a = e[0], b = -e[1], cc = e[2], d = -e[3], tx = e[4] + pageOffset, ty = -e[5] + c.H - pageOffset * 0;
+			// Pattern space ignores the content-stream cm, so the page's y-flip and bleed shift are
+			// applied here by hand: b and d change sign, tx moves by the bleed and ty is measured
+			// from c.H less the bleed.
+			double a = e[0], b = -e[1], cc = e[2], d = -e[3], tx = e[4] + pageOffset, ty = -e[5] + c.H - pageOffset;
 			int pat = NewObj();
 			Set(pat, "<< /Type /Pattern /PatternType 2 /Shading " + sh + " 0 R /Matrix [" + N(a) + " " + N(b) + " " + N(cc) + " " + N(d) + " " + N(tx) + " " + N(ty) + "] >>");
 			// Each call makes a new pattern object. Names count up per page.

@@ -57,6 +57,10 @@ public class PdfTests
                 Assert.Equal(colours[i].ToArgb(), b.GetPixel(200, 140).ToArgb());   // page point 100,70
                 Assert.Equal(Color.White.ToArgb(), b.GetPixel(20, 20).ToArgb());
             }
+        // A bleed of 10 moves the page content by 10 right and up: a gradient's pattern moves with its shape.
+        ((ShapeObj)d.Pages[0].Items[0]).Fill = new PaintDef { Kind = 2 };
+        PdfOut.Write(d, path, new PdfOptions { Bleed = 10 });
+        Assert.Contains("/Matrix [1 0 0 -1 60 170]", Encoding.ASCII.GetString(File.ReadAllBytes(path)));
     }
 
     [Fact]
