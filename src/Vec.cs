@@ -57,7 +57,10 @@ internal static class Vec
     public static Bitmap RenderPage(string path, int page, int maxSide)
     {
         LastWarning = "";
-        // Always uses the PDF reader whatever the extension; Render passes page 0.
+        // An SVG is its one page and goes to the SVG renderer, like in Render; .ai and .pdf pages
+        // come from the PDF reader.
+        string ext = Path.GetExtension(path).ToLowerInvariant();
+        if (ext != ".ai" && ext != ".pdf") return new SvgRenderer(path).Render(maxSide);
         return PdfVec.Render(path, maxSide, page);
     }
 

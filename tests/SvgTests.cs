@@ -96,6 +96,8 @@ public class SvgTests
             Assert.True(c.G > 200 && c.R < 50, c.ToString());
             Assert.Equal(0, bmp.GetPixel(150, 150).A);                             // nothing drawn there
         }
+        Assert.Equal(1, Vec.PageCount(path));
+        using (var bmp = Vec.RenderPage(path, 0, 400)) Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(150, 40).ToArgb());
     }
 
     [Fact]
