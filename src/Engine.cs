@@ -64,15 +64,15 @@ static class Engine {
     }
 
     // ---------- page rendering ----------
-    public static void DrawPage(Graphics g, Doc doc, Page page, DrawOpts o, bool withMaster=true){
+    public static void DrawPage(Graphics g, Doc doc, Page page, DrawOpts o, bool withMaster=true, bool withBg=true){
         // Runs before any object is drawn, so text is laid out from the current flow.
         ThreadFlow.Update(doc);
         g.SmoothingMode=SmoothingMode.AntiAlias;
         g.InterpolationMode=o.Draft?InterpolationMode.Bilinear:InterpolationMode.HighQualityBicubic;
         g.PixelOffsetMode=PixelOffsetMode.HighQuality;
         g.TextRenderingHint=TextRenderingHint.AntiAlias;
-        // The background goes first, then master items under the page's own items.
-        using(var bg=new SolidBrush(page.Bg)) g.FillRectangle(bg,0,0,(float)page.W,(float)page.H);
+        // The background goes first (unless left out), then master items under the page's own items.
+        if(withBg) using(var bg=new SolidBrush(page.Bg)) g.FillRectangle(bg,0,0,(float)page.W,(float)page.H);
         Page master=withMaster?doc.MasterOf(page):null;
         if(master!=null) foreach(var ob in master.Items) DrawObj(g,doc,ob,1,o);
         foreach(var ob in page.Items) DrawObj(g,doc,ob,1,o);
@@ -204,7 +204,7 @@ static class Engine {
         var bmp=new Bitmap(w,h,PixelFormat.Format32bppPArgb);
         using(var g=Graphics.FromImage(bmp)){
             g.ScaleTransform((float)scale,(float)scale);
-            DrawPage(g,doc,page,o);
+            DrawPage(g,doc,page,o,true,!transparentBg);
         }
         return bmp;
     }

@@ -61,6 +61,11 @@ public class CoreTests
             Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(100, 100).ToArgb());
             Assert.NotEqual(Color.Red.ToArgb(), bmp.GetPixel(20, 20).ToArgb());
         }
+        using (var bmp = Engine.RenderPage(d, d.Pages[0], 1, new DrawOpts(), true))
+        {
+            Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(100, 100).ToArgb());
+            Assert.Equal(0, bmp.GetPixel(20, 20).A);
+        }
     }
 
     [Fact]
