@@ -379,7 +379,7 @@ class AnimPreviewForm : Form
         // at -2 so the first tick draws.
         if (key >= 0 && key == shownKey) return;
         shownKey = key;
-        var bmp = Engine.RenderPage(doc, page, scaleUsed, new DrawOpts { PageNo = 1, PageCount = doc.Pages.Count }, false);
+        var bmp = Engine.RenderPage(doc, page, scaleUsed, new DrawOpts { PageNo = key >= 0 ? key + 1 : 1, PageCount = doc.Pages.Count }, false);
         var old = box.Image;
         box.Image = bmp;
         // The old bitmap is disposed only after the box holds the new one.

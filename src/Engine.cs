@@ -50,8 +50,8 @@ static class Engine {
                 // Scaling the half-axes by about √2 makes the ellipse pass through the box
                 // corners, so the whole box is covered.
                 float rx=r.Width/2f*1.4142f, ry=r.Height/2f*1.4142f;
-                var path=new GraphicsPath(); path.AddEllipse(cx-rx,cy-ry,rx*2,ry*2);
-                var pg=new PathGradientBrush(path){ CenterPoint=new PointF(cx,cy) };
+                PathGradientBrush pg;
+                using(var path=new GraphicsPath()){ path.AddEllipse(cx-rx,cy-ry,rx*2,ry*2); pg=new PathGradientBrush(path){ CenterPoint=new PointF(cx,cy) }; }
                 var posB=new List<float>(); var colsB=new List<Color>();
                 // PathGradientBrush counts positions from the outline (0) to the centre (1), so
                 // the stops are reversed and mirrored; stop 0 ends up at the centre.

@@ -16,7 +16,7 @@ static class PolyBool {
         gp.Transform(lm);
         lm.Dispose();
         // Flattens after transforming, so the 0.05 tolerance applies in transformed units.
-        gp.Flatten(new Matrix(), (float)flat);
+        using (Matrix fm = new Matrix()) gp.Flatten(fm, (float)flat);
         PolyShape ps = new PolyShape { EvenOdd = s.EvenOdd, Src = o };
         PointF[] pts = gp.PathPoints;
         byte[] tys = gp.PathTypes;

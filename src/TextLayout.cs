@@ -304,6 +304,7 @@ internal class TextLayout
                 // Size 16 gives a 1 px bar 16.8 px below the segment top.
                 if (sg.Underline) cur.Path.AddRectangle(new RectangleF(sg.X, (float)(sg.Y + sg.Size * 1.05), sg.W, (float)Math.Max(0.5, sg.Size / 16.0)));
             }
+        sf.Dispose();
         return outs;
     }
     /// <summary>
@@ -439,6 +440,7 @@ internal class TextLayout
             if ((L.Style & FontStyle.Underline) != 0)
                 gp.AddRectangle(new RectangleF(ln.X, (float)(ln.Y + size * 1.05), ln.W, (float)Math.Max(0.5, size / 16.0)));
         }
+        sf.Dispose();
         return gp;
     }
 }

@@ -221,7 +221,7 @@ internal static class ThreadFlow
       t.FlowOff = Math.Min(start, full.Length);
       if (start >= full.Length)
       {
-        t.FlowText = ""; t.FlowSpans = new List<TextSpan>(); t.FlowMore = false;
+        t.FlowText = ""; t.FlowSpans = new List<TextSpan>(); t.FlowParas = new List<ParaFmt>(); t.FlowMore = false;
         continue;
       }
       // text that fits this box
