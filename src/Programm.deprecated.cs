@@ -265,7 +265,7 @@ static class PolyBool {
         return pts.ToArray();
     }
 
-    // op: 0 union, 1 difference (first minus rest), 2 intersect, 3 xor
+    // op: 0 union, 1 difference (first minus rest), 2 intersect, 3 divide
     public static List<Region2> Run(List<PolyShape> shapes, int op) {
         Arr arr = Build(shapes);
         int n = shapes.Count;
@@ -275,7 +275,7 @@ static class PolyBool {
         // Inside shape 0 and inside no other shape.
         if (op == 1) return Extract(arr, m => (m & 1) != 0 && (m & ~1) == 0, 1);
         if (op == 2) return Extract(arr, m => m == all, all);
-        // xor: one set of regions per distinct non-empty mask found beside the edges
+        // divide: one set of regions per distinct non-empty mask found beside the edges
         HashSet<int> usedMasks = new HashSet<int>();
         // Each distinct non-empty mask found beside an edge becomes its own set of pieces, tagged
         // with that mask.
