@@ -33,9 +33,9 @@ internal static class SelfTest {
         var p1 = bet();
         p1.Bg = Color.FromArgb(18, 20, 28);
         doc.Pages.Add(p1);
-        var bg = new ShapeObj { Kind = ShapeKind.Rect, X = 0, Y = 0, W = W, H = H * 0.62, Fill = Grad(2, 60, Color.FromArgb(58, 134, 255), Color.FromArgb(131, 56, 236), Color.FromArgb(255, 0, 128)), Name = "Fondo" }; bg.Stroke = new StrokeStyle();
+        var bg = new ShapeObj { Kind = ShapeKind.Rect, X = 0, Y = 0, W = W, H = H * 0.62, Fill = Grad(PaintKind.Linear, 60, Color.FromArgb(58, 134, 255), Color.FromArgb(131, 56, 236), Color.FromArgb(255, 0, 128)), Name = "Fondo" }; bg.Stroke = new StrokeStyle();
         doc.AssignIds(bg); p1.Items.Add(bg);
-        var circ = new ShapeObj { Kind = ShapeKind.Ellipse, X = W * 0.45, Y = H * 0.12, W = W * 0.5, H = W * 0.5, Fill = Grad(3, 0, Color.FromArgb(200, 255, 255, 255), Color.FromArgb(0, 255, 255, 255)), Name = "Cerchio" }; circ.Stroke = new StrokeStyle();
+        var circ = new ShapeObj { Kind = ShapeKind.Ellipse, X = W * 0.45, Y = H * 0.12, W = W * 0.5, H = W * 0.5, Fill = Grad(PaintKind.Radial, 0, Color.FromArgb(200, 255, 255, 255), Color.FromArgb(0, 255, 255, 255)), Name = "Cerchio" }; circ.Stroke = new StrokeStyle();
         doc.AssignIds(circ); p1.Items.Add(circ);
         var star = new ShapeObj { Kind = ShapeKind.Polygon, Sides = 5, Inner = 0.42, X = m, Y = H * 0.5, W = 120, H = 120, Rot = 15, Fill = PaintDef.Solid(Color.FromArgb(255, 204, 0)), Name = "Stella" };
         star.Stroke.W = 3; star.Stroke.P = PaintDef.Solid(Color.White);
@@ -71,7 +71,7 @@ internal static class SelfTest {
         var n3 = new Node(new PointF(200, 60)) { Smooth = true }; n3.In = new PointF(200, 10); n3.Out = new PointF(200, 110);
         var n4 = new Node(new PointF(100, 120));
         sp.Nodes.AddRange(new[] { n1, n2, n3, n4 }); pd.Subs.Add(sp);
-        var heart = new ShapeObj { Kind = ShapeKind.Path, Path = pd, X = m, Y = H * 0.55, W = 200, H = 120, Fill = Grad(2, 0, Color.FromArgb(255, 107, 107), Color.FromArgb(255, 217, 61)), Name = "Tracciato" };
+        var heart = new ShapeObj { Kind = ShapeKind.Path, Path = pd, X = m, Y = H * 0.55, W = 200, H = 120, Fill = Grad(PaintKind.Linear, 0, Color.FromArgb(255, 107, 107), Color.FromArgb(255, 217, 61)), Name = "Tracciato" };
         heart.Stroke.W = 2; heart.Stroke.P = PaintDef.Solid(Color.FromArgb(60, 60, 80));
         doc.AssignIds(heart); p2.Items.Add(heart);
 

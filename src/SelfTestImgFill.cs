@@ -33,7 +33,7 @@ internal static class SelfTestImgFill {
                                          X = 50, Y = 50, W = 200, H = 200 };
             // The PNG bytes are registered with the document, and the fill refers to them by the
             // returned id.
-            sh.Fill = new PaintDef { Kind = 4, ImgId = doc.AddImage(png), Fit = 2 };
+            sh.Fill = new PaintDef { Kind = PaintKind.Image, ImgId = doc.AddImage(png), Fit = FitMode.Fill };
             sh.Stroke = new StrokeStyle();
             doc.AssignIds(sh);
             page.Items.Add(sh);
