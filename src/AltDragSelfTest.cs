@@ -20,7 +20,7 @@ public static void Run(string path){
  if(page.Items.Count!=2||original.X!=40||original.Y!=50)
   throw new Exception("Alt+trascina ha modificato l'originale.");
  var copy=page.Items[1];
- if(copy.Id==original.Id||copy.X!=65||copy.Y!=65||cv.Sel.Count!=1||(object)cv.Sel[0]!=(object)copy)
+ if(copy.Id==original.Id||copy.X!=65||copy.Y!=65||cv.Sel.Count!=1||cv.Sel[0]!=copy)
   throw new Exception("La copia trascinata non e' corretta o non e' selezionata.");
  Call(f,"Undo");
  if(f.Doc.Pages[0].Items.Count!=1)throw new Exception("Annulla duplicazione fallito.");

@@ -66,7 +66,6 @@ internal static class FxSelfTest {
       Color bordo = got(180,80);
       Color centro = got(220,80);
       // confronto col cerchio senza sfocatura: il bordo resta nitido
-      Color bordo2 = got(150,160);
       // Left edge of the sharp circle, whose centre is 210,160.
       Color bordo2b = got(180,160);
       rep.AppendLine("cerchio sfocato: bordo " + bordo.R + "," + bordo.G

@@ -18,10 +18,10 @@ internal static class ParaSelfTest
 
         TextLayout L = TextLayout.Compute(t, t.Text);
         // Indexes 0 to 2 assume each paragraph fits on one line within width 280.
-        sb.AppendLine("righe: " + L.Lines.Count + "; x riga 0 (centrata) " + Math.Round((double)L.Lines[0].X) + " (>0), riga 1 (sinistra) " + Math.Round((double)L.Lines[1].X) + " (0), riga 2 (destra) " + Math.Round((double)L.Lines[2].X) + " (>0)");
+        sb.AppendLine("righe: " + L.Lines.Count + "; x riga 0 (centrata) " + Math.Round(L.Lines[0].X) + " (>0), riga 1 (sinistra) " + Math.Round(L.Lines[1].X) + " (0), riga 2 (destra) " + Math.Round(L.Lines[2].X) + " (>0)");
         // Expected steps: 16 × 2 = 32 with line spacing 2, and 16 × 1.2 + 20 = 39.2 for the
         // default step plus 20 space before.
-        sb.AppendLine("passo riga 0->1: " + Math.Round((double)(L.Lines[1].Y - L.Lines[0].Y), 1) + " (atteso " + Math.Round(16 * 2.0, 1) + "); riga 1->2: " + Math.Round((double)(L.Lines[2].Y - L.Lines[1].Y), 1) + " (atteso " + Math.Round(16 * 1.2 + 20, 1) + ")");
+        sb.AppendLine("passo riga 0->1: " + Math.Round(L.Lines[1].Y - L.Lines[0].Y, 1) + " (atteso " + Math.Round(16 * 2.0, 1) + "); riga 1->2: " + Math.Round(L.Lines[2].Y - L.Lines[1].Y, 1) + " (atteso " + Math.Round(16 * 1.2 + 20, 1) + ")");
 
         // Stati ereditati sui paragrafi nuovi/scomparsi
         var t2 = (TextObj)t.Clone();

@@ -47,7 +47,7 @@ internal static class RichTextSelfTest {
         for (int i = 0; i < lay.Lines.Count - 1; i++) {
             TextLine ln = lay.Lines[i];
             TextSeg last = ln.Segs[ln.Segs.Count - 1];
-            report.AppendLine("riga " + i + " finisce a x=" + Math.Round((double)(last.X + last.W)) + " (giustificata: atteso circa 220)");
+            report.AppendLine("riga " + i + " finisce a x=" + Math.Round(last.X + last.W) + " (giustificata: atteso circa 220)");
         }
         // persistenza: save e riapertura
         Doc re = Doc.Load(Save(doc, file + ".ndz"));

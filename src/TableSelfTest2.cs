@@ -44,7 +44,6 @@ internal static class TableSelfTest2 {
     rep.AppendLine("tabella ruotata di 20 gradi: il punto al centro della cella (1,2) "
       + "ricade nella cella (" + rr + "," + rc2 + ")");
     t.CellAtPage(t.CellRect(0,1).Location, out rr, out rc2);   // sul bordo, non conta
-    CellFmt fm = t.Fmt(0,0);
     RectangleF ru = t.CellRect(0,0);   // la cella unita
     t.CellAtPage(new PointF(ru.X + ru.Width / 2, ru.Y + ru.Height / 2), out rr, out rc2);
     rep.AppendLine("centro della cella unita ricade nella cella (" + rr + "," + rc2

@@ -212,7 +212,6 @@ internal static class UiTest2
             // The second toggle leaves master mode, which was entered at the start of this step.
             UiTest2.Call(f, "ToggleMaster");
             Application.DoEvents();
-            Page cur = f.CurPage;
             log("tornato alle pagine: master in modifica " + f.EditingMaster);
         });
         // Stays null if reopening fails; the export steps that use it then throw and are logged as
