@@ -274,8 +274,8 @@ internal static class EditTest
                 Application.DoEvents();
                 // Counts as applied only if a span with that font starts at the lower end of the
                 // captured selection.
-                bool ran = t1.Spans.Any(s => s.Font == want && s.Start == Math.Min(int.Parse(st.Split(',')[0]), int.Parse(st.Split(',')[1])));
-                log("font " + want + " su " + st + ": applicato " + ran + ", ancora in modifica " + cv.IsEditingText + ", selezione dopo " + cv.EditState + ", tratti " + t1.Spans.Count);
+                bool applied = t1.Spans.Any(s => s.Font == want && s.Start == Math.Min(int.Parse(st.Split(',')[0]), int.Parse(st.Split(',')[1])));
+                log("font " + want + " su " + st + ": applicato " + applied + ", ancora in modifica " + cv.IsEditingText + ", selezione dopo " + cv.EditState + ", tratti " + t1.Spans.Count);
                 // Pause alternate lunghe e brevi: la modifica deve restare aperta.
                 Thread.Sleep(round % 2 == 0 ? 450 : 50);
                 Application.DoEvents();

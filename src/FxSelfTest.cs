@@ -44,51 +44,51 @@ internal static class FxSelfTest {
       + "; sfocatura cerchio " + cerchio2.Blur);
 
     // -------- resa: pixel sui bordi ---------------------------------------
-    Func<int,int,Color> got = null;
-    PixelReader dab = new PixelReader();
+    Func<int,int,Color> pixelAt = null;
+    PixelReader reader = new PixelReader();
     // Created outside a using so the finally block disposes it even if saving or sampling throws.
-    dab.bmp = Engine.RenderPage(d2, pg2, 2, new DrawOpts(), false);
+    reader.bmp = Engine.RenderPage(d2, pg2, 2, new DrawOpts(), false);
     try {
-      dab.bmp.Save(file + ".png");
-      if (got == null) got = new Func<int,int,Color>(dab.At);
+      reader.bmp.Save(file + ".png");
+      if (pixelAt == null) pixelAt = new Func<int,int,Color>(reader.At);
       // un punto in basso a destra del rettangolo: dentro l'ombra e fuori
-      Color dentro = got(60,60);   // dentro il rettangolo: rosso pieno
+      Color dentro = pixelAt(60,60);   // dentro il rettangolo: rosso pieno
       // The rectangle spans 30..110 by 30..90, and its shadow, shifted by 12, spans 42..122 by
       // 42..102. This point lies only in the shadow.
-      Color ombra = got(115,95);   // dentro l'ombra, fuori dal rettangolo
-      Color fuori = got(150,150);  // lontano da tutto: bianco
+      Color ombra = pixelAt(115,95);   // dentro l'ombra, fuori dal rettangolo
+      Color fuori = pixelAt(150,150);  // lontano da tutto: bianco
       rep.AppendLine("dentro il rettangolo: " + dentro.R + "," + dentro.G
         + "," + dentro.B + " (rosso); ombra sotto a destra: " + ombra.R + ","
         + ombra.G + "," + ombra.B + " (scuro, non bianco); lontano: "
         + fuori.R + "," + fuori.G + "," + fuori.B + " (bianco)");
       // il cerchio blu: bordo sfocato (transizione tra blu e bianco),
       // centro pieno
-      Color bordo = got(180,80);
-      Color centro = got(220,80);
+      Color bordo = pixelAt(180,80);
+      Color centro = pixelAt(220,80);
       // confronto col cerchio senza sfocatura: il bordo resta nitido
       // Left edge of the sharp circle, whose centre is 210,160.
-      Color bordo2b = got(180,160);
+      Color bordoNitido = pixelAt(180,160);
       rep.AppendLine("cerchio sfocato: bordo " + bordo.R + "," + bordo.G
         + "," + bordo.B + " (sfumato, non bianco ne' blu pieno), centro "
         + centro.R + "," + centro.G + "," + centro.B
-        + " (blu); cerchio nitido: bordo " + bordo2b.R + "," + bordo2b.G + ","
-        + bordo2b.B + " (blu pieno)");
+        + " (blu); cerchio nitido: bordo " + bordoNitido.R + "," + bordoNitido.G + ","
+        + bordoNitido.B + " (blu pieno)");
       // pixel di transizione sulla riga in cui attraversa il bordo del
       // cerchio: lo sfocato ne ha in mezzo quanto serve
-      int trans = 0; int trans0 = 0;
+      int trans = 0; int transNitido = 0;
       // These are bitmap pixels: x 330..389 are page 165..194.5, row 160 is page y 80, and row 320
       // is page y 160. Both rows cross a circle edge at bitmap x 360. A red channel between 30 and
       // 225 is neither blue nor white.
       for (int x = 330; x < 390; x++) {
-        Color p = dab.bmp.GetPixel(x,160);
+        Color p = reader.bmp.GetPixel(x,160);
         if (p.R > 30 && p.R < 225) trans++; }
       for (int x = 330; x < 390; x++) {
-        Color p = dab.bmp.GetPixel(x,320);
-        if (p.R > 30 && p.R < 225) trans0++; }
+        Color p = reader.bmp.GetPixel(x,320);
+        if (p.R > 30 && p.R < 225) transNitido++; }
       rep.AppendLine("pixel di transizione sul bordo: sfocato " + trans
-        + " contro nitido " + trans0 + " (sfocato deve essere molto di piu')");
+        + " contro nitido " + transNitido + " (sfocato deve essere molto di piu')");
     } finally {
-      if (dab.bmp != null) dab.bmp.Dispose();
+      if (reader.bmp != null) reader.bmp.Dispose();
     }
     // confronto col pdf e con l'svg: l'ombra nel pdf e i filtri nell'svg
     {

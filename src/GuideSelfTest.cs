@@ -75,9 +75,9 @@ public static void Run(string path){
   throw new Exception("La mano resta attiva dopo aver rilasciato Spazio.");
  // The icons are drawn into a throwaway bitmap only so that an exception in drawing fails the
  // check.
- using(var probe=new Bitmap(40,40))using(Graphics pg=Graphics.FromImage(probe)){
-  Ico.Draw("t_hand",pg,new Rectangle(0,0,40,40),Color.White);
-  Ico.Draw("t_text",pg,new Rectangle(0,0,40,40),Color.White);
+ using(var probe=new Bitmap(40,40))using(Graphics g=Graphics.FromImage(probe)){
+  Ico.Draw("t_hand",g,new Rectangle(0,0,40,40),Color.White);
+  Ico.Draw("t_text",g,new Rectangle(0,0,40,40),Color.White);
  }
  File.WriteAllText(path,"Spostamento, blocco, eliminazione fuori pagina e Annulla guida; cursore mano e icone OK");
 }}}

@@ -27,10 +27,10 @@ internal static class SelfTest {
         // The page is 210 x 297 mm with 15 mm margins on every side, converted to document units.
         double W = Units.FromMm(210), H = Units.FromMm(297), m = Units.FromMm(15);
         // Every page built here shares the same size and margins.
-        Func<Page> bet = () => new Page { W = W, H = H, MTop = m, MBottom = m, MLeft = m, MRight = m };
+        Func<Page> newPage = () => new Page { W = W, H = H, MTop = m, MBottom = m, MLeft = m, MRight = m };
 
         // Pagina 1: copertina con gradienti e tracciati
-        var p1 = bet();
+        var p1 = newPage();
         p1.Bg = Color.FromArgb(18, 20, 28);
         doc.Pages.Add(p1);
         var bg = new ShapeObj { Kind = ShapeKind.Rect, X = 0, Y = 0, W = W, H = H * 0.62, Fill = Grad(PaintKind.Linear, 60, Color.FromArgb(58, 134, 255), Color.FromArgb(131, 56, 236), Color.FromArgb(255, 0, 128)), Name = "Fondo" }; bg.Stroke = new StrokeStyle();
@@ -46,7 +46,7 @@ internal static class SelfTest {
         doc.AssignIds(sub); p1.Items.Add(sub);
 
         // Pagina 2: tre colonne di testo
-        var p2 = bet();
+        var p2 = newPage();
         p2.Cols = 3; p2.Gutter = 14;
         doc.Pages.Add(p2);
         // Three columns share the width inside the margins, less two 14-unit gutters. This matches
@@ -80,7 +80,7 @@ internal static class SelfTest {
         doc.AssignIds(num); doc.Master.Items.Add(num);
         // The master is given the same size as the pages it is drawn over.
         doc.Master.W = W; doc.Master.H = H;
-        var p3 = bet();
+        var p3 = newPage();
         p3.Bg = Color.FromArgb(245, 245, 250);
         doc.Pages.Add(p3);
         var fine = new TextObj { Text = "Grazie", X = m, Y = H / 2 - 30, W = W - 2 * m, H = 60, Size = 48, Align = 1, Bold = true, Fill = PaintDef.Solid(Color.FromArgb(58, 134, 255)) };

@@ -53,31 +53,31 @@ internal static class TableSelfTest {
       + (t2.FillOf(1, 1) != null));
 
     // -------- resa: pixel nelle celle ------------------------------------
-    Func<int,int,Color> got = null;
-    PixelReader per = new PixelReader();
-    per.bmp = Engine.RenderPage(d2, d2.Pages[0], 2, new DrawOpts(), false);
+    Func<int,int,Color> pixelAt = null;
+    PixelReader reader = new PixelReader();
+    reader.bmp = Engine.RenderPage(d2, d2.Pages[0], 2, new DrawOpts(), false);
     try {
-      per.bmp.Save(file + ".png");
-      if (got == null) got = new Func<int,int,Color>(per.At);
+      reader.bmp.Save(file + ".png");
+      if (pixelAt == null) pixelAt = new Func<int,int,Color>(reader.At);
       // The table starts at 20,20 with 100-wide columns and 30-high rows. So (24,24) is in the
       // header, (125,62) is in row 1, column 1, and (24,85) is in row 2.
-      Color intest = got(24,24);    // intestazione: sfondo blu scuro
-      Color gialla = got(125,62);   // cella (1,1): gialla
-      Color alt = got(24,85);       // riga dispari: grigio chiaro
+      Color intest = pixelAt(24,24);    // intestazione: sfondo blu scuro
+      Color gialla = pixelAt(125,62);   // cella (1,1): gialla
+      Color alt = pixelAt(24,85);       // riga dispari: grigio chiaro
       rep.AppendLine("sfondo intestazione " + intest.R + "," + intest.G
         + "," + intest.B + " (blu scuro); cella gialla " + gialla.R + ","
         + gialla.G + "," + gialla.B + "; riga alternata " + alt.R + ","
         + alt.G + "," + alt.B + " (grigio chiaro)");
       // pixel scuri del testo nelle celle
-      int rossi = 0;
+      int scuri = 0;
       // Bitmap pixels: y 100..155 are page 50..77.5 (row 1), and x 48..199 are page 24..99.5
       // (column 0).
       for (int y = 100; y < 156; y++)
         for (int x = 48; x < 200; x++)
-          if (per.bmp.GetPixel(x,y).GetBrightness() < 0.4f) rossi++;
-      rep.AppendLine("testo nelle celle: " + rossi + " pixel scuri (> 0)");
+          if (reader.bmp.GetPixel(x,y).GetBrightness() < 0.4f) scuri++;
+      rep.AppendLine("testo nelle celle: " + scuri + " pixel scuri (> 0)");
     } finally {
-      if (per.bmp != null) per.bmp.Dispose();
+      if (reader.bmp != null) reader.bmp.Dispose();
     }
 
     // ridimensionare la tabella: il contenuto si conserva

@@ -37,16 +37,16 @@ internal static class TableSelfTest2 {
     // tabella ruotata: le coordinate di pagina ruotano coi rettangoli
     t.Rot = 20;
     RectangleF r12 = t.CellRect(1, 2);
-    int rr, rc2;
+    int row, col;
     // The report shows whether CellAtPage maps the centre of CellRect(1,2) back to (1,2) with Rot
     // 20.
-    t.CellAtPage(new PointF(r12.X + r12.Width / 2, r12.Y + r12.Height / 2), out rr, out rc2);
+    t.CellAtPage(new PointF(r12.X + r12.Width / 2, r12.Y + r12.Height / 2), out row, out col);
     rep.AppendLine("tabella ruotata di 20 gradi: il punto al centro della cella (1,2) "
-      + "ricade nella cella (" + rr + "," + rc2 + ")");
-    t.CellAtPage(t.CellRect(0,1).Location, out rr, out rc2);   // sul bordo, non conta
+      + "ricade nella cella (" + row + "," + col + ")");
+    t.CellAtPage(t.CellRect(0,1).Location, out row, out col);   // sul bordo, non conta
     RectangleF ru = t.CellRect(0,0);   // la cella unita
-    t.CellAtPage(new PointF(ru.X + ru.Width / 2, ru.Y + ru.Height / 2), out rr, out rc2);
-    rep.AppendLine("centro della cella unita ricade nella cella (" + rr + "," + rc2
+    t.CellAtPage(new PointF(ru.X + ru.Width / 2, ru.Y + ru.Height / 2), out row, out col);
+    rep.AppendLine("centro della cella unita ricade nella cella (" + row + "," + col
       + ") (atteso 0,0)");
 
     // salvataggio e riapertura

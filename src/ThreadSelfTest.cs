@@ -56,16 +56,16 @@ internal static class ThreadSelfTest {
     foreach (var o in orig) { d.AssignIds(o); pg.Items.Add(o); }
 
     // ----- collegamento ---------------------------------------------------
-    ThreadSelfTest.FrameSet asd = new ThreadSelfTest.FrameSet();
-    asd.fr = new TextObj[] {a, b, c};
+    FrameSet frames = new FrameSet();
+    frames.fr = new TextObj[] {a, b, c};
     // The last result is negated, so "true" means the link from c back to a was refused.
     rep.AppendLine("collegamento riuscito: "
       + ThreadFlow.Link(d, a, b) + ", " + ThreadFlow.Link(d, b, c)
       + "; ciclo rifiutato: " + !ThreadFlow.Link(d, c, a));
     // The delegate reads the frames at each call, so later calls see the flow after every Update.
-    Func<String> sub = asd.Joined;
+    Func<String> joined = frames.Joined;
     rep.AppendLine("testo ricomposto uguale all'originale: "
-      + (sub() == lungo) + "; " + Words(d, asd.fr));
+      + (joined() == lungo) + "; " + Words(d, frames.fr));
 
     // catena dalla parte destra
     rep.AppendLine("testa di c: " + (ThreadFlow.Head(d, c) == a)
@@ -86,7 +86,7 @@ internal static class ThreadSelfTest {
     ThreadFlow.Update(d);
     rep.AppendLine("primo riquadro piu' alto: parole " + n1 + " -> "
       + a.FlowText.Split(' ').Length + " (deve crescere); ricomposto uguale: "
-      + (sub() == a.Text));
+      + (joined() == a.Text));
     // Restores the first layout so the later steps start from the same overflow.
     a.H = 50;
     ThreadFlow.Update(d);
@@ -97,7 +97,7 @@ internal static class ThreadSelfTest {
     a.StyleRange(pos, 3, s => { s.Bold = 1;
       s.Fill = PaintDef.Solid(Color.Red); });
     ThreadFlow.Update(d);
-    TextObj fin = asd.fr.First(
+    TextObj fin = frames.fr.First(
       f => f.FlowText.Contains("w60"));
     // The span offsets must be relative to that frame's own flow text.
     rep.AppendLine("w60 in un riquadro con stile: "

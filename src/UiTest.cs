@@ -146,16 +146,16 @@ internal static class UiTest {
         // PDF rasterizzato con salvataggio JPEG per le foto
         doc.Pages[0].Items.RemoveAll(o => o is ShapeObj);
         PdfOut.Write(doc, file + "_img.pdf", new PdfOptions { JpegQuality = 92 });
-        // s2 is pixels per document unit. The image spans x 100..300, so 110 and 290 sample its
+        // scale is pixels per document unit. The image spans x 100..300, so 110 and 290 sample its
         // two ends. 200,590 lies inside the green ellipse, and 105,555 lies in its transparent
         // corner.
         using (var bm = Vec.Render(file + "_img.pdf", 0)) {
-            double s2 = bm.Width / doc.Pages[0].W;
-            Color left = bm.GetPixel((int)(110 * s2), (int)(450 * s2));
-            Color right = bm.GetPixel((int)(290 * s2), (int)(450 * s2));
-            Color hole = bm.GetPixel((int)(200 * s2), (int)(590 * s2));
-            Color corner = bm.GetPixel((int)(105 * s2), (int)(555 * s2));
-            Log("immagine JPEG: sinistra " + left.R + "," + left.B + " destra " + right.R + "," + right.B + " (atteso rosso->blu); png trasp: centro verde " + hole.G + " angolo rgb " + corner.R + "," + corner.G + "," + corner.B + " (atteso bianco, la pagina)");
+            double scale = bm.Width / doc.Pages[0].W;
+            Color left = bm.GetPixel((int)(110 * scale), (int)(450 * scale));
+            Color right = bm.GetPixel((int)(290 * scale), (int)(450 * scale));
+            Color center = bm.GetPixel((int)(200 * scale), (int)(590 * scale));
+            Color corner = bm.GetPixel((int)(105 * scale), (int)(555 * scale));
+            Log("immagine JPEG: sinistra " + left.R + "," + left.B + " destra " + right.R + "," + right.B + " (atteso rosso->blu); png trasp: centro verde " + center.G + " angolo rgb " + corner.R + "," + corner.G + "," + corner.B + " (atteso bianco, la pagina)");
         }
         File.WriteAllText(file + ".txt", sb.ToString());
         form.Close();

@@ -114,8 +114,8 @@ internal static class UiTest2
         {
             cv.SetSel(new Obj[] { t1 });
             Application.DoEvents();
-            TxtBtn bnt = btn("Aggiungi un riquadro collegato dopo questo");
-            bnt.Click2();
+            TxtBtn linkBtn = btn("Aggiungi un riquadro collegato dopo questo");
+            linkBtn.Click2();
             Application.DoEvents();
             var ch = ThreadFlow.Chain(doc, t1);
             log("riquadri nella catena dopo il pulsante: " + ch.Count + " (atteso 2); pagine " + doc.Pages.Count);
@@ -291,12 +291,12 @@ internal static class UiTest2
         {
             // il documento riaperto, già usato per le esportazioni sopra
             Exception err = null;
-            bool d = false;
-            Thread t = new Thread(() => { try { PdfOut.Write(d2, file + ".pdf", new PdfOptions()); } catch (Exception ex) { err = ex; } d = true; }) { IsBackground = true };
+            bool done = false;
+            Thread t = new Thread(() => { try { PdfOut.Write(d2, file + ".pdf", new PdfOptions()); } catch (Exception ex) { err = ex; } done = true; }) { IsBackground = true };
             t.Start();
             // This export gets 8000 ms instead of 6000.
             t.Join(8000);
-            log("pdf del documento usato prima: " + (d ? (err == null ? "ok " + new FileInfo(file + ".pdf").Length + " byte" : "ERRORE " + err) : "BLOCCATO"));
+            log("pdf del documento usato prima: " + (done ? (err == null ? "ok " + new FileInfo(file + ".pdf").Length + " byte" : "ERRORE " + err) : "BLOCCATO"));
         });
 
         lock (sb) File.WriteAllText(file + ".txt", sb.ToString());
