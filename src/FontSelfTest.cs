@@ -8,7 +8,7 @@ using System.Text;
 using System.Windows.Forms;
 
 // Autodiagnosi dell'editor di font:
-//   ObnoVik --fonttest <sorgente.ttf> <cartella-di-output>
+//   ObnoVik --selftest-font <sorgente.ttf> <prefisso-di-output>
 // Copre cio' che non si riesce a vedere a occhio: numero di glifi e metriche del
 // caricamento, esportazione nei formati supportati, tabelle presenti,
 // modifica dei contorni e disegno della finestra grafica.

@@ -6,7 +6,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Windows.Forms;
 
-/// <summary>Ciclo autonomo di verifica (parametro /test): crea un documento d'esempio, lo salva,
+/// <summary>Ciclo autonomo di verifica (parametro --selftest): crea un documento d'esempio, lo salva,
 /// lo ricarica ed esporta PDF, PNG per pagina e SVG.</summary>
 internal static class SelfTest {
     /// <summary>

@@ -9,7 +9,7 @@ using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 
-/// <summary>Ciclo autonomo (/uitest): testa gli strumenti con oggetti veri del documento.</summary>
+/// <summary>Ciclo autonomo (--selftest-ui): testa gli strumenti con oggetti veri del documento.</summary>
 internal static class UiTest {
     /// <summary>
     /// Non-public methods are reached through reflection. With no arguments the parameterless
