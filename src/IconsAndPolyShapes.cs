@@ -73,4 +73,4 @@ static class IcoD{
 
 // ---------- Path Operations ----------
 class PolyShape{public List<PointF[]> Rings=new List<PointF[]>();public bool EvenOdd;public Obj Src;}
-class Region2{public List<PointF[]> Outer=new List<PointF[]>();public List<PointF[]> Holes=new List<PointF[]>();public int Mask;}
+class PolyRegion{public List<PointF[]> Outer=new List<PointF[]>();public List<PointF[]> Holes=new List<PointF[]>();public int Mask;}

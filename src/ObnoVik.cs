@@ -95,14 +95,14 @@ internal static class OpsPath {
       error = "Troppe forme: massimo 30 alla volta.";
       return null;
     }
-    List<Region2> res = PolyBool.Run(shapes, op);
+    List<PolyRegion> res = PolyBool.Run(shapes, op);
     List<Obj> created = new List<Obj>();
     if (res.Count == 0) {
       error = (op == 2) ? "Le forme non si sovrappongono." : "Il risultato e' vuoto.";
       return null;
     }
     if (op == 3) {  // pezzi separati: ogni regione diventa una forma
-      foreach (Region2 rg in res) {
+      foreach (PolyRegion rg in res) {
         ShapeObj so = MakePath(d,
           rg.Outer.Concat(rg.Holes),
           srcObjs[Math.Min(srcObjs.Count - 1,

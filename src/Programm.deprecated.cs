@@ -167,7 +167,7 @@ static class PolyBool {
     }
 
     // Extract boundaries where in(left) != in(right) according to pred
-    static List<Region2> Extract(Arr a, Func<int, bool> pred, int regionMask) {
+    static List<PolyRegion> Extract(Arr a, Func<int, bool> pred, int regionMask) {
         Dictionary<int, List<int[]>> adj = new Dictionary<int, List<int[]>>();
         for (int i = 0; i < a.E.Count; i++) {
             bool l = pred(a.ML[i]), r = pred(a.MR[i]);
@@ -216,7 +216,7 @@ static class PolyBool {
         // drop degenerate
         loops = loops.Where(r => r.Length >= 3 && Math.Abs(Area(r)) > 1e-6).ToList();
         // group into regions (outer CCW/CW depends on orientation) by containment
-        List<Region2> regs = new List<Region2>();
+        List<PolyRegion> regs = new List<PolyRegion>();
         if (loops.Count == 0) return regs;
         // loops whose area sign matches the largest loop are outers, the others are holes
         double largest = 0;
@@ -224,10 +224,10 @@ static class PolyBool {
         bool outerPos = largest > 0;
         List<PointF[]> outers = loops.Where(r => (Area(r) > 0) == outerPos).ToList();
         List<PointF[]> holes = loops.Where(r => (Area(r) > 0) != outerPos).ToList();
-        foreach (PointF[] o in outers) regs.Add(new Region2 { Outer = { o }, Mask = regionMask });
+        foreach (PointF[] o in outers) regs.Add(new PolyRegion { Outer = { o }, Mask = regionMask });
         foreach (PointF[] h in holes) {
-            Region2 best = null; double ba = double.MaxValue;
-            foreach (Region2 rg in regs) {
+            PolyRegion best = null; double ba = double.MaxValue;
+            foreach (PolyRegion rg in regs) {
                 double ao = Math.Abs(Area(rg.Outer[0]));
                 // A hole goes to the smallest outer larger than itself that contains the hole's
                 // first point. A hole with no such outer is dropped.
@@ -266,7 +266,7 @@ static class PolyBool {
     }
 
     // op: 0 union, 1 difference (first minus rest), 2 intersect, 3 divide
-    public static List<Region2> Run(List<PolyShape> shapes, int op) {
+    public static List<PolyRegion> Run(List<PolyShape> shapes, int op) {
         Arr arr = Build(shapes);
         int n = shapes.Count;
         // Mask with every shape's bit set; for example, 3 shapes give 7.
@@ -280,7 +280,7 @@ static class PolyBool {
         // Each distinct non-empty mask found beside an edge becomes its own set of pieces, tagged
         // with that mask.
         for (int i = 0; i < arr.E.Count; i++) { if (arr.ML[i] != 0) usedMasks.Add(arr.ML[i]); if (arr.MR[i] != 0) usedMasks.Add(arr.MR[i]); }
-        List<Region2> acc = new List<Region2>();
+        List<PolyRegion> acc = new List<PolyRegion>();
         foreach (int m in usedMasks.OrderBy(x => x))
             acc.AddRange(Extract(arr, mm => mm == m, m));
         return acc;
