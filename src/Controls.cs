@@ -48,7 +48,7 @@ class TxtBtn : Control {
     SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
   }
   /// <summary>Clic da codice (prove).</summary>
-  public void Click2() { OnClick(EventArgs.Empty); }
+  public void PerformClick() { OnClick(EventArgs.Empty); }
   protected override void OnClick(EventArgs e) { base.OnClick(e); act(); }
   protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); }
   protected override void OnMouseLeave(EventArgs e) { hover = false; Invalidate(); }

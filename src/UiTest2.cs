@@ -115,7 +115,7 @@ internal static class UiTest2
             cv.SetSel(new Obj[] { t1 });
             Application.DoEvents();
             TxtBtn bnt = btn("Aggiungi un riquadro collegato dopo questo");
-            bnt.Click2();
+            bnt.PerformClick();
             Application.DoEvents();
             var ch = ThreadFlow.Chain(doc, t1);
             log("riquadri nella catena dopo il pulsante: " + ch.Count + " (atteso 2); pagine " + doc.Pages.Count);
@@ -197,16 +197,16 @@ internal static class UiTest2
             cv.SetSel(new Obj[] { });
             Application.DoEvents();
             TxtBtn b0 = btn("Aggiungi una pagina master vuota");
-            b0.Click2();
+            b0.PerformClick();
             Application.DoEvents();
             // The expected counts assume the document starts with one master.
             log("master dopo Aggiungi: " + doc.Masters.Count + " (atteso 2)");
             TxtBtn b1 = btn("Duplica questa pagina master");
-            b1.Click2();
+            b1.PerformClick();
             Application.DoEvents();
             log("master dopo Duplica: " + doc.Masters.Count + " (atteso 3)");
             TxtBtn b2 = btn("Elimina questa pagina master");
-            b2.Click2();
+            b2.PerformClick();
             Application.DoEvents();
             log("master dopo Elimina: " + doc.Masters.Count + " (atteso 2)");
             // The second toggle leaves master mode, which was entered at the start of this step.

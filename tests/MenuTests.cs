@@ -51,7 +51,7 @@ public class MenuTests
     {
         return d => {
             var c = All(d).First(x => x.Text == text && (x is Button || x is TxtBtn));
-            if (c is TxtBtn) ((TxtBtn)c).Click2(); else ((Button)c).PerformClick();
+            if (c is TxtBtn) ((TxtBtn)c).PerformClick(); else ((Button)c).PerformClick();
         };
     }
     /// <summary>Answers a file dialog (Mono's) by typing the full path and pressing Save/Open.</summary>

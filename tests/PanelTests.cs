@@ -248,7 +248,7 @@ public class PanelTests
         {
             var t = Add(f, new TextObj { Text = "Uno due tre", X = 40, Y = 40, W = 200, H = 60 });
             Cv(f).SetSel(t);
-            Button(f, "Aggiungi un riquadro collegato dopo questo").Click2();
+            Button(f, "Aggiungi un riquadro collegato dopo questo").PerformClick();
             var nt = f.CurPage.Items.OfType<TextObj>().Last();
             Assert.NotEqual(0, nt.Id);
             Assert.Equal(nt.Id, t.NextId);
@@ -271,7 +271,7 @@ public class PanelTests
             Assert.Equal(Drag(f, "Ingrandimento", 200), im.Zoom);
             Pick(f, "Adattamento", 1);
             Assert.Equal(1, im.Fit);
-            Button(f, "Cornice alle proporzioni dell'immagine").Click2();
+            Button(f, "Cornice alle proporzioni dell'immagine").PerformClick();
             Assert.Equal(100, im.W, 6);
             Call(f, "Undo");
             Assert.Equal(50, First<ImageObj>(f).W, 6);
@@ -308,12 +308,12 @@ public class PanelTests
             Assert.NotEqual(IntPtr.Zero, f.Handle);
             Call(f, "ToggleMaster");
             var logo = Add(f, new ShapeObj { X = 10, Y = 10, W = 20, H = 20 });
-            Button(f, "Duplica questa pagina master").Click2();
+            Button(f, "Duplica questa pagina master").PerformClick();
             Application.DoEvents();
             Assert.Equal(2, f.Doc.Masters.Count);
             // The copy's items get their own ids.
             Assert.NotEqual(logo.Id, f.Doc.Masters[1].Items[0].Id);
-            Button(f, "Aggiungi una pagina master vuota").Click2();
+            Button(f, "Aggiungi una pagina master vuota").PerformClick();
             Application.DoEvents();
             Assert.Equal(3, f.Doc.Masters.Count);
             Assert.Empty(f.Doc.Masters[2].Items);
@@ -322,7 +322,7 @@ public class PanelTests
             Pick(f, "Master in modifica", 1);
             Application.DoEvents();
             Assert.Equal(1, f.Doc.EditIdx);
-            Button(f, "Elimina questa pagina master").Click2();
+            Button(f, "Elimina questa pagina master").PerformClick();
             Assert.Single(f.Doc.Masters);
         }
     }
