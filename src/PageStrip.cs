@@ -76,7 +76,7 @@ internal class PageStrip : Control {
     // La pagina dispari i e la successiva in doppia vista sono un'unica unità
     bool Joined(int i) { return Spread && i >= 1 && (i % 2 == 1) && F.Doc != null && i + 1 < F.Doc.Pages.Count; }
     // Pagine mostrate: tutte nella riga a scorrimento, oppure solo la corrente (o la sua coppia) a striscia ridotta
-    List<int> Visible() {
+    List<int> ShownPages() {
         var L = new List<int>();
         if (F == null || F.Doc == null) return L;
         if (Collapsed) {
@@ -88,7 +88,7 @@ internal class PageStrip : Control {
     }
     int XOf(int idx) {
         int x = RightTab;
-        foreach (int i in Visible()) {
+        foreach (int i in ShownPages()) {
             // Positions are cumulative over the shown cells, starting at RightTab and shifted by
             // scroll. An index that is not shown gets the position just past the last cell.
             if (i == idx) return x - scroll;
@@ -100,12 +100,12 @@ internal class PageStrip : Control {
         return new Rectangle(XOf(idx) + CellW(F.Doc.Pages[idx]) - 21, 83, 18, 18);
     }
     int IndexAt(int mx) {
-        foreach (int i in Visible()) {
+        foreach (int i in ShownPages()) {
             int x = XOf(i);
             if (mx >= x && mx < x + CellW(F.Doc.Pages[i])) return i;
         }
         if (!Collapsed) {
-            List<int> vis = Visible();
+            List<int> vis = ShownPages();
             int end = vis.Count == 0 ? RightTab : XOf(vis[vis.Count - 1]) + CellW(F.Doc.Pages[vis[vis.Count - 1]]) + 6;
             // Index Count stands for the 60 px "+" button after the last cell, 6 px past it.
             // Callers must test for it before indexing Pages.
@@ -130,7 +130,7 @@ internal class PageStrip : Control {
     public int SinglePageWidth {
         // Width is 122 with no pages, otherwise 42 plus the shown cells.
         get { int w = 42; if (F == null || F.Doc == null || F.Doc.Pages.Count == 0) return w + 80;
-            foreach (int i in Visible()) w += CellW(F.Doc.Pages[i]); return w; }
+            foreach (int i in ShownPages()) w += CellW(F.Doc.Pages[i]); return w; }
     }
 
     // Riga comandi come quella degli attrezzi (◀ pagina ▶): da sinistra dopo la modalità, spazio uniforme
@@ -317,7 +317,7 @@ internal class PageStrip : Control {
         g.Clear(StripBg);
         if (F == null || F.Doc == null) return;
         g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-        List<int> vis = Visible();
+        List<int> vis = ShownPages();
         foreach (int i in vis) {
             int x = XOf(i);
             Page p = F.Doc.Pages[i];
