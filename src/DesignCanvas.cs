@@ -730,7 +730,7 @@ class DesignCanvas : Control
             // The visible page range is widened 20 pt to the left or top, so a label for a tick
             // just off screen is still started.
             double x0 = (0 - Pan.X) / Zoom - 20, x1 = (Width - Ruler - Pan.X) / Zoom;
-            double ys = (0 - Pan.Y) / Zoom - 20, y0 = (Height - Ruler - Pan.Y) / Zoom;
+            double y0 = (0 - Pan.Y) / Zoom - 20, y1 = (Height - Ruler - Pan.Y) / Zoom;
             for (double x = Math.Floor(x0 / stepPt) * stepPt; x <= x1; x += stepPt)
             {
                 var sp = ToScreen(new PointF((float)x, 0));
@@ -739,7 +739,7 @@ class DesignCanvas : Control
                 g.DrawLine(line, sp.X, Ruler - 8, sp.X, Ruler);
                 g.DrawString(Math.Round(x * 0.35277777777777775).ToString(), Th.F8, br, sp.X + 2, 1);
             }
-            for (double y = Math.Floor(ys / stepPt) * stepPt; y <= y0; y += stepPt)
+            for (double y = Math.Floor(y0 / stepPt) * stepPt; y <= y1; y += stepPt)
             {
                 var sp = ToScreen(new PointF(0, (float)y));
                 if (sp.Y < Ruler) continue;
@@ -945,7 +945,7 @@ class DesignCanvas : Control
             moveBounds = origs.Where(o => !o.Locked).Select(o => o.PageBounds()).Aggregate(RectangleF.Union);
             moveDelta = PointF.Empty;
             // A double-click cancels the move and opens the object's own editing mode instead.
-            if (e.Clicks == 2) { drag = Drag.None; DoubleClick(hit, pt); }
+            if (e.Clicks == 2) { drag = Drag.None; EditOnDoubleClick(hit, pt); }
         }
         else
         {
@@ -955,7 +955,7 @@ class DesignCanvas : Control
         }
     }
 
-    void DoubleClick(Obj o, PointF pt)
+    void EditOnDoubleClick(Obj o, PointF pt)
     {
         // Images, and non-line shapes with an image fill, toggle image-content mode. Other shapes
         // switch to the node tool.
@@ -1268,7 +1268,7 @@ class DesignCanvas : Control
         bool font = (ModifierKeys & Keys.Control) != 0;
         // Exact equality is used, so Shift or Alt only take effect when pressed alone. Ctrl is
         // tested as a bit and can combine with the others.
-        bool kappa = ModifierKeys == Keys.Shift, center = ModifierKeys == Keys.Alt;
+        bool keepRatio = ModifierKeys == Keys.Shift, center = ModifierKeys == Keys.Alt;
         if (single)
         {
             var o = origs[0];
@@ -1294,14 +1294,14 @@ class DesignCanvas : Control
             // Alt scales from the centre, so the change is applied to both sides. W = 100 dragged
             // to nw = 120 becomes 140.
             if (center) { nw = W + (nw - W) * 2; nh = H + (nh - H) * 2; }
-            if (kappa && handle < 4)
+            if (keepRatio && handle < 4)
             {
                 // Shift on a corner keeps proportions using the larger ratio. W 100 × H 50 dragged
                 // to 150 × 60 gives u = 1.5, so the result is 150 × 75.
                 double u = Math.Max(Math.Abs(nw / W), Math.Abs(nh / H));
                 nw = W * u; nh = H * u;
             }
-            else if (kappa && W > 0 && H > 0)
+            else if (keepRatio && W > 0 && H > 0)
             {
                 // Shift on an edge handle takes the ratio from the dragged axis and applies it to
                 // both. The W > 0 and H > 0 check avoids dividing by zero.
@@ -1379,9 +1379,9 @@ class DesignCanvas : Control
                 fy = (p.Y - anchor.Y) / ((handle == 0 || handle == 1 || handle == 4) ? -fb.Height : fb.Height);
             // An edge handle leaves the other axis at 1 unless Shift is held, in which case the
             // factor is copied to it.
-            if (handle == 4 || handle == 6) fx = kappa ? fy : 1;
-            if (handle == 5 || handle == 7) fy = kappa ? fx : 1;
-            if (kappa && handle < 4) { double u = Math.Max(Math.Abs(fx), Math.Abs(fy)); fx = u; fy = u; }
+            if (handle == 4 || handle == 6) fx = keepRatio ? fy : 1;
+            if (handle == 5 || handle == 7) fy = keepRatio ? fx : 1;
+            if (keepRatio && handle < 4) { double u = Math.Max(Math.Abs(fx), Math.Abs(fy)); fx = u; fy = u; }
             // Factors are floored at 0.01, so a multi-object selection can shrink but never
             // mirror.
             fx = Math.Max(0.01, fx); fy = Math.Max(0.01, fy);
@@ -1678,15 +1678,15 @@ class DesignCanvas : Control
         if (fb.Width < 0.001f && fb.Height < 0.001f) return;
         PointF off = new PointF(fb.X, fb.Y);
         double nw = Math.Max(0.5, fb.Width), nh = Math.Max(0.5, fb.Height);
-        PointF pv2;
-        using (var m = o.LocalMatrix()) { var v = new[] { off }; m.TransformPoints(v); pv2 = v[0]; }
+        PointF pageCorner;
+        using (var m = o.LocalMatrix()) { var v = new[] { off }; m.TransformPoints(v); pageCorner = v[0]; }
         o.Path.Transform(p => new PointF(p.X - off.X, p.Y - off.Y));
         o.W = nw; o.H = nh; o.X = 0; o.Y = 0;
         // riancora l'oggetto allo stesso punto della pagina
         using (var m = o.LocalMatrix())
         {
             var v = new[] { new PointF(0, 0) }; m.TransformPoints(v);
-            o.X = pv2.X - v[0].X; o.Y = pv2.Y - v[0].Y;
+            o.X = pageCorner.X - v[0].X; o.Y = pageCorner.Y - v[0].Y;
         }
     }
 
@@ -1749,10 +1749,10 @@ class DesignCanvas : Control
         var m4 = lerp(m1, m2, t0);
         var m5 = lerp(m2, m3, t0);
         var m6 = lerp(m4, m5, t0);
-        var nn2 = new Node(m6) { In = m4, Out = m5, Smooth = true };
+        var newNode = new Node(m6) { In = m4, Out = m5, Smooth = true };
         A.Out = m1; B.In = m3;
-        bs.Nodes.Insert(bi + 1, nn2);
-        nodeSel = nn2;
+        bs.Nodes.Insert(bi + 1, newNode);
+        nodeSel = newNode;
         Done(); Fire();
     }
 
