@@ -726,7 +726,7 @@ class DesignCanvas : Control
                 if (s * 2.8346 * Zoom >= 38) break;
             }
             // This converts the step from mm to points. 20 mm is about 56.69 pt.
-            double stepPt = step / 0.35277777777777775;
+            double stepPt = step / Units.MmPerPt;
             // The visible page range is widened 20 pt to the left or top, so a label for a tick
             // just off screen is still started.
             double x0 = (0 - Pan.X) / Zoom - 20, x1 = (Width - Ruler - Pan.X) / Zoom;
@@ -737,7 +737,7 @@ class DesignCanvas : Control
                 // Ticks that would fall under the ruler corner are skipped.
                 if (sp.X < Ruler) continue;
                 g.DrawLine(line, sp.X, Ruler - 8, sp.X, Ruler);
-                g.DrawString(Math.Round(x * 0.35277777777777775).ToString(), Th.F8, br, sp.X + 2, 1);
+                g.DrawString(Math.Round(x * Units.MmPerPt).ToString(), Th.F8, br, sp.X + 2, 1);
             }
             for (double y = Math.Floor(y0 / stepPt) * stepPt; y <= y1; y += stepPt)
             {
@@ -747,7 +747,7 @@ class DesignCanvas : Control
                 var st = g.Save();
                 g.TranslateTransform(1, sp.Y + 2);
                 g.RotateTransform(90);
-                g.DrawString(Math.Round(y * 0.35277777777777775).ToString(), Th.F8, br, 0, -12);
+                g.DrawString(Math.Round(y * Units.MmPerPt).ToString(), Th.F8, br, 0, -12);
                 g.Restore(st);
             }
             // indicatore mouse
@@ -1833,7 +1833,7 @@ class DesignCanvas : Control
 
     // ---------- CONTENUTO IMMAGINE ----------
     static string CId(Obj o) => o is ImageObj im ? im.ImgId : o is ShapeObj sh ? sh.Fill.ImgId : "";
-    static int CFit(Obj o) => o is ImageObj im ? im.Fit : o is ShapeObj sh ? sh.Fill.Fit : 2;
+    static int CFit(Obj o) => o is ImageObj im ? im.Fit : o is ShapeObj sh ? sh.Fill.Fit : FitMode.Fill;
     static double CZoom(Obj o) => o is ImageObj im ? im.Zoom : o is ShapeObj sh ? sh.Fill.Zoom : 1;
     static double COx(Obj o) => o is ImageObj im ? im.OffX : o is ShapeObj sh ? sh.Fill.OffX : 0;
     static double COy(Obj o) => o is ImageObj im ? im.OffY : o is ShapeObj sh ? sh.Fill.OffY : 0;
@@ -1878,8 +1878,8 @@ class DesignCanvas : Control
             v = d[0];
         }
         // Offsets are fractions of the frame size: a 50-pt local drag in a 200-pt frame adds 0.25.
-        // Fit mode 0 is replaced by 2 once the image is panned.
-        CSet(o, CFit(o) == 0 ? 2 : CFit(o), CZoom(o), ox0 + v.X / o.W, oy0 + v.Y / o.H);
+        // Fit mode 0 is replaced by FitMode.Fill once the image is panned.
+        CSet(o, CFit(o) == 0 ? FitMode.Fill : CFit(o), CZoom(o), ox0 + v.X / o.W, oy0 + v.Y / o.H);
         Fire();
     }
     void DrawContentGhost(Graphics g)
