@@ -464,7 +464,7 @@ class DesignCanvas : Control
 
     void DrawMoveOutline(Graphics g)
     {
-        var r = moveBounds; r.Offset((float)moveDelta.X, (float)moveDelta.Y);
+        var r = moveBounds; r.Offset(moveDelta.X, moveDelta.Y);
         PointF p = ToScreen(r.Location); float w = (float)(r.Width * Zoom), h = (float)(r.Height * Zoom);
         using (var fill = new SolidBrush(Color.FromArgb(32, 50, 180, 255))) g.FillRectangle(fill, p.X, p.Y, w, h);
         using (var pen = new Pen(duplicateMove ? Color.FromArgb(255, 112, 230, 160) : Color.FromArgb(255, 40, 190, 255), 2f) { DashStyle = DashStyle.Dash })
@@ -1499,8 +1499,7 @@ class DesignCanvas : Control
             if (Math.Abs(first.X - e.X) < 8 && Math.Abs(first.Y - e.Y) < 8)
             { FinishPen(true); return; }
         }
-        var n = new Node(p);
-        penNodes.Add(n);
+        penNodes.Add(new Node(p));
         penDragging = true;
         drag = Drag.PenHandle;
         Invalidate();

@@ -332,7 +332,7 @@ internal class PageStrip : Control {
             if (!thumbs.TryGetValue(p, out th)) {
                 // Scale k makes every thumbnail TH - 6 = 86 px tall. The bitmap is cached per Page
                 // until Invalidate(Page) or ClearAll.
-                double k = (double)(TH - 6) / p.H;
+                double k = (TH - 6) / p.H;
                 th = Engine.RenderPage(F.Doc, p, k, new DrawOpts { PageNo = i + 1, PageCount = F.Doc.Pages.Count, Draft = true }, false);
                 thumbs[p] = th;
             }
