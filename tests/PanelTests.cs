@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using Xunit;
 using static Ui;
 
-// The live property panel (DesignForm.3/.4/.Custom) driven through its own controls.
+// The live property panel (DesignForm.PagesAndFiles/.SidePanel/.PagePropsAndImport) driven through its own controls.
 public class PanelTests
 {
     static IEnumerable<Control> Side(DesignForm f) { return All(Field<Control>(f, "side")); }
