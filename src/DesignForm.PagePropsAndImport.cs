@@ -233,9 +233,9 @@ partial class DesignForm
  }
  static PaintDef SvgPaintTo(SvgPaint p,double k)
  {
-  if(p==null||p.Kind==0)return PaintDef.None();
+  if(p==null||p.Kind==PaintKind.None)return PaintDef.None();
   // Alpha 0–1 maps to 0–255; for example, 0.5 gives 128.
-  if(p.Kind==1)return PaintDef.Solid(Color.FromArgb((int)Math.Round(255*p.Alpha),p.C));
+  if(p.Kind==PaintKind.Solid)return PaintDef.Solid(Color.FromArgb((int)Math.Round(255*p.Alpha),p.C));
   var gd=new PaintDef{Kind=p.Kind,Angle=p.Angle};
   gd.Stops=p.Stops.Select(s=>new GradStop(s.Pos,Color.FromArgb((int)Math.Round(255*s.Alpha),s.C))).ToList();
   // A gradient needs two stops. One stop becomes that solid colour, and none becomes black.

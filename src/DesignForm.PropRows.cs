@@ -163,7 +163,7 @@ partial class DesignForm : Form
             var kind = i + off;
             // Kind 4 takes an image. A cancelled picker returns before any object changes. One
             // image id is added and shared by all objects, with fit, zoom and offsets reset.
-            if (kind == 4)
+            if (kind == PaintKind.Image)
             {
                 var bodyPng = PickImagePng();
                 if (bodyPng == null)
@@ -174,9 +174,9 @@ partial class DesignForm : Form
                 foreach (var current in objs)
                 {
                     var paintDef = getP(current);
-                    paintDef.Kind = 4;
+                    paintDef.Kind = PaintKind.Image;
                     paintDef.ImgId = key;
-                    paintDef.Fit = 2;
+                    paintDef.Fit = FitMode.Fill;
                     paintDef.Zoom = 1.0;
                     paintDef.OffX = 0.0;
                     paintDef.OffY = 0.0;
@@ -192,7 +192,7 @@ partial class DesignForm : Form
                     // stops are seeded: Main, and a tint a third of the way from Main toward white
                     // with Main's alpha. For example, R 30 gives (30+510)/3 = 180, and R 255 stays
                     // 255.
-                    if ((kind >= 2 && paintDef.Kind < 2) || (kind >= 2 && paintDef.Kind == 4))
+                    if ((kind >= PaintKind.Linear && paintDef.Kind < PaintKind.Linear) || (kind >= PaintKind.Linear && paintDef.Kind == PaintKind.Image))
                     {
                         var main = paintDef.Main;
                         paintDef.Stops = new List<GradStop>
@@ -203,7 +203,7 @@ partial class DesignForm : Form
                     }
                     // When moving back to a single colour from Kind 2 or 3, the first stop's
                     // colour becomes C.
-                    if (kind == 1 && paintDef.Kind >= 2 && paintDef.Kind < 4)
+                    if (kind == PaintKind.Solid && paintDef.Kind >= PaintKind.Linear && paintDef.Kind < PaintKind.Image)
                     {
                         paintDef.C = paintDef.Stops[0].C;
                     }
@@ -351,7 +351,7 @@ partial class DesignForm : Form
         {
         "Nessuno",
         "Colore"
-        }, () => (((ShapeObj)shapes[0]).Stroke.P.Kind != 0) ? 1 : 0, delegate (int i)
+        }, () => (((ShapeObj)shapes[0]).Stroke.P.Kind != PaintKind.None) ? 1 : 0, delegate (int i)
         {
             foreach (ShapeObj current in shapes)
             {
@@ -361,7 +361,7 @@ partial class DesignForm : Form
                 {
                     current.Stroke.P = PaintDef.None();
                 }
-                else if (current.Stroke.P.Kind == 0)
+                else if (current.Stroke.P.Kind == PaintKind.None)
                 {
                     current.Stroke.P = PaintDef.Solid(Color.Black);
                     if (current.Stroke.W <= 0.0)
@@ -764,7 +764,7 @@ partial class DesignForm : Form
             // A solid fill picked while a span selection is active goes to those spans as a clone
             // each, so spans do not share one paint. Other kinds, or no selection, go to the whole
             // object.
-            if ((p.Kind == 1) && cv.EditingSel(t))
+            if ((p.Kind == PaintKind.Solid) && cv.EditingSel(t))
             {
                 cv.StyleSelection(delegate (TextSpan sp)
                 {

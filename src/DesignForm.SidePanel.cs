@@ -44,7 +44,7 @@ partial class DesignForm : Form {
       }, false);
       side.Add(sec, new Label { Text = "Doppio clic sulla forma = sposti l'immagine dentro la forma (Ctrl+rotellina = ingrandisci).",
         ForeColor=Th.Dim, Font=Th.F8, AutoSize=false }, 34);
-    } else if (pd.Kind >= 2) {
+    } else if (pd.Kind >= PaintKind.Linear) {
       var gb = new GradBar { P = pd, Swatches = Doc.Swatches };
       side.Add(sec, gb, 44);
       // One coalesced undo entry per drag, instead of one per Changed event.
@@ -85,11 +85,11 @@ partial class DesignForm : Form {
       // CONTORNO
       var sec = Sec("CONTORNO");
       var st0 = ((ShapeObj)shapes[0]).Stroke;
-      AddDrop(sec, "Tipo", new string[] { "Nessuno", "Colore" }, delegate(){ return ((ShapeObj)shapes[0]).Stroke.P.Kind == 0 ? 0 : 1; },
-        delegate(int i){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; if (i == 0) st.P.Kind = 0; else { st.P.Kind = 1; st.W = Math.Max(st.W, 1); } ((ShapeObj)o).Stroke = st; } }, true);
-      if (st0.P.Kind != 0) {
+      AddDrop(sec, "Tipo", new string[] { "Nessuno", "Colore" }, delegate(){ return ((ShapeObj)shapes[0]).Stroke.P.Kind == PaintKind.None ? 0 : 1; },
+        delegate(int i){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; if (i == 0) st.P.Kind = PaintKind.None; else { st.P.Kind = PaintKind.Solid; st.W = Math.Max(st.W, 1); } ((ShapeObj)o).Stroke = st; } }, true);
+      if (st0.P.Kind != PaintKind.None) {
         // Choosing a colour also sets Kind to colour.
-        AddColor(sec, "Colore", delegate(){ return ((ShapeObj)shapes[0]).Stroke.P.C; }, delegate(Color c){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.P.C = c; st.P.Kind = 1; ((ShapeObj)o).Stroke = st; } });
+        AddColor(sec, "Colore", delegate(){ return ((ShapeObj)shapes[0]).Stroke.P.C; }, delegate(Color c){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.P.C = c; st.P.Kind = PaintKind.Solid; ((ShapeObj)o).Stroke = st; } });
         AddSlider(sec, "Spessore", 0, 60, 0.25, " pt", delegate(){ return ((ShapeObj)shapes[0]).Stroke.W; }, delegate(double v){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.W = v; ((ShapeObj)o).Stroke = st; } }, 1);
         AddDrop(sec, "Estremita'", new string[] { "Piatte", "Tonde", "Quadrate" }, delegate(){ return ((ShapeObj)shapes[0]).Stroke.Cap; },
           delegate(int i){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.Cap = i; ((ShapeObj)o).Stroke = st; } }, false);
