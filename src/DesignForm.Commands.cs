@@ -11,8 +11,8 @@ partial class DesignForm : Form {
     int x = 8;
     // Buttons are placed left to right every 35 px (32 px button plus a 3 px gap). Separators take
     // 9 px.
-    Action<string, string, Action> b = delegate (string idv, string tipText, Action act) {
-      IconBtn btn = new IconBtn(idv, tipText, tips, act, 32) { Left = x, Top = 7 };
+    Action<string, string, Action> b = delegate (string iconId, string tipText, Action act) {
+      IconBtn btn = new IconBtn(iconId, tipText, tips, act, 32) { Left = x, Top = 7 };
       bar.Controls.Add(btn); x += 35;
     };
     Action sep = delegate () {

@@ -112,8 +112,8 @@ internal partial class DesignForm : Form
     opt.ShowDialog(this); if (!ok) return;
     // Pixels per point for each resolution item, in item order. At 150 dpi the scale is about
     // 2.083, so a 595 pt wide page renders about 1240 px wide.
-    double[] dpis = { 72.0 / 72.0, 150.0 / 72.0, 300.0 / 72.0 };                                  // px per punto
-    var scale = dpis[res.Index];
+    double[] pxPerPt = { 72.0 / 72.0, 150.0 / 72.0, 300.0 / 72.0 };                                  // px per punto
+    var scale = pxPerPt[res.Index];
     Cursor = Cursors.WaitCursor;
     try
     {
@@ -243,15 +243,15 @@ internal partial class DesignForm : Form
     AddNum(c3, "Colonna", 1, 30, 0, tp.GetSelCol, tp.SetSelCol);
     // The spinners allow rows and columns beyond the table's size; the setters clamp them to the
     // last row and column. Missing formats yield a fresh default CellFmt.
-    Func<CellFmt> cf0 = tp.cf0 = tp.CurrentFmt;
-    AddNum(c3, "Unisci su quante righe", 1, 100, 0, () => cf0().RS, v => { tp.SetRowSpan(v); dirty = true; OnDocChanged(); });
-    AddNum(c3, "Unisci su quante colonne", 1, 30, 0, () => cf0().CS, v => { tp.SetColSpan(v); dirty = true; OnDocChanged(); });
+    Func<CellFmt> cellFmt = tp.cellFmt = tp.CurrentFmt;
+    AddNum(c3, "Unisci su quante righe", 1, 100, 0, () => cellFmt().RS, v => { tp.SetRowSpan(v); dirty = true; OnDocChanged(); });
+    AddNum(c3, "Unisci su quante colonne", 1, 30, 0, () => cellFmt().CS, v => { tp.SetColSpan(v); dirty = true; OnDocChanged(); });
     // Item 0 ("Come la tabella") stores -1, "Si" stores 1 and "No" stores 0.
     AddDrop(c3, "Grassetto", new[] { "Come la tabella", "Si", "No" }, tp.GetCellBold, v => { tp.SetCellBold(v); dirty = true; OnDocChanged(); }, false);
     // The drop index is the stored value + 1: stored -1 shows item 0, and stored 0..2 shows items 1..3.
-    AddDrop(c3, "Allineamento", new[] { "Come la tabella", "Sinistra", "Centro", "Destra" }, () => cf0().Align < 0 ? 0 : cf0().Align + 1, v => { t.FmtEdit(tp.selR, tp.selC).Align = v - 1; dirty = true; OnDocChanged(); }, false);
+    AddDrop(c3, "Allineamento", new[] { "Come la tabella", "Sinistra", "Centro", "Destra" }, () => cellFmt().Align < 0 ? 0 : cellFmt().Align + 1, v => { t.FmtEdit(tp.selR, tp.selC).Align = v - 1; dirty = true; OnDocChanged(); }, false);
     // A size of 0 means the cell uses the table's size.
-    AddNum(c3, "Dimensione (0 = come la tabella)", 0, 200, 1, () => cf0().Size, v => { t.FmtEdit(tp.selR, tp.selC).Size = v; dirty = true; OnDocChanged(); });
+    AddNum(c3, "Dimensione (0 = come la tabella)", 0, 200, 1, () => cellFmt().Size, v => { t.FmtEdit(tp.selR, tp.selC).Size = v; dirty = true; OnDocChanged(); });
     AddColor(c3, "Colore del testo", tp.GetCellColor, c => { tp.SetCellColor(c); dirty = true; OnDocChanged(); });
     AddColor(c3, "Sfondo della cella", tp.GetCellFill, c => { tp.SetCellFill(c); dirty = true; OnDocChanged(); });
     AddButton(c3, "Toglie colore e stile di questa cella", tp.ResetCell, false);

@@ -56,7 +56,7 @@ internal partial class DesignForm : Form
 		public TextBox tb;
 		public string[] fnames;
 		public int selR, selC;
-		public Func<CellFmt> cf0;
+		public Func<CellFmt> cellFmt;
 		public DesignForm form;
 		public TableObj t;
 		public void OnTsvChanged(object s, EventArgs e) {
@@ -128,25 +128,25 @@ internal partial class DesignForm : Form
 		public double GetSelCol() => selC + 1;
 		public void SetSelCol(double v) { selC = Math.Min(t.Cols - 1, (int)v - 1); form.RefreshProps(); }
 		public CellFmt CurrentFmt() => t.Fmt(selR, selC) ?? new CellFmt();
-		public double GetRowSpan() => cf0().RS;
+		public double GetRowSpan() => cellFmt().RS;
 		/// <summary>
 		/// The span is kept between 1 and the cells left to the table edge. With 5 rows and selR 3,
 		/// at most 2.
 		/// </summary>
 		public void SetRowSpan(double v) => t.FmtEdit(selR, selC).RS = Math.Max(1, Math.Min((int)v, t.Rows - selR));
-		public double GetColSpan() => cf0().CS;
+		public double GetColSpan() => cellFmt().CS;
 		public void SetColSpan(double v) => t.FmtEdit(selR, selC).CS = Math.Max(1, Math.Min((int)v, t.Cols - selC));
 		/// <summary>
 		/// CellFmt.Bold is -1, 1 or 0, and it maps to list index 0, 1 or 2.
 		/// </summary>
-		public int GetCellBold() => cf0().Bold < 0 ? 0 : cf0().Bold > 0 ? 1 : 2;
+		public int GetCellBold() => cellFmt().Bold < 0 ? 0 : cellFmt().Bold > 0 ? 1 : 2;
 		public void SetCellBold(int i) { var f = t.FmtEdit(selR, selC); f.Bold = i == 0 ? -1 : i == 1 ? 1 : 0; }
 		/// <summary>
 		/// Align starts at -1, so it is shifted by one to give a list index.
 		/// </summary>
-		public int GetCellAlign() => cf0().Align + 1;
+		public int GetCellAlign() => cellFmt().Align + 1;
 		public void SetCellAlign(int i) => t.FmtEdit(selR, selC).Align = i - 1;
-		public double GetCellSize() => cf0().Size;
+		public double GetCellSize() => cellFmt().Size;
 		public void SetCellSize(double v) => t.FmtEdit(selR, selC).Size = v;
 		public System.Drawing.Color GetCellColor() { var f = t.Fmt(selR, selC); return f != null && f.Color.Length > 0 ? Js.ColOf(f.Color, t.TextColor) : t.TextColor; }
 		public void SetCellColor(System.Drawing.Color c) => t.FmtEdit(selR, selC).Color = Js.Col(c);

@@ -7,12 +7,12 @@ using System.Windows.Forms;
 partial class DesignForm : Form
 {
     // The container this panel fills: a label column and a control column, one row per property.
-    TableLayoutPanel _Sliders = new TableLayoutPanel { ColumnCount = 2, AutoSize = true };
+    TableLayoutPanel propTable = new TableLayoutPanel { ColumnCount = 2, AutoSize = true };
     int row;
     Action Upd;
     IEnumerable<Obj> sel { get { return cv.Sel; } }
-    void PropRow(string label, Control c) { _Sliders.Controls.Add(new Label { Text = label, AutoSize = true }, 0, row); _Sliders.Controls.Add(c, 1, row++); }
-    void PropSep() { var l = new Label { Height = 2, BorderStyle = BorderStyle.Fixed3D }; _Sliders.Controls.Add(l, 0, row++); _Sliders.SetColumnSpan(l, 2); }
+    void PropRow(string label, Control c) { propTable.Controls.Add(new Label { Text = label, AutoSize = true }, 0, row); propTable.Controls.Add(c, 1, row++); }
+    void PropSep() { var l = new Label { Height = 2, BorderStyle = BorderStyle.Fixed3D }; propTable.Controls.Add(l, 0, row++); propTable.SetColumnSpan(l, 2); }
 
     /// <summary>
     /// Builds a labelled dropdown row. The change handler returns early while updating is set, so a
@@ -114,8 +114,8 @@ partial class DesignForm : Form
                 BuildProps();
             }
         };
-        _Sliders.Controls.Add(cb, 0, row++);
-        _Sliders.SetColumnSpan(cb, 2);
+        propTable.Controls.Add(cb, 0, row++);
+        propTable.SetColumnSpan(cb, 2);
         Upd += delegate { cb.Checked = get(); };
     }
 
@@ -331,8 +331,8 @@ partial class DesignForm : Form
         };
         previewBox.SetBounds(6, 16, 232, 58);
         grp.Controls.Add(previewBox);
-        _Sliders.Controls.Add(grp, 0, row++);
-        _Sliders.SetColumnSpan(grp, 2);
+        propTable.Controls.Add(grp, 0, row++);
+        propTable.SetColumnSpan(grp, 2);
     }
 
     /// <summary>
@@ -582,7 +582,7 @@ partial class DesignForm : Form
     /// </summary>
     void PropTextFormat(TextObj t)
     {
-        _Sliders.Controls.Clear();
+        propTable.Controls.Clear();
         row = 0;
         var fnames = FontNames();
         // While a selection inside t is being edited, only the selected spans are styled.
@@ -963,7 +963,7 @@ partial class DesignForm : Form
 
     void PropPage()
     {
-        _Sliders.Controls.Clear();
+        propTable.Controls.Clear();
         row = 0;
         // In master mode every row edits the master being edited, not the current page.
         var pg = EditingMaster ? Doc.Masters[Doc.EditIdx] : CurPage;
@@ -1160,7 +1160,7 @@ partial class DesignForm : Form
 
     void PropDoc()
     {
-        _Sliders.Controls.Clear();
+        propTable.Controls.Clear();
         row = 0;
         var pg = EditingMaster ? Doc.Masters[Doc.EditIdx] : CurPage;
         var x = new TextBox();
@@ -1230,7 +1230,7 @@ partial class DesignForm : Form
 
     void PropAnim()
     {
-        _Sliders.Controls.Clear();
+        propTable.Controls.Clear();
         row = 0;
         var pg = EditingMaster ? Doc.Masters[Doc.EditIdx] : CurPage;
         PropNum("Durata, in frame", 1.0, 6000.0, () => pg.Dt, delegate (double v)
