@@ -207,12 +207,10 @@ partial class DesignForm : Form {
     AddDrop(s1, "Allin. verticale", new string[] { "Alto", "Centro", "Basso" }, delegate(){ return t.VAlign; }, delegate(int i){ t.VAlign = i; AutoH(t); });
 
     // COLORE del testo (riempimento: colore o sfumatura)
-    var secPt = "COLORE DEL TESTO";
-    var ttArr = new List<Obj> { t };
     // No "none" or image for text colour, so the menu index is offset by 1.
     // A solid colour picked while a part of the text is selected goes to that part, a clone for
     // each span; otherwise the whole text gets it.
-    PaintSection(secPt, ttArr, delegate(Obj o){ return ((TextObj)o).Fill; }, delegate(Obj o, PaintDef p){
+    PaintSection("COLORE DEL TESTO", new List<Obj> { t }, delegate(Obj o){ return ((TextObj)o).Fill; }, delegate(Obj o, PaintDef p){
       if (p.Kind == PaintKind.Solid && cv.EditingSel(t)) cv.StyleSelection(delegate(TextSpan sp){ sp.Fill = p.Clone(); });
       else ((TextObj)o).Fill = p;
     }, false);
@@ -256,8 +254,7 @@ partial class DesignForm : Form {
       var nt = new TextObj {
         Text = "Il testo prosegue in questo riquadro: scrivici dentro, tutta la catena di riquadri collegati si aggiorna con lui.",
         X = cur.X + cur.W + 12, Y = cur.Y, W = cur.W, H = Math.Max(16, H) };
-      TextObj ins = nt;
-      Edit(delegate(){ Doc.AssignIds(nt); Doc.Pages[PageIdx].Items.Add(nt); ThreadFlow.Link(Doc, cur, ins); });
+      Edit(delegate(){ Doc.AssignIds(nt); Doc.Pages[PageIdx].Items.Add(nt); ThreadFlow.Link(Doc, cur, nt); });
       cv.SetSel(nt);
     }, false);
     side.Add(s, new Label { Text = "Il testo sta nel primo riquadro: scrivendo in uno qualsiasi si modifica tutta la catena. " +

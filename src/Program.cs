@@ -315,8 +315,7 @@ static class Program
                     + " giro=" + tot + " fps=" + nfps.ToString("0") + " nota=" + cssNote + " byte=" + new FileInfo(args[1]).Length);
                 // ri-apro il CSS nell'app e confronto i fotogrammi
                 f.GetType().GetField("dirty", flags).SetValue(f, false);
-                var bssMI = typeof(DesignForm).GetMethod("OpenSvgDocument", flags);
-                bssMI.Invoke(f, new object[] { args[1] });
+                typeof(DesignForm).GetMethod("OpenSvgDocument", flags).Invoke(f, new object[] { args[1] });
                 // From here f.Doc is the reopened document. d is kept so that the renders below
                 // use the original frames.
                 var d2 = f.Doc;
@@ -359,8 +358,7 @@ static class Program
                 }
                 d.AssignIds(d.Pages[0].Items[0]); d.AssignIds(d.Pages[1].Items[0]); d.AssignIds(d.Pages[2].Items[0]);
                 File.WriteAllText(args[1], AnimCss.Write(d, false, out _), new System.Text.UTF8Encoding(false));
-                var bssMI = typeof(DesignForm).GetMethod("OpenSvgDocument", flags);
-                bssMI.Invoke(f, new object[] { args[1] });
+                typeof(DesignForm).GetMethod("OpenSvgDocument", flags).Invoke(f, new object[] { args[1] });
                 var d2 = f.Doc;
                 var starts = AnimSvg.Starts(d2, out long tot2);
                 File.WriteAllText(args[2], "anim=" + d2.Anim + "; fotogrammi=" + d2.Pages.Count + "; dt=" + string.Join(",", System.Linq.Enumerable.Select(d2.Pages, q => q.Dt))
@@ -501,9 +499,9 @@ static class Program
         // A splash that fails to open is ignored. sp then stays null and the Shown handler does
         // nothing.
         try { sp = new SplashForm(); sp.Show(); Application.DoEvents(); } catch { }
-        var f2 = new DesignForm(args);
+        var mainForm = new DesignForm(args);
         var started = DateTime.Now;
-        f2.Shown += (s, e) =>
+        mainForm.Shown += (s, e) =>
         {
             if (sp != null)
             {
@@ -517,6 +515,6 @@ static class Program
                 t.Start();
             }
         };
-        Application.Run(f2);
+        Application.Run(mainForm);
     }
 }
