@@ -7,12 +7,12 @@ using System.Windows.Forms;
 partial class DesignForm : Form
 {
     // The container this panel fills: a label column and a control column, one row per property.
-    TableLayoutPanel _Sliders = new TableLayoutPanel { ColumnCount = 2, AutoSize = true };
+    TableLayoutPanel propTable = new TableLayoutPanel { ColumnCount = 2, AutoSize = true };
     int row;
     Action Upd;
     IEnumerable<Obj> sel { get { return cv.Sel; } }
-    void PropRow(string label, Control c) { _Sliders.Controls.Add(new Label { Text = label, AutoSize = true }, 0, row); _Sliders.Controls.Add(c, 1, row++); }
-    void PropSep() { var l = new Label { Height = 2, BorderStyle = BorderStyle.Fixed3D }; _Sliders.Controls.Add(l, 0, row++); _Sliders.SetColumnSpan(l, 2); }
+    void PropRow(string label, Control c) { propTable.Controls.Add(new Label { Text = label, AutoSize = true }, 0, row); propTable.Controls.Add(c, 1, row++); }
+    void PropSep() { var l = new Label { Height = 2, BorderStyle = BorderStyle.Fixed3D }; propTable.Controls.Add(l, 0, row++); propTable.SetColumnSpan(l, 2); }
 
     /// <summary>
     /// Builds a labelled dropdown row. The change handler returns early while updating is set, so a
@@ -114,8 +114,8 @@ partial class DesignForm : Form
                 BuildProps();
             }
         };
-        _Sliders.Controls.Add(cb, 0, row++);
-        _Sliders.SetColumnSpan(cb, 2);
+        propTable.Controls.Add(cb, 0, row++);
+        propTable.SetColumnSpan(cb, 2);
         Upd += delegate { cb.Checked = get(); };
     }
 
@@ -163,7 +163,7 @@ partial class DesignForm : Form
             var kind = i + off;
             // Kind 4 takes an image. A cancelled picker returns before any object changes. One
             // image id is added and shared by all objects, with fit, zoom and offsets reset.
-            if (kind == 4)
+            if (kind == PaintKind.Image)
             {
                 var bodyPng = PickImagePng();
                 if (bodyPng == null)
@@ -174,9 +174,9 @@ partial class DesignForm : Form
                 foreach (var current in objs)
                 {
                     var paintDef = getP(current);
-                    paintDef.Kind = 4;
+                    paintDef.Kind = PaintKind.Image;
                     paintDef.ImgId = key;
-                    paintDef.Fit = 2;
+                    paintDef.Fit = FitMode.Fill;
                     paintDef.Zoom = 1.0;
                     paintDef.OffX = 0.0;
                     paintDef.OffY = 0.0;
@@ -192,7 +192,7 @@ partial class DesignForm : Form
                     // stops are seeded: Main, and a tint a third of the way from Main toward white
                     // with Main's alpha. For example, R 30 gives (30+510)/3 = 180, and R 255 stays
                     // 255.
-                    if ((kind >= 2 && paintDef.Kind < 2) || (kind >= 2 && paintDef.Kind == 4))
+                    if ((kind >= PaintKind.Linear && paintDef.Kind < PaintKind.Linear) || (kind >= PaintKind.Linear && paintDef.Kind == PaintKind.Image))
                     {
                         var main = paintDef.Main;
                         paintDef.Stops = new List<GradStop>
@@ -203,7 +203,7 @@ partial class DesignForm : Form
                     }
                     // When moving back to a single colour from Kind 2 or 3, the first stop's
                     // colour becomes C.
-                    if (kind == 1 && paintDef.Kind >= 2 && paintDef.Kind < 4)
+                    if (kind == PaintKind.Solid && paintDef.Kind >= PaintKind.Linear && paintDef.Kind < PaintKind.Image)
                     {
                         paintDef.C = paintDef.Stops[0].C;
                     }
@@ -331,8 +331,8 @@ partial class DesignForm : Form
         };
         previewBox.SetBounds(6, 16, 232, 58);
         grp.Controls.Add(previewBox);
-        _Sliders.Controls.Add(grp, 0, row++);
-        _Sliders.SetColumnSpan(grp, 2);
+        propTable.Controls.Add(grp, 0, row++);
+        propTable.SetColumnSpan(grp, 2);
     }
 
     /// <summary>
@@ -351,7 +351,7 @@ partial class DesignForm : Form
         {
         "Nessuno",
         "Colore"
-        }, () => (((ShapeObj)shapes[0]).Stroke.P.Kind != 0) ? 1 : 0, delegate (int i)
+        }, () => (((ShapeObj)shapes[0]).Stroke.P.Kind != PaintKind.None) ? 1 : 0, delegate (int i)
         {
             foreach (ShapeObj current in shapes)
             {
@@ -361,7 +361,7 @@ partial class DesignForm : Form
                 {
                     current.Stroke.P = PaintDef.None();
                 }
-                else if (current.Stroke.P.Kind == 0)
+                else if (current.Stroke.P.Kind == PaintKind.None)
                 {
                     current.Stroke.P = PaintDef.Solid(Color.Black);
                     if (current.Stroke.W <= 0.0)
@@ -582,7 +582,7 @@ partial class DesignForm : Form
     /// </summary>
     void PropTextFormat(TextObj t)
     {
-        _Sliders.Controls.Clear();
+        propTable.Controls.Clear();
         row = 0;
         var fnames = FontNames();
         // While a selection inside t is being edited, only the selected spans are styled.
@@ -764,7 +764,7 @@ partial class DesignForm : Form
             // A solid fill picked while a span selection is active goes to those spans as a clone
             // each, so spans do not share one paint. Other kinds, or no selection, go to the whole
             // object.
-            if ((p.Kind == 1) && cv.EditingSel(t))
+            if ((p.Kind == PaintKind.Solid) && cv.EditingSel(t))
             {
                 cv.StyleSelection(delegate (TextSpan sp)
                 {
@@ -963,7 +963,7 @@ partial class DesignForm : Form
 
     void PropPage()
     {
-        _Sliders.Controls.Clear();
+        propTable.Controls.Clear();
         row = 0;
         // In master mode every row edits the master being edited, not the current page.
         var pg = EditingMaster ? Doc.Masters[Doc.EditIdx] : CurPage;
@@ -1160,7 +1160,7 @@ partial class DesignForm : Form
 
     void PropDoc()
     {
-        _Sliders.Controls.Clear();
+        propTable.Controls.Clear();
         row = 0;
         var pg = EditingMaster ? Doc.Masters[Doc.EditIdx] : CurPage;
         var x = new TextBox();
@@ -1230,7 +1230,7 @@ partial class DesignForm : Form
 
     void PropAnim()
     {
-        _Sliders.Controls.Clear();
+        propTable.Controls.Clear();
         row = 0;
         var pg = EditingMaster ? Doc.Masters[Doc.EditIdx] : CurPage;
         PropNum("Durata, in frame", 1.0, 6000.0, () => pg.Dt, delegate (double v)

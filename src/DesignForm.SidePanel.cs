@@ -44,7 +44,7 @@ partial class DesignForm : Form {
       }, false);
       side.Add(sec, new Label { Text = "Doppio clic sulla forma = sposti l'immagine dentro la forma (Ctrl+rotellina = ingrandisci).",
         ForeColor=Th.Dim, Font=Th.F8, AutoSize=false }, 34);
-    } else if (pd.Kind >= 2) {
+    } else if (pd.Kind >= PaintKind.Linear) {
       var gb = new GradBar { P = pd, Swatches = Doc.Swatches };
       side.Add(sec, gb, 44);
       // One coalesced undo entry per drag, instead of one per Changed event.
@@ -85,11 +85,11 @@ partial class DesignForm : Form {
       // CONTORNO
       var sec = Sec("CONTORNO");
       var st0 = ((ShapeObj)shapes[0]).Stroke;
-      AddDrop(sec, "Tipo", new string[] { "Nessuno", "Colore" }, delegate(){ return ((ShapeObj)shapes[0]).Stroke.P.Kind == 0 ? 0 : 1; },
-        delegate(int i){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; if (i == 0) st.P.Kind = 0; else { st.P.Kind = 1; st.W = Math.Max(st.W, 1); } ((ShapeObj)o).Stroke = st; } }, true);
-      if (st0.P.Kind != 0) {
+      AddDrop(sec, "Tipo", new string[] { "Nessuno", "Colore" }, delegate(){ return ((ShapeObj)shapes[0]).Stroke.P.Kind == PaintKind.None ? 0 : 1; },
+        delegate(int i){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; if (i == 0) st.P.Kind = PaintKind.None; else { st.P.Kind = PaintKind.Solid; st.W = Math.Max(st.W, 1); } ((ShapeObj)o).Stroke = st; } }, true);
+      if (st0.P.Kind != PaintKind.None) {
         // Choosing a colour also sets Kind to colour.
-        AddColor(sec, "Colore", delegate(){ return ((ShapeObj)shapes[0]).Stroke.P.C; }, delegate(Color c){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.P.C = c; st.P.Kind = 1; ((ShapeObj)o).Stroke = st; } });
+        AddColor(sec, "Colore", delegate(){ return ((ShapeObj)shapes[0]).Stroke.P.C; }, delegate(Color c){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.P.C = c; st.P.Kind = PaintKind.Solid; ((ShapeObj)o).Stroke = st; } });
         AddSlider(sec, "Spessore", 0, 60, 0.25, " pt", delegate(){ return ((ShapeObj)shapes[0]).Stroke.W; }, delegate(double v){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.W = v; ((ShapeObj)o).Stroke = st; } }, 1);
         AddDrop(sec, "Estremita'", new string[] { "Piatte", "Tonde", "Quadrate" }, delegate(){ return ((ShapeObj)shapes[0]).Stroke.Cap; },
           delegate(int i){ foreach (var o in shapes) { var st = ((ShapeObj)o).Stroke; st.Cap = i; ((ShapeObj)o).Stroke = st; } }, false);
@@ -207,12 +207,10 @@ partial class DesignForm : Form {
     AddDrop(s1, "Allin. verticale", new string[] { "Alto", "Centro", "Basso" }, delegate(){ return t.VAlign; }, delegate(int i){ t.VAlign = i; AutoH(t); });
 
     // COLORE del testo (riempimento: colore o sfumatura)
-    var secPt = "COLORE DEL TESTO";
-    var ttArr = new List<Obj> { t };
     // No "none" or image for text colour, so the menu index is offset by 1.
     // A solid colour picked while a part of the text is selected goes to that part, a clone for
     // each span; otherwise the whole text gets it.
-    PaintSection(secPt, ttArr, delegate(Obj o){ return ((TextObj)o).Fill; }, delegate(Obj o, PaintDef p){
+    PaintSection("COLORE DEL TESTO", new List<Obj> { t }, delegate(Obj o){ return ((TextObj)o).Fill; }, delegate(Obj o, PaintDef p){
       if (p.Kind == PaintKind.Solid && cv.EditingSel(t)) cv.StyleSelection(delegate(TextSpan sp){ sp.Fill = p.Clone(); });
       else ((TextObj)o).Fill = p;
     }, false);
@@ -256,8 +254,7 @@ partial class DesignForm : Form {
       var nt = new TextObj {
         Text = "Il testo prosegue in questo riquadro: scrivici dentro, tutta la catena di riquadri collegati si aggiorna con lui.",
         X = cur.X + cur.W + 12, Y = cur.Y, W = cur.W, H = Math.Max(16, H) };
-      TextObj ins = nt;
-      Edit(delegate(){ Doc.AssignIds(nt); Doc.Pages[PageIdx].Items.Add(nt); ThreadFlow.Link(Doc, cur, ins); });
+      Edit(delegate(){ Doc.AssignIds(nt); Doc.Pages[PageIdx].Items.Add(nt); ThreadFlow.Link(Doc, cur, nt); });
       cv.SetSel(nt);
     }, false);
     side.Add(s, new Label { Text = "Il testo sta nel primo riquadro: scrivendo in uno qualsiasi si modifica tutta la catena. " +
