@@ -246,7 +246,7 @@ partial class Idml
             stops = stops.OrderBy(s => s.Pos).ToList();
             // Kind is 3 for a Radial gradient and 2 otherwise. The tint attribute is not applied
             // to gradients.
-            return new PaintDef { Kind = string.Equals(A(grad, "Type"), "Radial", StringComparison.OrdinalIgnoreCase) ? 3 : 2, Stops = stops, Angle = Num(A(e, angleAttr)) };
+            return new PaintDef { Kind = string.Equals(A(grad, "Type"), "Radial", StringComparison.OrdinalIgnoreCase) ? PaintKind.Radial : PaintKind.Linear, Stops = stops, Angle = Num(A(e, angleAttr)) };
         }
         double tv = A(e, tintAttr) == null ? 100 : Num(A(e, tintAttr));
         Nullable<Color> solid = ResolveColor(cid, tv);
@@ -643,7 +643,7 @@ partial class Idml
                 // riquadro di testo con riempimento e riquadro: fondo + testo come gruppo
                 var bg = new ShapeObj { Kind = ShapeKind.Rect, X = center.X - W / 2, Y = center.Y - H / 2, W = W, H = H, Rot = rot };
                 Style(e, bg, m);
-                if (bg.Fill.Kind != 0 || bg.Stroke.Active)
+                if (bg.Fill.Kind != PaintKind.None || bg.Stroke.Active)
                 {
                     // A frame whose story produced nothing still shows its fill or stroke.
                     // Otherwise the background goes first in the group so it draws under the text.
@@ -753,7 +753,7 @@ partial class Idml
         // Offsets are fractions of the frame size, measured from the centred position. Continuing
         // the example with z = 1 and the image top on the frame top, relY = 0 and OffY = (0 - (100
         // - 200) / 2) / 100 = 0.5.
-        sh.Fill = new PaintDef { Kind = 4, ImgId = doc.AddImage(png), Fit = 2, Zoom = z, OffX = (relX - (W - eW) / 2) / W, OffY = (relY - (H - eH) / 2) / H };
+        sh.Fill = new PaintDef { Kind = PaintKind.Image, ImgId = doc.AddImage(png), Fit = FitMode.Fill, Zoom = z, OffX = (relX - (W - eW) / 2) / W, OffY = (relY - (H - eH) / 2) / H };
         imagesOk++;
         return sh;
     }
@@ -818,7 +818,7 @@ partial class Idml
         // local space, measured from its local top-left (l, t) and scaled by the axis lengths sx
         // and sy. The frame matrix is not applied to them.
         double rx = (px - l) * sx, ry = (py - t) * sy, rwx = pw2 * sx, rhx = ph2 * sy;
-        var img = new ImageObj { X = center.X - W / 2, Y = center.Y - H / 2, W = W, H = H, Rot = rot, ImgId = doc.AddImage(png), Fit = 2, Name = baseName };
+        var img = new ImageObj { X = center.X - W / 2, Y = center.Y - H / 2, W = W, H = H, Rot = rot, ImgId = doc.AddImage(png), Fit = FitMode.Fill, Name = baseName };
         // scala e posizione del contenuto dentro il riquadro
         double baseS = Math.Max(W / pw, H / ph), zoom = Math.Max(0.05, rwx > 0 ? rwx / (pw * baseS) : 1.0);
         img.Zoom = Math.Max(0.05, zoom);

@@ -160,13 +160,13 @@ static class SvgImportData
   {
     var p = new SvgPaint();
     if (ps == null || ps == SvgPaintServer.None) return p;
-    if (ps == SvgPaintServer.NotSet) { if (fill) { p.Kind = 1; p.C = Color.Black; p.Alpha = opacity; } return p; }
+    if (ps == SvgPaintServer.NotSet) { if (fill) { p.Kind = PaintKind.Solid; p.C = Color.Black; p.Alpha = opacity; } return p; }
     var srv = ps is SvgDeferredPaintServer ? SvgDeferredPaintServer.TryGet<SvgPaintServer>(ps, owner) : ps;
     if (srv == null && ps is SvgDeferredPaintServer) srv = ((SvgDeferredPaintServer)ps).FallbackServer;
     var col = srv as SvgColourServer;
-    if (col != null) { if (col == SvgPaintServer.None) return p; p.Kind = 1; p.C = Color.FromArgb(255, col.Colour); p.Alpha = opacity * col.Colour.A / 255.0; return p; }
+    if (col != null) { if (col == SvgPaintServer.None) return p; p.Kind = PaintKind.Solid; p.C = Color.FromArgb(255, col.Colour); p.Alpha = opacity * col.Colour.A / 255.0; return p; }
     var g = srv as SvgGradientServer;
-    if (g == null) { c.Skipped.Add("motivi (pattern)"); p.Kind = 1; p.C = Color.Gray; p.Alpha = opacity; return p; }
+    if (g == null) { c.Skipped.Add("motivi (pattern)"); p.Kind = PaintKind.Solid; p.C = Color.Gray; p.Alpha = opacity; return p; }
     var sg = g;
     while (sg.Stops.Count == 0 && sg.InheritGradient != null) { var h = SvgDeferredPaintServer.TryGet<SvgGradientServer>(sg.InheritGradient, owner); if (h == null || h == sg) break; sg = h; }
     foreach (var st in sg.Stops)
@@ -175,7 +175,7 @@ static class SvgImportData
       double pos = st.Offset.Type == SvgUnitType.Percentage ? st.Offset.Value / 100 : st.Offset.Value;
       p.Stops.Add(new SvgStop { Pos = Math.Max(0, Math.Min(1, pos)), C = Color.FromArgb(255, sc), Alpha = opacity * st.StopOpacity * sc.A / 255.0 });
     }
-    p.Kind = g is SvgRadialGradientServer ? 3 : 2;
+    p.Kind = g is SvgRadialGradientServer ? PaintKind.Radial : PaintKind.Linear;
     var lg = g as SvgLinearGradientServer;
     if (lg == null) return p;
     // Estremi del gradiente nello spazio del documento: unita' del riquadro dell'oggetto o dell'utente,

@@ -161,7 +161,7 @@ internal static class OfflineTr
         foreach (Step s in route) if (!need.Contains(s.Model) && !TrParts.Installed(s.Model)) { need.Add(s.Model); bytes += TrParts.ModelBytes(s.Model); }
         // The runtime's download size is added when it is not on disk yet, so the result can be an
         // empty list with bytes above zero.
-        if (!TrParts.DllReady) bytes += 62029994L;
+        if (!TrParts.DllReady) bytes += TrParts.OrtZipSize;
         return need;
     }
 
