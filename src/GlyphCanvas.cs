@@ -335,7 +335,7 @@ internal class GlyphCanvas : System.Windows.Forms.Control
             {
                 Begin();
                 foreach (var kv in dragOrig)
-                { kv.Key.X = Math.Round((double)kv.Value.X + dx); kv.Key.Y = Math.Round((double)kv.Value.Y + dy); }
+                { kv.Key.X = Math.Round(kv.Value.X + dx); kv.Key.Y = Math.Round(kv.Value.Y + dy); }
                 Touch();
             }
             return;

@@ -1186,7 +1186,7 @@ partial class Idml
         tb.BorderW = bw != null ? Num(bw) : 0.5;
         // The border comes from the first cell's left edge: 0.5 and black by default. A colour
         // that resolves to no paint gives a transparent border.
-        Nullable<Color> bcolor = bcol == null ? (Nullable<Color>)Color.Black : ResolveColor(bcol, 100);
+        Nullable<Color> bcolor = bcol == null ? Color.Black : ResolveColor(bcol, 100);
         tb.BorderColor = bcolor.HasValue ? bcolor.Value : Color.Transparent;
         tb.Pad = 3;
         tables++; mergedCells += merged;

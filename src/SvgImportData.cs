@@ -149,7 +149,7 @@ static class SvgImportData
     s.StrokeWidth = v.StrokeWidth.ToDeviceValue(c.R, UnitRenderingType.Other, v) * k;
     s.Cap = v.StrokeLineCap == SvgStrokeLineCap.Round ? 1 : v.StrokeLineCap == SvgStrokeLineCap.Square ? 2 : 0;
     s.Join = v.StrokeLineJoin == SvgStrokeLineJoin.Round ? 1 : v.StrokeLineJoin == SvgStrokeLineJoin.Bevel ? 2 : 0;
-    if (v.StrokeDashArray != null && v.StrokeDashArray.Count > 0 && v.StrokeDashArray.Any(u => u.Value > 0)) s.Dash = v.StrokeDashArray.Select(u => (double)u.ToDeviceValue(c.R, UnitRenderingType.Other, v) * k).ToArray();
+    if (v.StrokeDashArray != null && v.StrokeDashArray.Count > 0 && v.StrokeDashArray.Any(u => u.Value > 0)) s.Dash = v.StrokeDashArray.Select(u => u.ToDeviceValue(c.R, UnitRenderingType.Other, v) * k).ToArray();
     c.Out.Add(s);
   }
 

@@ -223,7 +223,6 @@ internal static class TrParts {
     }
 
     public static async Task EnsureAsync(IList<string> models, Action<string, double> progress, CancellationToken ct) {
-        Action<string, double> p = progress;
         Directory.CreateDirectory(Dir);
         // Adds TLS 1.2 to the protocols already enabled, since .NET Framework 4.5 may not enable
         // it by default. A failure to set it is ignored.
@@ -247,7 +246,7 @@ internal static class TrParts {
                 double d0 = before;
                 // EnsureOrt reports a fraction of its own work, 0 to 0.98. Scaling it by
                 // OrtZipSize turns it into bytes on the overall scale.
-                await EnsureOrt(http, delegate(string t, double f) { p(t, (d0 + f * OrtZipSize) / tot0); }, ct);
+                await EnsureOrt(http, delegate(string t, double f) { progress(t, (d0 + f * OrtZipSize) / tot0); }, ct);
                 before += OrtZipSize;
             }
             foreach (string mm in models) {
@@ -267,7 +266,7 @@ internal static class TrParts {
                     // the onnx/ subfolder; the rest sit at the repository root.
                     await DownloadAsync(http, "https://huggingface.co/Xenova/opus-mt-" + mm + "/resolve/main/"
                         + (f.Name.EndsWith(".onnx") ? "onnx/" : "") + f.Name, part,
-                        delegate(long d) { p("Scarico il traduttore " + mm + "...", (b + d) / (double)tot0); }, ct);
+                        delegate(long d) { progress("Scarico il traduttore " + mm + "...", (b + d) / (double)tot0); }, ct);
                     // The download goes to a .part file and is renamed only after the SHA-256
                     // matches, so a wrong or partial file never has a name that Installed accepts.
                     if (Sha256(part) != f.Sha) { File.Delete(part); throw new InvalidDataException("Il modello scaricato non e' quello atteso."); }
@@ -277,6 +276,6 @@ internal static class TrParts {
                 }
             }
         }
-        p("Pronto.", 1.0);
+        progress("Pronto.", 1.0);
     }
 }

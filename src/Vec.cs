@@ -32,7 +32,7 @@ internal static class Vec
             SizeF ps = PdfVec.PageSize(path);
             // Rounded and clamped to at least 1, so a 595.3 × 841.9 page gives 595 × 842 and a
             // zero size gives 1 × 1.
-            return new Size((int)Math.Max(1, Math.Round((double)ps.Width)), (int)Math.Max(1, Math.Round((double)ps.Height)));
+            return new Size((int)Math.Max(1, Math.Round(ps.Width)), (int)Math.Max(1, Math.Round(ps.Height)));
         }
         var svg = new SvgRenderer(path);
         return new Size((int)Math.Max(1, Math.Round(svg.Width)), (int)Math.Max(1, Math.Round(svg.Height)));
