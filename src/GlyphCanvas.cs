@@ -383,7 +383,7 @@ internal class GlyphCanvas : System.Windows.Forms.Control
         if (g == null) return;
         if (e.KeyCode == System.Windows.Forms.Keys.Space) { spaceDown = true; e.Handled = true; return; }
         // Shift nudges by 10 font units, otherwise by 1.
-        int snap = e.Shift ? 10 : 1;
+        int step = e.Shift ? 10 : 1;
         if (e.KeyCode == System.Windows.Forms.Keys.Delete || e.KeyCode == System.Windows.Forms.Keys.Back)
         { DeleteSelected(); e.Handled = true; return; }
         if (e.Control && e.KeyCode == System.Windows.Forms.Keys.A)
@@ -396,9 +396,9 @@ internal class GlyphCanvas : System.Windows.Forms.Control
         if (e.KeyCode == System.Windows.Forms.Keys.Left || e.KeyCode == System.Windows.Forms.Keys.Right ||
             e.KeyCode == System.Windows.Forms.Keys.Up || e.KeyCode == System.Windows.Forms.Keys.Down)
         {
-            int dx = e.KeyCode == System.Windows.Forms.Keys.Left ? -snap : (e.KeyCode == System.Windows.Forms.Keys.Right ? snap : 0);
+            int dx = e.KeyCode == System.Windows.Forms.Keys.Left ? -step : (e.KeyCode == System.Windows.Forms.Keys.Right ? step : 0);
             // Up raises Y because font Y grows upward.
-            int dy = e.KeyCode == System.Windows.Forms.Keys.Up ? snap : (e.KeyCode == System.Windows.Forms.Keys.Down ? -snap : 0);
+            int dy = e.KeyCode == System.Windows.Forms.Keys.Up ? step : (e.KeyCode == System.Windows.Forms.Keys.Down ? -step : 0);
             // Each key press is its own edit, so began is reset around it.
             began = false; Begin();
             foreach (var p in sel) { p.X += dx; p.Y += dy; }
@@ -510,11 +510,11 @@ internal class GlyphCanvas : System.Windows.Forms.Control
     {
         if (g == null) return;
         began = false; Begin();
-        double x, y, w, h; g.Bounds(out x, out y, out w, out h);
+        double xmin, ymin, xmax, ymax; g.Bounds(out xmin, out ymin, out xmax, out ymax);
         foreach (var ring in g.Contours)
         {
             // Points are reflected inside the glyph's bounding box, so the shape stays in place.
-            foreach (var p in ring) { if (horizontal) p.X = x + w - p.X; else p.Y = y + h - p.Y; }
+            foreach (var p in ring) { if (horizontal) p.X = xmin + xmax - p.X; else p.Y = ymin + ymax - p.Y; }
             // A reflection flips each ring's direction, and reversing the ring order brings back
             // the original winding.
             ring.Reverse(); // ripristina l'orientamento dei contorni

@@ -28,13 +28,13 @@ internal class GlyphGrid : Control
 
     public void Reload()
     {
-        Layout2();
+        LayoutScroll();
         top = 0;
         vs.Value = 0;
         Invalidate();
     }
 
-    private void Layout2()
+    private void LayoutScroll()
     {
         // Rounds up, e.g. 10 items in 3 columns give 4 rows.
         int rows = (Items.Count + Cols - 1) / Cols;
@@ -49,7 +49,7 @@ internal class GlyphGrid : Control
     protected override void OnResize(EventArgs e)
     {
         base.OnResize(e);
-        Layout2();
+        LayoutScroll();
         Invalidate();
     }
 

@@ -737,8 +737,8 @@ partial class Idml
         // GraphicBounds is the content rectangle in the image's own units. Missing or non-positive
         // bounds fall back to the pixel size at the origin.
         if (gb != null) { gl = Num(A(gb, "Left")); gt = Num(A(gb, "Top")); Wp = Num(A(gb, "Right")) - gl; Hp = Num(A(gb, "Bottom")) - gt; if (Wp <= 0 || Hp <= 0) { Wp = pw; Hp = ph; gl = gt = 0; } }
-        Mx m2 = Mx.Parse(A(image, "ItemTransform"));
-        PointF q0 = m2.Apply(gl, gt), q1 = m2.Apply(gl + Wp, gt + Hp);
+        Mx iMx = Mx.Parse(A(image, "ItemTransform"));
+        PointF q0 = iMx.Apply(gl, gt), q1 = iMx.Apply(gl + Wp, gt + Hp);
         // The image's own ItemTransform places it in the frame's local space, and m then takes it
         // to page space. This matches sh, which is already in page coordinates.
         PointF p0 = m.Apply(q0.X, q0.Y), p1 = m.Apply(q1.X, q1.Y);
@@ -951,7 +951,7 @@ partial class Idml
         if (!stories.TryGetValue(parent, out story) || (!inMaster && !usedStories.Add(parent))) return null;
         // tabella nella storia: gruppo tabella + testo prima di essa
         XElement tbl = story.Descendants().FirstOrDefault(x => x.Name.LocalName == "Table");
-        TableObj tgl = tbl != null ? BuildTable(tbl, new PointF((float)t.X, (float)t.Y)) : null;
+        TableObj table = tbl != null ? BuildTable(tbl, new PointF((float)t.X, (float)t.Y)) : null;
         // attributi carattere campionati sui pezzi
         var pieces = new List<Piece>();
         int dom = -1; Piece domP = null; bool any = false;
@@ -1019,7 +1019,7 @@ partial class Idml
         string joined = whole.ToString().TrimEnd('\n');
         // With no visible text, only the table (or null) is returned, and the story is not
         // registered as a chain head.
-        if (!any || joined.Trim().Length == 0 || domP == null) return tgl;
+        if (!any || joined.Trim().Length == 0 || domP == null) return table;
         RunAttr d = domP.A;
         t.Text = joined;
         t.Size = d.Size;
@@ -1060,26 +1060,26 @@ partial class Idml
                 if (diffTrack) sp.Track = pa.Track;
             });
         }
-        foreach (var pa2 in paras)
+        foreach (var para in paras)
         {
-            for (int k = 0; k < pa2.Item2; k++)
+            for (int k = 0; k < para.Item2; k++)
             {
-                RunAttr pa = pa2.Item3;
-                int al = pa.Align, paraIdx = pa2.Item1 + k;
+                RunAttr pa = para.Item3;
+                int al = pa.Align, paraIdx = para.Item1 + k;
                 double lsp = pa.Leading > 0 ? pa.Leading / pa.Size : 1.2;
                 if (al != t.Align || Math.Abs(lsp - t.LineSp) > 0.01 || pa.SpaceBefore > 0)
                     t.StylePara(paraIdx, pp => { if (al != t.Align) pp.Align = al; if (Math.Abs(lsp - t.LineSp) > 0.01) pp.LineSp = lsp; if (pa.SpaceBefore > 0) pp.SpaceBefore = pa.SpaceBefore; });
             }
         }
-        if (tgl != null)
+        if (table != null)
         {
             // gruppo testo + tabella: la tabella va sotto l'altezza reale del testo
             double th = TextLayout.Compute(t, TextLayout.Resolve(t.Text, 1, 1)).Height;
             // The table is placed 6 units below the measured height of the text, not below the
             // frame.
-            tgl.Y = t.Y + th + 6;
+            table.Y = t.Y + th + 6;
             var g = new GroupObj();
-            g.Kids.Add(t); g.Kids.Add(tgl);
+            g.Kids.Add(t); g.Kids.Add(table);
             g.Refit();
             // The inner text object, not the group, is recorded as the chain head. It goes to the
             // front of the list so continuation frames follow it.
@@ -1179,10 +1179,10 @@ partial class Idml
         tb.AltFill = tb.BodyFill = tb.HeaderFill = Color.White;
         tb.HeaderText = tb.TextColor;
         // colore/spessore del riquadro tabella dallo stile della prima cella
-        XElement base1 = tbl.Elements().FirstOrDefault(x => x.Name.LocalName == "Cell");
-        List<XElement> cs0 = new List<XElement>();
-        if (base1 != null) { cs0.Add(base1); cs0.AddRange(StyleChain(A(base1, "AppliedCellStyle"))); }
-        string bw = FirstProp(cs0, "LeftEdgeStrokeWeight"), bcol = FirstProp(cs0, "LeftEdgeStrokeColor");
+        XElement firstCell = tbl.Elements().FirstOrDefault(x => x.Name.LocalName == "Cell");
+        List<XElement> firstChain = new List<XElement>();
+        if (firstCell != null) { firstChain.Add(firstCell); firstChain.AddRange(StyleChain(A(firstCell, "AppliedCellStyle"))); }
+        string bw = FirstProp(firstChain, "LeftEdgeStrokeWeight"), bcol = FirstProp(firstChain, "LeftEdgeStrokeColor");
         tb.BorderW = bw != null ? Num(bw) : 0.5;
         // The border comes from the first cell's left edge: 0.5 and black by default. A colour
         // that resolves to no paint gives a transparent border.
