@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
-// Traduzione offline: modelli Marian-MT convertiti in ONNX (opus-mt-*) e runtime
+// Traduzione offline: modelli MarianMT convertiti in ONNX (opus-mt-*) e runtime
 // ONNX Runtime, scaricati in una cartella locale la prima volta. Nessun modello
 // nel repo. Lo SHA-256 dei modelli e del runtime e' verificato dopo il download.
 internal static class TrParts {
