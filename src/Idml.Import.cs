@@ -803,8 +803,7 @@ partial class Idml
             // immagine non trovata: riquadro grigio al posto dell'immagine
             if (baseName.Length == 0) baseName = "immagine";
             missingImages.Add(baseName);
-            var s = new ShapeObj { Kind = ShapeKind.Rect, X = center.X - W / 2, Y = center.Y - H / 2, W = W, H = H, Rot = rot, Fill = PaintDef.Solid(Color.FromArgb(225, 225, 228)), Stroke = new StrokeStyle { P = PaintDef.Solid(Color.FromArgb(150, 150, 155)), W = 1 }, Name = baseName };
-            return s;
+            return new ShapeObj { Kind = ShapeKind.Rect, X = center.X - W / 2, Y = center.Y - H / 2, W = W, H = H, Rot = rot, Fill = PaintDef.Solid(Color.FromArgb(225, 225, 228)), Stroke = new StrokeStyle { P = PaintDef.Solid(Color.FromArgb(150, 150, 155)), W = 1 }, Name = baseName };
         }
         int pw, ph;
         using (var ms = new MemoryStream(png)) using (var bmp = new Bitmap(ms)) { pw = bmp.Width; ph = bmp.Height; }
