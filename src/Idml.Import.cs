@@ -246,7 +246,7 @@ partial class Idml
             stops = stops.OrderBy(s => s.Pos).ToList();
             // Kind is 3 for a Radial gradient and 2 otherwise. The tint attribute is not applied
             // to gradients.
-            return new PaintDef { Kind = string.Equals(A(grad, "Type"), "Radial", StringComparison.OrdinalIgnoreCase) ? 3 : 2, Stops = stops, Angle = Num(A(e, angleAttr)) };
+            return new PaintDef { Kind = string.Equals(A(grad, "Type"), "Radial", StringComparison.OrdinalIgnoreCase) ? PaintKind.Radial : PaintKind.Linear, Stops = stops, Angle = Num(A(e, angleAttr)) };
         }
         double tv = A(e, tintAttr) == null ? 100 : Num(A(e, tintAttr));
         Nullable<Color> solid = ResolveColor(cid, tv);
@@ -643,7 +643,7 @@ partial class Idml
                 // riquadro di testo con riempimento e riquadro: fondo + testo come gruppo
                 var bg = new ShapeObj { Kind = ShapeKind.Rect, X = center.X - W / 2, Y = center.Y - H / 2, W = W, H = H, Rot = rot };
                 Style(e, bg, m);
-                if (bg.Fill.Kind != 0 || bg.Stroke.Active)
+                if (bg.Fill.Kind != PaintKind.None || bg.Stroke.Active)
                 {
                     // A frame whose story produced nothing still shows its fill or stroke.
                     // Otherwise the background goes first in the group so it draws under the text.
@@ -737,8 +737,8 @@ partial class Idml
         // GraphicBounds is the content rectangle in the image's own units. Missing or non-positive
         // bounds fall back to the pixel size at the origin.
         if (gb != null) { gl = Num(A(gb, "Left")); gt = Num(A(gb, "Top")); Wp = Num(A(gb, "Right")) - gl; Hp = Num(A(gb, "Bottom")) - gt; if (Wp <= 0 || Hp <= 0) { Wp = pw; Hp = ph; gl = gt = 0; } }
-        Mx m2 = Mx.Parse(A(image, "ItemTransform"));
-        PointF q0 = m2.Apply(gl, gt), q1 = m2.Apply(gl + Wp, gt + Hp);
+        Mx iMx = Mx.Parse(A(image, "ItemTransform"));
+        PointF q0 = iMx.Apply(gl, gt), q1 = iMx.Apply(gl + Wp, gt + Hp);
         // The image's own ItemTransform places it in the frame's local space, and m then takes it
         // to page space. This matches sh, which is already in page coordinates.
         PointF p0 = m.Apply(q0.X, q0.Y), p1 = m.Apply(q1.X, q1.Y);
@@ -753,7 +753,7 @@ partial class Idml
         // Offsets are fractions of the frame size, measured from the centred position. Continuing
         // the example with z = 1 and the image top on the frame top, relY = 0 and OffY = (0 - (100
         // - 200) / 2) / 100 = 0.5.
-        sh.Fill = new PaintDef { Kind = 4, ImgId = doc.AddImage(png), Fit = 2, Zoom = z, OffX = (relX - (W - eW) / 2) / W, OffY = (relY - (H - eH) / 2) / H };
+        sh.Fill = new PaintDef { Kind = PaintKind.Image, ImgId = doc.AddImage(png), Fit = FitMode.Fill, Zoom = z, OffX = (relX - (W - eW) / 2) / W, OffY = (relY - (H - eH) / 2) / H };
         imagesOk++;
         return sh;
     }
@@ -803,8 +803,7 @@ partial class Idml
             // immagine non trovata: riquadro grigio al posto dell'immagine
             if (baseName.Length == 0) baseName = "immagine";
             missingImages.Add(baseName);
-            var s = new ShapeObj { Kind = ShapeKind.Rect, X = center.X - W / 2, Y = center.Y - H / 2, W = W, H = H, Rot = rot, Fill = PaintDef.Solid(Color.FromArgb(225, 225, 228)), Stroke = new StrokeStyle { P = PaintDef.Solid(Color.FromArgb(150, 150, 155)), W = 1 }, Name = baseName };
-            return s;
+            return new ShapeObj { Kind = ShapeKind.Rect, X = center.X - W / 2, Y = center.Y - H / 2, W = W, H = H, Rot = rot, Fill = PaintDef.Solid(Color.FromArgb(225, 225, 228)), Stroke = new StrokeStyle { P = PaintDef.Solid(Color.FromArgb(150, 150, 155)), W = 1 }, Name = baseName };
         }
         int pw, ph;
         using (var ms = new MemoryStream(png)) using (var bmp = new Bitmap(ms)) { pw = bmp.Width; ph = bmp.Height; }
@@ -818,7 +817,7 @@ partial class Idml
         // local space, measured from its local top-left (l, t) and scaled by the axis lengths sx
         // and sy. The frame matrix is not applied to them.
         double rx = (px - l) * sx, ry = (py - t) * sy, rwx = pw2 * sx, rhx = ph2 * sy;
-        var img = new ImageObj { X = center.X - W / 2, Y = center.Y - H / 2, W = W, H = H, Rot = rot, ImgId = doc.AddImage(png), Fit = 2, Name = baseName };
+        var img = new ImageObj { X = center.X - W / 2, Y = center.Y - H / 2, W = W, H = H, Rot = rot, ImgId = doc.AddImage(png), Fit = FitMode.Fill, Name = baseName };
         // scala e posizione del contenuto dentro il riquadro
         double baseS = Math.Max(W / pw, H / ph), zoom = Math.Max(0.05, rwx > 0 ? rwx / (pw * baseS) : 1.0);
         img.Zoom = Math.Max(0.05, zoom);
@@ -951,7 +950,7 @@ partial class Idml
         if (!stories.TryGetValue(parent, out story) || (!inMaster && !usedStories.Add(parent))) return null;
         // tabella nella storia: gruppo tabella + testo prima di essa
         XElement tbl = story.Descendants().FirstOrDefault(x => x.Name.LocalName == "Table");
-        TableObj tgl = tbl != null ? BuildTable(tbl, new PointF((float)t.X, (float)t.Y)) : null;
+        TableObj table = tbl != null ? BuildTable(tbl, new PointF((float)t.X, (float)t.Y)) : null;
         // attributi carattere campionati sui pezzi
         var pieces = new List<Piece>();
         int dom = -1; Piece domP = null; bool any = false;
@@ -1019,7 +1018,7 @@ partial class Idml
         string joined = whole.ToString().TrimEnd('\n');
         // With no visible text, only the table (or null) is returned, and the story is not
         // registered as a chain head.
-        if (!any || joined.Trim().Length == 0 || domP == null) return tgl;
+        if (!any || joined.Trim().Length == 0 || domP == null) return table;
         RunAttr d = domP.A;
         t.Text = joined;
         t.Size = d.Size;
@@ -1060,26 +1059,26 @@ partial class Idml
                 if (diffTrack) sp.Track = pa.Track;
             });
         }
-        foreach (var pa2 in paras)
+        foreach (var para in paras)
         {
-            for (int k = 0; k < pa2.Item2; k++)
+            for (int k = 0; k < para.Item2; k++)
             {
-                RunAttr pa = pa2.Item3;
-                int al = pa.Align, paraIdx = pa2.Item1 + k;
+                RunAttr pa = para.Item3;
+                int al = pa.Align, paraIdx = para.Item1 + k;
                 double lsp = pa.Leading > 0 ? pa.Leading / pa.Size : 1.2;
                 if (al != t.Align || Math.Abs(lsp - t.LineSp) > 0.01 || pa.SpaceBefore > 0)
                     t.StylePara(paraIdx, pp => { if (al != t.Align) pp.Align = al; if (Math.Abs(lsp - t.LineSp) > 0.01) pp.LineSp = lsp; if (pa.SpaceBefore > 0) pp.SpaceBefore = pa.SpaceBefore; });
             }
         }
-        if (tgl != null)
+        if (table != null)
         {
             // gruppo testo + tabella: la tabella va sotto l'altezza reale del testo
             double th = TextLayout.Compute(t, TextLayout.Resolve(t.Text, 1, 1)).Height;
             // The table is placed 6 units below the measured height of the text, not below the
             // frame.
-            tgl.Y = t.Y + th + 6;
+            table.Y = t.Y + th + 6;
             var g = new GroupObj();
-            g.Kids.Add(t); g.Kids.Add(tgl);
+            g.Kids.Add(t); g.Kids.Add(table);
             g.Refit();
             // The inner text object, not the group, is recorded as the chain head. It goes to the
             // front of the list so continuation frames follow it.
@@ -1179,14 +1178,14 @@ partial class Idml
         tb.AltFill = tb.BodyFill = tb.HeaderFill = Color.White;
         tb.HeaderText = tb.TextColor;
         // colore/spessore del riquadro tabella dallo stile della prima cella
-        XElement base1 = tbl.Elements().FirstOrDefault(x => x.Name.LocalName == "Cell");
-        List<XElement> cs0 = new List<XElement>();
-        if (base1 != null) { cs0.Add(base1); cs0.AddRange(StyleChain(A(base1, "AppliedCellStyle"))); }
-        string bw = FirstProp(cs0, "LeftEdgeStrokeWeight"), bcol = FirstProp(cs0, "LeftEdgeStrokeColor");
+        XElement firstCell = tbl.Elements().FirstOrDefault(x => x.Name.LocalName == "Cell");
+        List<XElement> firstChain = new List<XElement>();
+        if (firstCell != null) { firstChain.Add(firstCell); firstChain.AddRange(StyleChain(A(firstCell, "AppliedCellStyle"))); }
+        string bw = FirstProp(firstChain, "LeftEdgeStrokeWeight"), bcol = FirstProp(firstChain, "LeftEdgeStrokeColor");
         tb.BorderW = bw != null ? Num(bw) : 0.5;
         // The border comes from the first cell's left edge: 0.5 and black by default. A colour
         // that resolves to no paint gives a transparent border.
-        Nullable<Color> bcolor = bcol == null ? (Nullable<Color>)Color.Black : ResolveColor(bcol, 100);
+        Nullable<Color> bcolor = bcol == null ? Color.Black : ResolveColor(bcol, 100);
         tb.BorderColor = bcolor.HasValue ? bcolor.Value : Color.Transparent;
         tb.Pad = 3;
         tables++; mergedCells += merged;
