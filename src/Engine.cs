@@ -21,8 +21,8 @@ static class Engine {
 
     // ---------- Fill paint -> Brush ----------
     public static Brush MakeBrush(PaintDef p, RectangleF r, double alpha){
-        if(p.Kind==1) return new SolidBrush(WithAlpha(p.C,alpha));
-        if((p.Kind==2||p.Kind==3)&&p.Stops.Count>=2){
+        if(p.Kind==PaintKind.Solid) return new SolidBrush(WithAlpha(p.C,alpha));
+        if((p.Kind==PaintKind.Linear||p.Kind==PaintKind.Radial)&&p.Stops.Count>=2){
             var stops=p.Stops.OrderBy(s=>s.Pos).ToList();
             // A gradient over a box thinner than 0.01 would have nearly coincident end points, so
             // the first stop's colour is used as a solid fill.
@@ -36,7 +36,7 @@ static class Engine {
             // Positions must strictly increase: stops at 0.5 and 0.5 become 0.5 and 0.50001.
             for(int i=1;i<pos.Count;i++) if(pos[i]<=pos[i-1]) pos[i]=Math.Min(1f,pos[i-1]+1e-5f);
             pos[pos.Count-1]=1; pos[0]=0;
-            if(p.Kind==2){
+            if(p.Kind==PaintKind.Linear){
                 double rad=p.Angle*Math.PI/180; double cosA=Math.Cos(rad),sinA=Math.Sin(rad);
                 // Half the box's extent along the gradient direction, so the gradient runs edge to
                 // edge. For a 100x50 box at 0°, len is 50 and it runs from x=0 to x=100.
@@ -125,8 +125,8 @@ static class Engine {
             if(gp.PointCount==0) return;
             RectangleF r=new RectangleF(0,0,(float)s.W,(float)s.H);
             // Lines are never filled, only stroked.
-            if(s.Kind!=ShapeKind.Line && s.Fill.Kind==4) FillImage(g,doc,gp,s.W,s.H,s.Fill,a);
-            else if(s.Kind!=ShapeKind.Line && s.Fill.Kind!=0){ using(var br=MakeBrush(s.Fill,r,a)) if(br!=null) g.FillPath(br,gp); }
+            if(s.Kind!=ShapeKind.Line && s.Fill.Kind==PaintKind.Image) FillImage(g,doc,gp,s.W,s.H,s.Fill,a);
+            else if(s.Kind!=ShapeKind.Line && s.Fill.Kind!=PaintKind.None){ using(var br=MakeBrush(s.Fill,r,a)) if(br!=null) g.FillPath(br,gp); }
             if(s.Stroke.Active){
                 using(var br=MakeBrush(s.Stroke.P,r,a)){ if(br!=null) using(var pen=MakePen(s.Stroke,br)) g.DrawPath(pen,gp); }
             }

@@ -303,12 +303,12 @@ internal class PaintDef {
   public double OffY;
 
   public string ImgId = "";
-  public int Fit = 2;
+  public int Fit = FitMode.Fill;
   public double Zoom = 1;
 
-  public static PaintDef None() { PaintDef p = new PaintDef(); p.Kind = 0; return p; }
+  public static PaintDef None() { PaintDef p = new PaintDef(); p.Kind = PaintKind.None; return p; }
   public static PaintDef Solid(Color c) {
-    PaintDef p = new PaintDef(); p.Kind = 1; p.C = c; return p;
+    PaintDef p = new PaintDef(); p.Kind = PaintKind.Solid; p.C = c; return p;
   }
   public PaintDef Clone() {
     PaintDef p = new PaintDef(); p.Kind = Kind; p.C = C; p.Angle = Angle;
@@ -318,7 +318,7 @@ internal class PaintDef {
   public Color Main {
     // This is a single representative color: the solid color, gray for images, or the first
     // gradient stop.
-    get { return Kind == 1 ? C : Kind == 4 ? Color.Gray : Stops.Count > 0 ? Stops[0].C : Color.Black; }
+    get { return Kind == PaintKind.Solid ? C : Kind == PaintKind.Image ? Color.Gray : Stops.Count > 0 ? Stops[0].C : Color.Black; }
   }
 
   public Dictionary<string, object> ToObj() {
@@ -327,10 +327,10 @@ internal class PaintDef {
     };
     // Stops are written only for gradients, and image fields only for kind 4. Kind, color and
     // angle are always written.
-    if (Kind == 2 || Kind == 3)
+    if (Kind == PaintKind.Linear || Kind == PaintKind.Radial)
       d["s"] = Stops.Select(s => (object)new object[] { Js.R(s.Pos),
         Js.Col(s.C) }).ToList();
-    if (Kind == 4) {
+    if (Kind == PaintKind.Image) {
       d["img"] = ImgId; d["fit"] = Fit;
       d["zoom"] = Js.R(Zoom); d["ox"] = Js.R(OffX); d["oy"] = Js.R(OffY);
     }
@@ -344,9 +344,9 @@ internal class PaintDef {
     p.Kind = Js.Int(Js.Get(d, "k"), 0);
     p.C = Js.ColOf(Js.Get(d, "c"), Color.Black);
     p.Angle = Js.Num(Js.Get(d, "a"), 0);
-    if (p.Kind == 4) {
+    if (p.Kind == PaintKind.Image) {
       p.ImgId = Js.Str(Js.Get(d, "img"), "");
-      p.Fit = Js.Int(Js.Get(d, "fit"), 2);
+      p.Fit = Js.Int(Js.Get(d, "fit"), FitMode.Fill);
       p.Zoom = Js.Num(Js.Get(d, "zoom"), 1);
       p.OffX = Js.Num(Js.Get(d, "ox"), 0); p.OffY = Js.Num(Js.Get(d, "oy"), 0);
     }
@@ -379,7 +379,7 @@ internal class StrokeStyle {
   /// <summary>
   /// A stroke with no paint or zero width draws nothing.
   /// </summary>
-  public bool Active { get { return P.Kind != 0 && W > 0; } }
+  public bool Active { get { return P.Kind != PaintKind.None && W > 0; } }
   // Lunghezze del trattino (null = continuo)
   public float[] DashArray() {
     // Numeri separati da spazi o virgole, letti con la cultura invariante.

@@ -368,7 +368,7 @@ using System.Windows.Forms;
     class ImageObj : Obj
     {
         public string ImgId = "";
-        public int Fit = 2;          // 0 stira · 1 contieni · 2 riempi
+        public int Fit = FitMode.Fill;          // 0 stira · 1 contieni · 2 riempi
         public double Zoom = 1;
         public double OffX, OffY;    // offset relativo (0=centrato)
         public override string Type { get { return "image"; } }
@@ -399,7 +399,7 @@ using System.Windows.Forms;
         protected override void ReadSpecific(Dictionary<string, object> d)
         {
             ImgId = Js.Str(Js.Get(d, "img"), "");
-            Fit = Js.Int(Js.Get(d, "fit"), 2);
+            Fit = Js.Int(Js.Get(d, "fit"), FitMode.Fill);
             Zoom = Js.Num(Js.Get(d, "zoom"), 1);
             OffX = Js.Num(Js.Get(d, "ox"), 0); OffY = Js.Num(Js.Get(d, "oy"), 0);
         }

@@ -54,13 +54,13 @@ static class SvgOut
     {
         // Kind 4 is an image fill that is emitted separately as a clipped image, so the path
         // itself gets no fill.
-        if (p.Kind == 0 || p.Kind == 4) return attr + "=\"none\" ";
-        if (p.Kind == 1) return attr + "=\"" + Col(p.C) + "\" " + (p.C.A < 255 || alpha < 1 ? attr + "-opacity=\"" + N(p.C.A / 255.0 * alpha) + "\" " : "");
+        if (p.Kind == PaintKind.None || p.Kind == PaintKind.Image) return attr + "=\"none\" ";
+        if (p.Kind == PaintKind.Solid) return attr + "=\"" + Col(p.C) + "\" " + (p.C.A < 255 || alpha < 1 ? attr + "-opacity=\"" + N(p.C.A / 255.0 * alpha) + "\" " : "");
         string id = "g" + (++gid[0]);
         // Stops are sorted because SVG expects offsets in non-decreasing order.
         var stops = p.Stops.OrderBy(s => s.Pos).ToList();
         string ss = string.Concat(stops.Select(s => "<stop offset=\"" + N(s.Pos) + "\" stop-color=\"" + Col(s.C) + "\" stop-opacity=\"" + N(s.C.A / 255.0 * alpha) + "\"/>"));
-        if (p.Kind == 2)
+        if (p.Kind == PaintKind.Linear)
         {
             double ang = p.Angle * Math.PI / 180, cx = Math.Cos(ang), cy = Math.Sin(ang);
             // Half the gradient axis is the box's extent projected onto the angle, so the stops
@@ -167,7 +167,7 @@ static class SvgOut
                         // Returning here still disposes both the path and the matrix through the
                         // finally blocks.
                         if (path.PointCount == 0) return;
-                        if (s.Kind != ShapeKind.Line && s.Fill.Kind == 4)
+                        if (s.Kind != ShapeKind.Line && s.Fill.Kind == PaintKind.Image)
                         {
                             Bitmap im = doc.GetImage(s.Fill.ImgId);
                             byte[] raw;

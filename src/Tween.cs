@@ -72,11 +72,11 @@ static class Tween
         // A missing paint against a solid colour fades that colour through its alpha. Gradients of
         // the same kind with equal stop counts blend angle, stop positions and colours; any other
         // pair switches at the midpoint.
-        if (a.Kind == 0 && b.Kind == 0) return PaintDef.None();
-        if (a.Kind == 1 && b.Kind == 1) return PaintDef.Solid(LC(a.C, b.C, u));
-        if (a.Kind == 0 && b.Kind == 1) return PaintDef.Solid(Color.FromArgb(I(b.C.A * u), b.C));
-        if (a.Kind == 1 && b.Kind == 0) return PaintDef.Solid(Color.FromArgb(I(a.C.A * (1 - u)), a.C));
-        if (a.Kind == b.Kind && (a.Kind == 2 || a.Kind == 3) && a.Stops.Count == b.Stops.Count)
+        if (a.Kind == PaintKind.None && b.Kind == PaintKind.None) return PaintDef.None();
+        if (a.Kind == PaintKind.Solid && b.Kind == PaintKind.Solid) return PaintDef.Solid(LC(a.C, b.C, u));
+        if (a.Kind == PaintKind.None && b.Kind == PaintKind.Solid) return PaintDef.Solid(Color.FromArgb(I(b.C.A * u), b.C));
+        if (a.Kind == PaintKind.Solid && b.Kind == PaintKind.None) return PaintDef.Solid(Color.FromArgb(I(a.C.A * (1 - u)), a.C));
+        if (a.Kind == b.Kind && (a.Kind == PaintKind.Linear || a.Kind == PaintKind.Radial) && a.Stops.Count == b.Stops.Count)
         {
             PaintDef r = b.Clone();
             r.Angle = LAngle(a.Angle, b.Angle, u);
