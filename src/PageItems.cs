@@ -169,15 +169,13 @@ using System.Windows.Forms;
             Paras = new List<ParaFmt>();
             var pa = Js.Arr(Js.Get(d, "paras"));
             if (pa != null) foreach (object o in pa) {
-                    object po = o;
-                    ParaFmt pf = ParaFmt.FromObj(po);
+                    ParaFmt pf = ParaFmt.FromObj(o);
                     if (pf != null) Paras.Add(pf);
                 }
             Spans = new List<TextSpan>();
             var sa = Js.Arr(Js.Get(d, "spans"));
             if (sa != null) foreach (object o in sa) {
-                    object so = o;
-                    TextSpan ts = TextSpan.FromObj(so);
+                    TextSpan ts = TextSpan.FromObj(o);
                     // Zero-length spans are discarded on load.
                     if (ts != null && ts.Len > 0) Spans.Add(ts);
                 }
@@ -340,9 +338,8 @@ using System.Windows.Forms;
             foreach (TextSpan x in inner) { if (x.Start > cur) o.Add(new TextSpan { Start = cur, Len = x.Start - cur }); cur = Math.Max(cur, x.Start + x.Len); }
             if (cur < end) o.Add(new TextSpan { Start = cur, Len = end - cur });
 
-            foreach (TextSpan s in o)
+            foreach (TextSpan x in o)
             {
-                TextSpan x = s;
                 // set mutates clones and new fragments only. Spans is replaced at the end, so the
                 // old span objects are not touched here.
                 if (x.Start >= start && x.Start + x.Len <= end) set(x);
@@ -354,9 +351,8 @@ using System.Windows.Forms;
             // Merging needs exact adjacency and SameStyle. Fragments the setter left at default
             // vanish here.
             List<TextSpan> outp = new List<TextSpan>();
-            foreach (TextSpan s in inner2)
+            foreach (TextSpan x in inner2)
             {
-                TextSpan x = s;
                 TextSpan last = outp.Count > 0 ? outp[outp.Count - 1] : null;
                 if (last != null && last.Start + last.Len == x.Start && last.SameStyle(x))
                     last.Len += x.Len;
@@ -552,8 +548,7 @@ using System.Windows.Forms;
             if (ga != null) foreach (object t in ga) { var a = Js.Arr(t); p.Guides.Add(new Guide { Vertical = Js.Num(a[0], 0) > 0, Pos = Js.Num(a[1], 0) }); }
             var ia = Js.Arr(Js.Get(m, "items"));
             if (ia != null) foreach (object t in ia) {
-                    object it = t;
-                    Obj b = Obj.FromObj(Js.Obj(it));
+                    Obj b = Obj.FromObj(Js.Obj(t));
                     if (b != null) p.Items.Add(b);
                 }
             return p;
