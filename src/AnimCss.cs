@@ -190,7 +190,7 @@ static class AnimCss
         }
 
         // frameMs: si allunga finché i fotogrammi intermedi non superano 1500 in tutto.
-        double repr = Math.Max(5, Math.Min(60, doc.Fps)), frameMs = 1000.0 / repr;
+        double fps = Math.Max(5, Math.Min(60, doc.Fps)), frameMs = 1000.0 / fps;
         for (int pass = 0; pass < 40; pass++)
         {
             int kfs = 0;
@@ -238,7 +238,7 @@ static class AnimCss
             var gstart = new List<int>(); gstart.Add(a); gstart.AddRange(brk);
             for (int gi = 0; gi < gstart.Count; gi++)
             {
-                int A = gstart[gi], G2 = gi + 1 < gstart.Count ? gstart[gi + 1] - 1 : bIdx;
+                int A = gstart[gi], last = gi + 1 < gstart.Count ? gstart[gi + 1] - 1 : bIdx;
                 bool fromP = false, intoP = false;
                 // When a run begins on an animated step, it appears at the previous page's start
                 // and fades in from opacity 0.
@@ -246,13 +246,13 @@ static class AnimCss
                 // At a jump the segment stays visible only for the first frame slot of the step,
                 // e.g. round(1000/30) = 33 ms. The in-between frames then take over.
                 long t1;
-                if (G2 == bIdx)
+                if (last == bIdx)
                 {
-                    if (G2 == n - 1) t1 = total;
-                    else if (part(G2 + 1)) { intoP = true; t1 = starts[G2 + 1]; }
-                    else t1 = starts[G2 + 1];
+                    if (last == n - 1) t1 = total;
+                    else if (part(last + 1)) { intoP = true; t1 = starts[last + 1]; }
+                    else t1 = starts[last + 1];
                 }
-                else t1 = jump.Contains(G2 + 1) ? starts[G2] + Math.Max(1, (long)Math.Round((double)doc.Pages[G2 + 1].Dt / Math.Max(1, (int)Math.Round(doc.Pages[G2 + 1].Dt / frameMs)))) : starts[G2 + 1];
+                else t1 = jump.Contains(last + 1) ? starts[last] + Math.Max(1, (long)Math.Round((double)doc.Pages[last + 1].Dt / Math.Max(1, (int)Math.Round(doc.Pages[last + 1].Dt / frameMs)))) : starts[last + 1];
 
                 // Opacity is carried by the group attribute or by keyframes, so the drawn leaf is
                 // kept opaque.
@@ -285,7 +285,7 @@ static class AnimCss
                     kf.Add(k0);
                 }
                 KF k = atF(G(A), rot, 1); k.T = starts[A]; kf.Add(k);
-                for (int i = A; i < G2; i++)
+                for (int i = A; i < last; i++)
                 {
                     // The timing on the previous key decides how it travels to this page.
                     kf[kf.Count - 1].Timing = part(i + 1) ? EaseCss(doc.Pages[i + 1].Ease) : "step-end";
@@ -297,9 +297,9 @@ static class AnimCss
                 }
                 if (intoP)
                 {
-                    kf[kf.Count - 1].Timing = EaseCss(doc.Pages[G2 + 1].Ease);
+                    kf[kf.Count - 1].Timing = EaseCss(doc.Pages[last + 1].Ease);
                     // The last state fades to 0 by the next page's start, where the run ends.
-                    KF k1 = atF(G(G2), rot, 0); k1.T = starts[G2 + 1]; kf.Add(k1);
+                    KF k1 = atF(G(last), rot, 0); k1.T = starts[last + 1]; kf.Add(k1);
                 }
                 else kf[kf.Count - 1].Timing = "step-end";
                 // Coda fino alla fine del ciclo, uguale all'ultima chiave.
@@ -313,14 +313,14 @@ static class AnimCss
                 }
                 // The last key must sit at 100% so the animation fills the whole cycle.
                 if (dedup[dedup.Count - 1].T < total) dedup.Add(lap); else dedup[dedup.Count - 1].Timing = "linear";
-                bool animClr = dedup.Select(q => q.Tf).Distinct().Count() > 1 || dedup.Select(q => q.Op).Distinct().Count() > 1;
+                bool animTransform = dedup.Select(q => q.Tf).Distinct().Count() > 1 || dedup.Select(q => q.Op).Distinct().Count() > 1;
                 bool animCol = dedup.Select(q => q.Col).Distinct().Count() > 1;
                 string kcls = "";
                 double staticOp = dedup[0].Op;
-                if (animClr || animCol)
+                if (animTransform || animCol)
                 {
                     int ki = ++nCls; kcls = "o" + ki; nRuns++;
-                    if (animClr)
+                    if (animTransform)
                     {
                         // Origin 0 0 because each transform already carries its own centres.
                         css.Append(".o" + ki + "{transform-origin:0 0;animation:t" + ki + " " + total + "ms infinite}\n@keyframes t" + ki + "{");
@@ -341,13 +341,13 @@ static class AnimCss
                 // The wrapper is needed only when the segment is not visible for the whole cycle.
                 if (t0 > 0 || t1 < total) { vis1 = "<g visibility=\"hidden\">\n" + VisAnim(t0, t1, total); vis2 = "</g>\n"; }
                 body.Append(vis1);
-                body.Append("<g" + (kcls.Length > 0 ? " class=\"" + kcls + "\"" : "") + (animClr ? "" : staticOp < 0.9999 ? " opacity=\"" + N(staticOp) + "\"" : "") + ">\n" + content + "</g>\n");
+                body.Append("<g" + (kcls.Length > 0 ? " class=\"" + kcls + "\"" : "") + (animTransform ? "" : staticOp < 0.9999 ? " opacity=\"" + N(staticOp) + "\"" : "") + ">\n" + content + "</g>\n");
                 body.Append(vis2);
 
                 // Fotogrammi intermedi, dove la forma cambia sul serio.
-                if (G2 < bIdx && jump.Contains(G2 + 1))
+                if (last < bIdx && jump.Contains(last + 1))
                 {
-                    Page toP = doc.Pages[G2 + 1];
+                    Page toP = doc.Pages[last + 1];
                     // Same slot count as the frameMs search.
                     int steps = Math.Max(1, (int)Math.Round(toP.Dt / frameMs));
                     for (int fi = 1; fi < steps; fi++)
@@ -355,15 +355,15 @@ static class AnimCss
                         // Frame fi covers fi/steps up to (fi+1)/steps of the step, and the last
                         // frame runs to the next page. With Dt 1000 and 4 steps, frame 1 spans
                         // 250..500.
-                        long fs = starts[G2] + (long)Math.Round((double)toP.Dt * fi / steps);
-                        long fe = fi + 1 < steps ? starts[G2] + (long)Math.Round((double)toP.Dt * (fi + 1) / steps) : starts[G2 + 1];
+                        long fs = starts[last] + (long)Math.Round((double)toP.Dt * fi / steps);
+                        long fe = fi + 1 < steps ? starts[last] + (long)Math.Round((double)toP.Dt * (fi + 1) / steps) : starts[last + 1];
                         // Rounding can collapse a slot to zero length.
                         if (fe <= fs) continue;
                         // The eased fraction, so the frames follow the step's curve.
-                        Obj mid = Tween.BlendObj(G(G2), G(G2 + 1), Tween.Ease(toP.Ease, (double)fi / steps));
+                        Obj mid = Tween.BlendObj(G(last), G(last + 1), Tween.Ease(toP.Ease, (double)fi / steps));
                         if (mid == null) continue;
                         body.Append("<g visibility=\"hidden\">\n" + VisAnim(fs, fe, total));
-                        SvgOut.WriteLeaf(doc, mid, 1.0, dec, body, xf, G2 + 1, n);
+                        SvgOut.WriteLeaf(doc, mid, 1.0, dec, body, xf, last + 1, n);
                         body.Append("</g>\n");
                         nFrames++;
                     }

@@ -156,11 +156,11 @@ abstract class Obj
     {
         // Computed before SetSize changes W and H. The centre's offset from the pivot is scaled.
         // Example: pivot 0, X=10, W=20 gives centre 20; sx=2 gives centre 40, W=40, X=20.
-        double oldCx = cx + (X + W / 2 - cx) * sx, oldCy = cy + (Y + H / 2 - cy) * sy;
+        double newCx = cx + (X + W / 2 - cx) * sx, newCy = cy + (Y + H / 2 - cy) * sy;
         // Abs keeps a negative factor from making a negative size (FlipH/FlipV are left alone).
         // Sizes never drop below 0.1.
         SetSize(Math.Max(0.1, W * Math.Abs(sx)), Math.Max(0.1, H * Math.Abs(sy)));
-        X = oldCx - W / 2; Y = oldCy - H / 2;
+        X = newCx - W / 2; Y = newCy - H / 2;
     }
     public virtual void RotateAbout(double cx, double cy, double deg)
     {

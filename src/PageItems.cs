@@ -347,11 +347,11 @@ using System.Windows.Forms;
 
             // Ordina e unisce i frammenti adiacenti con stile identico;
             // i frammenti vuoti o di stile default vengono scartati.
-            List<TextSpan> inner2 = o.Where(x => x.Len > 0 && !x.IsDefault).OrderBy(x => x.Start).ToList();
+            List<TextSpan> kept = o.Where(x => x.Len > 0 && !x.IsDefault).OrderBy(x => x.Start).ToList();
             // Merging needs exact adjacency and SameStyle. Fragments the setter left at default
             // vanish here.
             List<TextSpan> outp = new List<TextSpan>();
-            foreach (TextSpan x in inner2)
+            foreach (TextSpan x in kept)
             {
                 TextSpan last = outp.Count > 0 ? outp[outp.Count - 1] : null;
                 if (last != null && last.Start + last.Len == x.Start && last.SameStyle(x))

@@ -82,11 +82,11 @@ static class PolyBool {
         const double EPS = 1e-6;
         for (int i = 0; i < n; i++) {
             double[] p = segs[i];
-            double minI = Math.Min(p[0], p[2]), maxI = Math.Max(p[0], p[2]), minJ = Math.Min(p[1], p[3]), maxJ = Math.Max(p[1], p[3]);
+            double minX = Math.Min(p[0], p[2]), maxX = Math.Max(p[0], p[2]), minY = Math.Min(p[1], p[3]), maxY = Math.Max(p[1], p[3]);
             double rx = p[2] - p[0], ry = p[3] - p[1];
             for (int j = i + 1; j < n; j++) {
                 double[] q = segs[j];
-                if (Math.Max(q[0], q[2]) < minI - EPS || Math.Min(q[0], q[2]) > maxI + EPS || Math.Max(q[1], q[3]) < minJ - EPS || Math.Min(q[1], q[3]) > maxJ + EPS) continue;
+                if (Math.Max(q[0], q[2]) < minX - EPS || Math.Min(q[0], q[2]) > maxX + EPS || Math.Max(q[1], q[3]) < minY - EPS || Math.Min(q[1], q[3]) > maxY + EPS) continue;
                 double sx = q[2] - q[0], sy = q[3] - q[1];
                 double den = rx * sy - ry * sx;
                 double rl = Math.Sqrt(rx * rx + ry * ry), sl = Math.Sqrt(sx * sx + sy * sy);
@@ -141,8 +141,8 @@ static class PolyBool {
                 if (prev >= 0 && prev != id) {
                     // Undirected edge key: the first of two overlapping collinear edges wins. The
                     // key stays unique while vertex ids are below 1000003.
-                    long a = Math.Min(prev, id), b = Math.Max(prev, id), han = a * 1000003L + b;
-                    if (seen.Add(han)) arr.E.Add(new[] { prev, id });
+                    long a = Math.Min(prev, id), b = Math.Max(prev, id), edgeKey = a * 1000003L + b;
+                    if (seen.Add(edgeKey)) arr.E.Add(new[] { prev, id });
                 }
                 prev = id;
             }

@@ -219,11 +219,11 @@ internal class TableObj : Obj {
                     double w = 0, h = 0;
                     for (int i = 0; i < ColSpanOf(r, c); i++) w += ColW[c + i];
                     for (int i = 0; i < RowSpanOf(r, c); i++) h += er[r + i];
-                    var db = FillOf(r, c);
+                    var custom = FillOf(r, c);
                     // A custom fill wins. Otherwise header rows use HeaderFill, and body rows
                     // alternate starting with BodyFill. With HeaderRows = 1, row 1 is BodyFill and
                     // row 2 is AltFill.
-                    Color fill = db ?? ((r < HeaderRows) ? HeaderFill : ((r - HeaderRows) % 2 == 1 ? AltFill : BodyFill));
+                    Color fill = custom ?? ((r < HeaderRows) ? HeaderFill : ((r - HeaderRows) % 2 == 1 ? AltFill : BodyFill));
                     outp.Add(new ShapeObj { Kind = ShapeKind.Rect, X = x, Y = y, W = w, H = h,
                         Fill = fill.A == 0 ? PaintDef.None() : PaintDef.Solid(fill),
                         Stroke = (BorderW > 0 && BorderColor.A > 0) ? new StrokeStyle { P = PaintDef.Solid(BorderColor), W = BorderW } : new StrokeStyle() });
@@ -266,9 +266,9 @@ internal class TableObj : Obj {
         double ncx = cx + (X + W / 2 - cx) * sx, ncy = cy + (Y + H / 2 - cy) * sy;
         // A negative factor mirrors nothing; only its magnitude resizes the table, with a floor of
         // 1.
-        double W2 = Math.Max(1, W * Math.Abs(sx)), H2 = Math.Max(1, H * Math.Abs(sy)); // miroir = taille inchangée
-        SetSize(W2, H2);
-        // Uses W and H after SetSize, which may differ from W2 and H2, to keep the scaled centre.
+        double newW = Math.Max(1, W * Math.Abs(sx)), newH = Math.Max(1, H * Math.Abs(sy)); // miroir = taille inchangée
+        SetSize(newW, newH);
+        // Uses W and H after SetSize, which may differ from newW and newH, to keep the scaled centre.
         X = ncx - W / 2; Y = ncy - H / 2;
     }
     /// <summary>
@@ -378,13 +378,13 @@ internal class TableObj : Obj {
     public void Resize(int rows, int cols) {
         rows = Math.Max(1, Math.Min(100, rows)); cols = Math.Max(1, Math.Min(30, cols));
         if (rows == Rows && cols == Cols) return;
-        var nc = new string[rows * cols]; var nc_f = new string[rows * cols]; var nf_f = new CellFmt[rows * cols];
+        var nc = new string[rows * cols]; var nfill = new string[rows * cols]; var nfmt = new CellFmt[rows * cols];
         for (int r = 0; r < rows; r++) for (int c = 0; c < cols; c++) {
             // Old cells keep their (r, c) position. Indices are remapped because the row stride
             // changes with cols.
             nc[r * cols + c] = (r < Rows && c < Cols) ? Cells[r * Cols + c] : "";
-            nc_f[r * cols + c] = (r < Rows && c < Cols) ? CellFills[r * Cols + c] : "";
-            nf_f[r * cols + c] = (r < Rows && c < Cols) ? Fmts[r * Cols + c] : null;
+            nfill[r * cols + c] = (r < Rows && c < Cols) ? CellFills[r * Cols + c] : "";
+            nfmt[r * cols + c] = (r < Rows && c < Cols) ? Fmts[r * Cols + c] : null;
         }
         // New rows and columns take the average old size. Widths 100, 100 and 130 give a new
         // column of 110.
@@ -392,7 +392,7 @@ internal class TableObj : Obj {
         double[] nw = new double[cols], nr = new double[rows];
         for (int c = 0; c < cols; c++) nw[c] = (c < Cols) ? ColW[c] : avgW;
         for (int r = 0; r < rows; r++) nr[r] = (r < Rows) ? RowH[r] : avgH;
-        Rows = rows; Cols = cols; Cells = nc; CellFills = nc_f; Fmts = nf_f; ColW = nw; RowH = nr;
+        Rows = rows; Cols = cols; Cells = nc; CellFills = nfill; Fmts = nfmt; ColW = nw; RowH = nr;
         // HeaderRows cannot exceed the new row count.
         HeaderRows = Math.Min(HeaderRows, rows);
         eff = null;

@@ -171,19 +171,19 @@ internal class TextLayout
         for (int i = 0; i < lineData.Count; i++)
         {
             var kv = lineData[i];
-            double st = 0, asc = 0;
+            double maxSize = 0, asc = 0;
             // Line height follows the largest size and ascent on the line. A line of only spaces
             // or nothing uses the base style.
-            foreach (RWord rw in kv.Key) foreach (Eff e in rw.Effs) { st = Math.Max(st, e.Size); asc = Math.Max(asc, e.Asc); }
-            if (st <= 0) { st = b.Size; asc = b.Asc; }
+            foreach (RWord rw in kv.Key) foreach (Eff e in rw.Effs) { maxSize = Math.Max(maxSize, e.Size); asc = Math.Max(asc, e.Asc); }
+            if (maxSize <= 0) { maxSize = b.Size; asc = b.Asc; }
             ParaFmt pf = t.ParaOf(pfs, lineParaIdx[i]);
             // Size 12 with spacing 1.5 gives an 18 px line.
             double ls = (pf != null && pf.LineSp > 0) ? pf.LineSp : t.LineSp;
             bool first = (i == 0 || lineParaIdx[i - 1] != lineParaIdx[i]);
             // Space before applies only to the first line of a paragraph after the first.
             double sb = (pf != null && first && lineParaIdx[i] > 0) ? pf.SpaceBefore : 0;
-            lsz.Add(st * ls); lasc.Add(asc); lsb.Add(sb);
-            total += st * ls + sb;
+            lsz.Add(maxSize * ls); lasc.Add(asc); lsb.Add(sb);
+            total += maxSize * ls + sb;
         }
         L.Height = total;
         double yOff = 0;

@@ -133,8 +133,8 @@ internal static class ThreadFlow
     // nor target.
     if (object.ReferenceEquals(from, to) || from.Id == 0 || to.Id == 0) return false;
     var ix = Build(d);
-    var maybe = ChainFrom(ix, to);
-    if (maybe.Contains(from)) return false; // would form a cycle
+    var downstream = ChainFrom(ix, to);
+    if (downstream.Contains(from)) return false; // would form a cycle
     TextObj oldPrev;
     // If `to` was already fed by another box, that box loses its link, so `to` keeps a single
     // predecessor.
