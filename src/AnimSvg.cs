@@ -9,7 +9,7 @@ using System.Xml;
 using System.Xml.Linq;
 
 // ---------------------------------------------------------------------------
-// sezione3: esportazione SVG animata e anteprima in movimento.
+// Esportazione SVG animata e anteprima in movimento.
 //
 // Un progetto e' una sequenza di fotogrammi ("pagine"), ciascuno mostrato
 // dopo i millisecondi impostati dall'utente (Dt). L'SVG animata li contiene
