@@ -232,7 +232,7 @@ internal static class Js {
   }
   public static object Get(Dictionary<string, object> d, string k) {
     object v;
-    return (d != null && d.TryGetValue(k, out v)) ? v : (object)null;
+    return (d != null && d.TryGetValue(k, out v)) ? v : null;
   }
   public static string Col(Color c) {
     // Colors are written as #RRGGBBAA, with alpha last.
