@@ -26,7 +26,7 @@ using StringBuilder = System.Text.StringBuilder;
 using TextBox = System.Windows.Forms.TextBox;
 using RectangleF = System.Drawing.RectangleF;
 using GraphicsPath = System.Drawing.Drawing2D.GraphicsPath;
-using System.Windows.Forms; using System.Drawing; using System.Collections.Generic; using System.Linq; using JD = System.Collections.Generic.Dictionary<string, object>;
+using System.Linq; using JD = System.Collections.Generic.Dictionary<string, object>;
 
 // ============================================================
 //  Model
