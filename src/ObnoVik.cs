@@ -54,10 +54,10 @@ internal static class OpsPath {
     List<Obj> res = new List<Obj>();
     foreach (Obj o in topLevel) {
       foreach (Obj f in Doc.Flatten(new Obj[] { o })) {
-        TextObj to2 = f as TextObj;
-        if (to2 != null) {
+        TextObj tx = f as TextObj;
+        if (tx != null) {
           // Text takes part through its outline. A text object that yields no outline is skipped.
-          ShapeObj ts = Ops.TextToShape(d, to2, pageNo, pages);
+          ShapeObj ts = Ops.TextToShape(d, tx, pageNo, pages);
           if (ts != null) res.Add(ts);
         } else if (f is ShapeObj && ((ShapeObj)f).Kind != ShapeKind.Line)
           res.Add(f);

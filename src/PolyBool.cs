@@ -159,9 +159,9 @@ static class PolyBool {
             double mx = (a.X + b.X) / 2, my = (a.Y + b.Y) / 2;
             // Caps the probe offset at a quarter of the edge length, so probes beside short edges
             // stay near the edge.
-            double o2 = Math.Min(off, len * 0.25);
-            arr.ML[i] = Mask(shapes, mx + nx * o2, my + ny * o2);
-            arr.MR[i] = Mask(shapes, mx - nx * o2, my - ny * o2);
+            double probe = Math.Min(off, len * 0.25);
+            arr.ML[i] = Mask(shapes, mx + nx * probe, my + ny * probe);
+            arr.MR[i] = Mask(shapes, mx - nx * probe, my - ny * probe);
         }
         return arr;
     }

@@ -148,9 +148,9 @@ static class SvgOut
     {
         if (o.Hidden) return;
         // Opacity multiplies down the nesting. A 0.5 group holding a 0.5 child draws at 0.25.
-        double a2 = alpha * o.Opacity;
-        if (o is GroupObj g) foreach (Obj k in g.Kids) Obj(doc, k, a2, defs, body, gid, pageNo, pages);
-        else if (o is TableObj to) foreach (Obj k in to.Expand()) Obj(doc, k, a2, defs, body, gid, pageNo, pages);
+        double a = alpha * o.Opacity;
+        if (o is GroupObj g) foreach (Obj k in g.Kids) Obj(doc, k, a, defs, body, gid, pageNo, pages);
+        else if (o is TableObj tbl) foreach (Obj k in tbl.Expand()) Obj(doc, k, a, defs, body, gid, pageNo, pages);
         else
         {
             Matrix m = o.LocalMatrix();
@@ -178,12 +178,12 @@ static class SvgOut
                                 defs.Append("<clipPath id=\"" + cid + "\"><path d=\"" + PathD(path) + "\"/></clipPath>\n");
                                 // The image is written before the path, so the path's stroke
                                 // paints on top of it.
-                                body.Append("<g " + T + " clip-path=\"url(#" + cid + ")\"" + (a2 < 1 ? " opacity=\"" + N(a2) + "\"" : "") + "><image x=\"" + N(dst.X) + "\" y=\"" + N(dst.Y) + "\" width=\"" + N(dst.Width) + "\" height=\"" + N(dst.Height) + "\" preserveAspectRatio=\"none\" xlink:href=\"data:image/png;base64," + Convert.ToBase64String(raw) + "\"/></g>\n");
+                                body.Append("<g " + T + " clip-path=\"url(#" + cid + ")\"" + (a < 1 ? " opacity=\"" + N(a) + "\"" : "") + "><image x=\"" + N(dst.X) + "\" y=\"" + N(dst.Y) + "\" width=\"" + N(dst.Width) + "\" height=\"" + N(dst.Height) + "\" preserveAspectRatio=\"none\" xlink:href=\"data:image/png;base64," + Convert.ToBase64String(raw) + "\"/></g>\n");
                             }
                         }
-                        string fillA = s.Kind == ShapeKind.Line ? "fill=\"none\" " : PaintAttr("fill", s.Fill, r, defs, gid, a2);
+                        string fillA = s.Kind == ShapeKind.Line ? "fill=\"none\" " : PaintAttr("fill", s.Fill, r, defs, gid, a);
                         string strokeA = s.Stroke.Active
-                            ? (PaintAttr("stroke", s.Stroke.P, r, defs, gid, a2) + "stroke-width=\"" + N(s.Stroke.W) + "\" stroke-linecap=\"" + new[] { "butt", "round", "square" }[s.Stroke.Cap] + "\" stroke-linejoin=\"" + new[] { "miter", "round", "bevel" }[s.Stroke.Join] + "\" " + (s.Stroke.DashArray() != null ? "stroke-dasharray=\"" + string.Join(" ", s.Stroke.DashArray().Select(v => N(v)).ToArray()) + "\" " : ""))
+                            ? (PaintAttr("stroke", s.Stroke.P, r, defs, gid, a) + "stroke-width=\"" + N(s.Stroke.W) + "\" stroke-linecap=\"" + new[] { "butt", "round", "square" }[s.Stroke.Cap] + "\" stroke-linejoin=\"" + new[] { "miter", "round", "bevel" }[s.Stroke.Join] + "\" " + (s.Stroke.DashArray() != null ? "stroke-dasharray=\"" + string.Join(" ", s.Stroke.DashArray().Select(v => N(v)).ToArray()) + "\" " : ""))
                             : "stroke=\"none\" ";
                         body.Append("<path d=\"" + PathD(path) + "\" " + fillA + strokeA + (s.EvenOdd ? "fill-rule=\"evenodd\" " : "") + T + "/>\n");
                     }
@@ -200,7 +200,7 @@ static class SvgOut
                             if (path.PointCount == 0) continue;
                             // The gradient box uses the taller of the frame and the laid-out text,
                             // so gradients also span overflowing lines.
-                            body.Append("<path d=\"" + PathD(path) + "\" " + PaintAttr("fill", part.Fill, new RectangleF(0, 0, (float)t.W, (float)Math.Max(t.H, lay.Height)), defs, gid, a2) + T + "/>\n");
+                            body.Append("<path d=\"" + PathD(path) + "\" " + PaintAttr("fill", part.Fill, new RectangleF(0, 0, (float)t.W, (float)Math.Max(t.H, lay.Height)), defs, gid, a) + T + "/>\n");
                         }
                         finally { path.Dispose(); }
                     }
@@ -213,7 +213,7 @@ static class SvgOut
                     RectangleF dst = Engine.ImageDest(im2, im);
                     string cid = "c" + (++gid[0]);
                     defs.Append("<clipPath id=\"" + cid + "\"><rect width=\"" + N(im2.W) + "\" height=\"" + N(im2.H) + "\"/></clipPath>\n");
-                    body.Append("<g " + T + " clip-path=\"url(#" + cid + ")\"" + (a2 < 1 ? " opacity=\"" + N(a2) + "\"" : "") + "><image x=\"" + N(dst.X) + "\" y=\"" + N(dst.Y) + "\" width=\"" + N(dst.Width) + "\" height=\"" + N(dst.Height) + "\" preserveAspectRatio=\"none\" xlink:href=\"data:image/png;base64," + Convert.ToBase64String(raw) + "\"/></g>\n");
+                    body.Append("<g " + T + " clip-path=\"url(#" + cid + ")\"" + (a < 1 ? " opacity=\"" + N(a) + "\"" : "") + "><image x=\"" + N(dst.X) + "\" y=\"" + N(dst.Y) + "\" width=\"" + N(dst.Width) + "\" height=\"" + N(dst.Height) + "\" preserveAspectRatio=\"none\" xlink:href=\"data:image/png;base64," + Convert.ToBase64String(raw) + "\"/></g>\n");
                 }
             }
             finally { m.Dispose(); }
