@@ -940,10 +940,10 @@ partial class DesignForm : Form
             }
         };
         PropRow("Immagine", button);
-        var button2 = new DropBtn();
-        button2.Text = "Ritaglia immagine…";
-        button2.Width = 160;
-        button2.Click += delegate
+        var cropBtn = new DropBtn();
+        cropBtn.Text = "Ritaglia immagine…";
+        cropBtn.Width = 160;
+        cropBtn.Click += delegate
         {
             var img = Doc.GetImage(im.ImgId);
             if (img == null)
@@ -958,7 +958,7 @@ partial class DesignForm : Form
                 im.Fit = 0;
             }, false);
         };
-        PropRow(" ", button2);
+        PropRow(" ", cropBtn);
     }
 
     void PropPage()
@@ -1105,10 +1105,10 @@ partial class DesignForm : Form
             pg.MasterIdx = i;
             strip.Invalidate(pg);
         }, false);
-        var button2 = new DropBtn();
-        button2.Text = "Applica a tutte le pagine";
-        button2.Width = 170;
-        button2.Click += delegate
+        var applyAllBtn = new DropBtn();
+        applyAllBtn.Text = "Applica a tutte le pagine";
+        applyAllBtn.Width = 170;
+        applyAllBtn.Click += delegate
         {
             Edit(delegate
             {
@@ -1120,7 +1120,7 @@ partial class DesignForm : Form
                 strip.ClearAll();
             }, true);
         };
-        PropRow("Applica a tutte le pagine", button2);
+        PropRow("Applica a tutte le pagine", applyAllBtn);
         PropNum("Margine mm: alto", 0.0, 500.0, () => Units.ToMm(pg.MTop), delegate (double v)
         {
             pg.MTop = Units.FromMm(v);
@@ -1145,17 +1145,17 @@ partial class DesignForm : Form
         {
             pg.Gutter = Units.FromMm(v);
         });
-        var button3 = new DropBtn();
-        button3.Text = "Cancella tutte le guide di questa pagina";
-        button3.Width = 200;
-        button3.Click += delegate
+        var clearGuidesBtn = new DropBtn();
+        clearGuidesBtn.Text = "Cancella tutte le guide di questa pagina";
+        clearGuidesBtn.Width = 200;
+        clearGuidesBtn.Click += delegate
         {
             Edit(delegate
             {
                 pg.Guides.Clear();
             }, false);
         };
-        PropRow("Guide", button3);
+        PropRow("Guide", clearGuidesBtn);
     }
 
     void PropDoc()
