@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 using System.Collections.Generic;
 
 static class Engine {
-    /// <summary>Liste der gerade editierten Threads (Viewer) — dort wird der Live-Editor-Text gezeichnet.</summary>
+    /// <summary>Catene di riquadri collegati in modifica (vista): li' si disegna il testo vivo dell'editor.</summary>
     public static List<TextObj> EditChain;
 
     /// <summary>

@@ -17,9 +17,9 @@ internal class Glyph {
     public string Name = "";
     public List<List<GPt>> Contours = new List<List<GPt>>();
     public List<int> Unicodes = new List<int>();
-    public byte[] Raw; public List<PathCmd> Cff; // CFF : octets + commandes décodés
-    public bool Edited; // forme modifiée (outil Points) → à recompiler dans la police
-    public bool Composite; // glyphe fait de morceaux d'autres glyphes
+    public byte[] Raw; public List<PathCmd> Cff; // CFF: byte + comandi decodificati
+    public bool Edited; // forma modificata (strumento Punti) → da ricompilare nel font
+    public bool Composite; // glifo fatto di pezzi di altri glifi
     /// <summary>
     /// Shows the first code point as U+ with at least four hex digits, or the name when there is
     /// none.

@@ -4,14 +4,14 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
-/// <summary>Des tableaux (word/Excel simples) — en objet unique, et pas en cellules posées
-/// séparément.</summary>
+/// <summary>Tabelle (semplici, come in Word/Excel) — come oggetto unico, e non come celle posate
+/// separatamente.</summary>
 /// <remarks>
-/// Le tableau est un objet en soi (comme une grille ou un schéma), déplaçable, éditable en double-clic
-/// sur n’importe quelle case. On peut taper directement. L’export PDF produit des vrais rectangles + du
-/// texte, et non une image — donc des cases sélectionnables et un texte qui reste net. Fusion de
-/// cellules, fond et format par case : c’est un tableau Word basique, ce qui est déjà très largement
-/// ce qu’il faut dans un carnet.
+/// La tabella e' un oggetto a se' (come una griglia o uno schema), spostabile, modificabile con doppio clic
+/// su qualunque cella. Si puo' scrivere direttamente. L'export PDF produce veri rettangoli + testo,
+/// e non un'immagine — quindi celle selezionabili e un testo che resta nitido. Unione di
+/// celle, sfondo e formato per cella: e' una tabella Word di base, gia' ben piu' di
+/// quanto serve in un quaderno.
 /// </remarks>
 internal class TableObj : Obj {
     public override string Type { get { return "table"; } }
@@ -22,14 +22,14 @@ internal class TableObj : Obj {
     /// Cols entries.
     /// </summary>
     public string[] Cells = new string[9];     // [r*Cols + c]
-    public CellFmt[] Fmts = new CellFmt[9];    // null = rien de spécial
-    public string[] CellFills = new string[9]; // "#rrggbb" par case, "" = automatique
+    public CellFmt[] Fmts = new CellFmt[9];    // null = niente di speciale
+    public string[] CellFills = new string[9]; // "#rrggbb" per cella, "" = automatico
     public double[] ColW = { 100, 100, 100 };
     public double[] RowH = { 28, 28, 28 };
     public string Font = "Segoe UI";
     public double Size = 12, Pad = 5;
     public bool Bold = false;
-    public int Align = 0;                      // alignement par défaut des cellules (0 gauche, 1 centre, 2 droite)
+    public int Align = 0;                      // allineamento predefinito delle celle (0 sinistra, 1 centro, 2 destra)
     public Color TextColor = Color.Black;
     public int HeaderRows = 1;
     public Color HeaderFill = Color.FromArgb(38, 70, 83);
@@ -48,16 +48,16 @@ internal class TableObj : Obj {
     /// An index outside the array gives null, the same as no format.
     /// </summary>
     public CellFmt Fmt(int r, int c) { int i = r * Cols + c; return (i < 0 || i >= Fmts.Length) ? null : Fmts[i]; }
-    /// <summary>La case éditable — on l’initialise à la demande (la plupart des cases n’ont rien).</summary>
+    /// <summary>La cella modificabile — creata su richiesta (la maggior parte delle celle non ha nulla).</summary>
     public CellFmt FmtEdit(int r, int c) {
         // Clearing eff forces a new layout even before the new format's fields are set.
         int i = r * Cols + c; if (Fmts[i] == null) Fmts[i] = new CellFmt(); eff = null;
         return Fmts[i];
     }
-    /// <summary>Fusion : combien de lignes/colonnes la case occupe (1 = simple case).</summary>
+    /// <summary>Unione: quante righe/colonne occupa la cella (1 = cella semplice).</summary>
     public int RowSpanOf(int r, int c) { CellFmt f = Fmt(r, c); return f == null ? 1 : Math.Max(1, Math.Min(f.RS, Rows - r)); }
     public int ColSpanOf(int r, int c) { CellFmt f = Fmt(r, c); return f == null ? 1 : Math.Max(1, Math.Min(f.CS, Cols - c)); }
-    bool[,] Covered() { // cases recouvertes par une fusion (non affichées)
+    bool[,] Covered() { // celle coperte da un'unione (non mostrate)
         bool[,] cov = new bool[Rows, Cols];
         for (int r = 0; r < Rows; r++)
             for (int c = 0; c < Cols; c++) {
@@ -89,7 +89,7 @@ internal class TableObj : Obj {
     void Fit() { W = ColW.Sum(); if (eff == null) H = RowH.Sum(); }
     public string Cell(int r, int c) { return (r < 0 || r >= Rows || c < 0 || c >= Cols) ? "" : (Cells[r * Cols + c] ?? ""); }
     public void SetCell(int r, int c, string v) { if (r >= 0 && r < Rows && c >= 0 && c < Cols) { Cells[r * Cols + c] = v ?? ""; eff = null; } }
-    /// <summary>Fond personnalisé d'une cellule, null = automatique (en-tête/alterné/corps).</summary>
+    /// <summary>Sfondo personalizzato di una cella, null = automatico (intestazione/alternato/corpo).</summary>
     public Color? FillOf(int r, int c) {
         string h = CellFills[r * Cols + c]; return string.IsNullOrEmpty(h) ? (Color?)null : Js.ColOf(h, Color.White);
     }
@@ -111,17 +111,17 @@ internal class TableObj : Obj {
         return sb.ToString();
     }
 
-    /// <summary>Hauteurs EFFECTIVEs des lignes : au moins ce que demande le texte le plus long de la
-    /// ligne (retours à la ligne compris). Mémoïsé.</summary>
+    /// <summary>Altezze EFFETTIVE delle righe: almeno quanto chiede il testo piu' lungo della
+    /// riga (a capo compresi). Memorizzate.</summary>
     public double[] EffRows() {
         string s = Sig();
         // A cache hit needs both a non-null eff and an identical signature. Setting eff to null
         // forces a rebuild even when Sig is unchanged.
-        if (eff != null && effSig == s) return eff; // mémoïsé
+        if (eff != null && effSig == s) return eff; // memorizzate
         var er = new double[Rows];
         var cov = Covered();
         for (int r = 0; r < Rows; r++) er[r] = RowH[r];
-        // d'abord les cases SANS fusion (la ligne prend leur besoin)
+        // prima le celle SENZA unione (la riga prende quanto chiedono)
         for (int r = 0; r < Rows; r++)
             for (int c = 0; c < Cols; c++) {
                 // First pass: a cell spanning one row raises its own row to its text height plus
@@ -134,7 +134,7 @@ internal class TableObj : Obj {
                 var lay = TextLayout.Compute(tc, txt);
                 er[r] = Math.Max(er[r], lay.Height + 2 * Pad);
             }
-        // puis les fusions : la place supplémentaire va à la dernière ligne de la fusion
+        // poi le unioni: lo spazio in piu' va all'ultima riga dell'unione
         for (int r = 0; r < Rows; r++)
             for (int c = 0; c < Cols; c++) {
                 int rs = RowSpanOf(r, c);
@@ -150,11 +150,11 @@ internal class TableObj : Obj {
                 if (need > avail) er[r + rs - 1] += need - avail;
             }
         eff = er; effSig = s;
-        H = er.Sum(); // empreinte réelle (déplacement, alignements, calques la voient déjà agrandie)
+        H = er.Sum(); // ingombro reale (spostamento, allineamenti, livelli la vedono gia' ingrandita)
         return er;
     }
 
-    // Géométrie
+    // Geometria
     public void CellAtPage(PointF pt, out int r, out int c) {
         PointF p = ToLocal(pt);
         double y = p.Y, x = p.X;
@@ -165,7 +165,7 @@ internal class TableObj : Obj {
         for (int i = 0; i < Rows; i++) { if (y < acc + er[i]) { r = i; break; } acc += er[i]; }
         acc = 0; c = Cols - 1;
         for (int j = 0; j < Cols; j++) { if (x < acc + ColW[j]) { c = j; break; } acc += ColW[j]; }
-        // Case RECOUVERTE par une fusion : remonter à la case qui la porte
+        // Cella COPERTA da un'unione: risalire alla cella che la porta
         var cov = Covered();
         // A hit on a hidden cell walks up and left to the anchor whose span reaches (r, c).
         if (cov[r, c])
@@ -188,26 +188,26 @@ internal class TableObj : Obj {
         return new RectangleF(mnx, mny, mxx - mnx, mxy - mny);
     }
 
-    /// <summary>Le texte d’une cellule comme un calque — pour l’affichage et pour mesurer la hauteur
-    /// qu’il demande.</summary>
+    /// <summary>Il testo di una cella come livello — per la visualizzazione e per misurare l'altezza
+    /// che chiede.</summary>
     TextObj CellText(int r, int c, double x, double y, double w, double h) {
         bool head = r < HeaderRows;
         CellFmt f = Fmt(r, c);
         double wa = 0;
-        for (int i = 0; i < ColSpanOf(r, c); i++) wa += ColW[c + i]; // case fusionnée : largeur totale
+        for (int i = 0; i < ColSpanOf(r, c); i++) wa += ColW[c + i]; // cella unita: larghezza totale
         Color tc = head ? HeaderText : TextColor;
         if (f != null && f.Color.Length > 0) tc = Js.ColOf(f.Color, tc);
         return new TextObj { Text = Cell(r, c), Font = (f != null && f.Font.Length > 0) ? f.Font : Font,
             Size = (f != null && f.Size > 0) ? f.Size : Size,
-            Bold = (f != null && f.Bold >= 0) ? f.Bold > 0 : (Bold || head), // le format de la case a la priorité
+            Bold = (f != null && f.Bold >= 0) ? f.Bold > 0 : (Bold || head), // il formato della cella ha la precedenza
             Align = (f != null && f.Align >= 0) ? f.Align : Align,
             Fill = PaintDef.Solid(tc),
             X = x, Y = y, W = Math.Max(1, wa - 2 * Pad), H = Math.Max(1, h), AutoH = false, VAlign = 1, LineSp = 1.2 };
     }
 
-    /// <summary>Traduction en objets graphiques (fond + bordure + texte) pour l’éditeur ET pour l’impression.</summary>
+    /// <summary>Traduzione in oggetti grafici (sfondo + bordo + testo) per l'editor E per la stampa.</summary>
     public List<Obj> Expand() {
-        FlipH = FlipV = false; // un tableau n'a pas de miroir ; le Rot, lui, tient
+        FlipH = FlipV = false; // una tabella non si specchia; la Rot invece resta
         double[] er = EffRows();
         var outp = new List<Obj>();
         var cov = Covered();
@@ -236,8 +236,8 @@ internal class TableObj : Obj {
             }
             y += er[r];
         }
-        // Rotation du tableau : chaque objet produit tourne autour du centre du tableau, pour que les CELLULES
-        // tournent aussi.
+        // Rotazione della tabella: ogni oggetto prodotto ruota attorno al centro della tabella, perche' anche le CELLE
+        // ruotino.
         if (Math.Abs(Rot) > 1e-6) {
             // Cells are laid out unrotated from X, Y, then each piece turns by Rot about the table
             // centre.
@@ -249,8 +249,8 @@ internal class TableObj : Obj {
 
     public override void SetSize(double w, double h) {
         if (W > 1e-6) { double f = w / W; for (int c = 0; c < Cols; c++) ColW[c] *= f; }
-        // la hauteur demandée se mesure EN EFFECTIF (prend le besoin auto du texte) ; le ratio s'applique
-        // aux lignes SOURCE
+        // l'altezza chiesta si misura sull'EFFETTIVA (comprende il bisogno automatico del testo); il rapporto si applica
+        // alle righe SORGENTE
         double[] er = EffRows();
         double te = er.Sum();
         // The requested height is compared with the effective total, but the ratio is applied to
@@ -262,11 +262,11 @@ internal class TableObj : Obj {
     }
     public override void ScaleAbout(double cx, double cy, double sx, double sy) {
         // Cached heights are refreshed first, so H includes text growth before scaling.
-        EffRows(); // s'assurer que la hauteur tient compte de l'adaptation auto avant de grandir la grille
+        EffRows(); // assicurarsi che l'altezza tenga conto dell'adattamento automatico prima di ingrandire la griglia
         double ncx = cx + (X + W / 2 - cx) * sx, ncy = cy + (Y + H / 2 - cy) * sy;
         // A negative factor mirrors nothing; only its magnitude resizes the table, with a floor of
         // 1.
-        double newW = Math.Max(1, W * Math.Abs(sx)), newH = Math.Max(1, H * Math.Abs(sy)); // miroir = taille inchangée
+        double newW = Math.Max(1, W * Math.Abs(sx)), newH = Math.Max(1, H * Math.Abs(sy)); // specchio = dimensione invariata
         SetSize(newW, newH);
         // Uses W and H after SetSize, which may differ from newW and newH, to keep the scaled centre.
         X = ncx - W / 2; Y = ncy - H / 2;
@@ -348,7 +348,7 @@ internal class TableObj : Obj {
         W = ColW.Sum(); H = RowH.Sum();
     }
 
-    /// <summary>Copier-coller : un TSV (tabulations/retours à la ligne), direct, comme Excel/Word.</summary>
+    /// <summary>Copia e incolla: un TSV (tabulazioni/a capo), diretto, come Excel/Word.</summary>
     public string ToTsv() {
         var sb = new System.Text.StringBuilder();
         for (int r = 0; r < Rows; r++) {
