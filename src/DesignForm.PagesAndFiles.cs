@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using Action = System.Action;
 
 partial class DesignForm : Form {
   /// <summary>

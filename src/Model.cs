@@ -6,26 +6,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using IntPtr = System.IntPtr;
-using MouseEventArgs = System.Windows.Forms.MouseEventArgs;
-using EventArgs = System.EventArgs;
-using KeyEventArgs = System.Windows.Forms.KeyEventArgs;
-using Cursor = System.Windows.Forms.Cursor;
-using Color = System.Drawing.Color;
-using Size = System.Drawing.Size;
-using Cursors = System.Windows.Forms.Cursors;
-using Point = System.Drawing.Point;
-using Rectangle = System.Drawing.Rectangle;
-using Font = System.Drawing.Font;
-using Bitmap = System.Drawing.Bitmap;
-using PointF = System.Drawing.PointF;
-using DialogResult = System.Windows.Forms.DialogResult;
-using Image = System.Drawing.Image;
-using IDisposable = System.IDisposable;
-using StringBuilder = System.Text.StringBuilder;
-using TextBox = System.Windows.Forms.TextBox;
-using RectangleF = System.Drawing.RectangleF;
-using GraphicsPath = System.Drawing.Drawing2D.GraphicsPath;
 using System.Linq; using JD = System.Collections.Generic.Dictionary<string, object>;
 
 // ============================================================
